@@ -1,0 +1,16 @@
+using System;
+using System.Web;
+using System.Web.Security;
+using System.Web.UI;
+using System.Web.UI.HtmlControls;
+using System.Web.UI.WebControls;
+using System.Web.UI.WebControls.WebParts;
+
+public class sysapp_qLogin : System.Web.UI.Page
+{
+    protected System.Web.UI.HtmlControls.HtmlForm form1;
+
+    protected void Page_Load(object sender, EventArgs e)
+    {
+    }
+}
