@@ -1,0 +1,48 @@
+#!/usr/bin/env bash
+# Starts the INET web site on 127.0.0.1 (nginx + fastcgi-mono-server4) with the stand-ins it talks to.
+# Settings (environment): INET_PORT (8080), INET_FCGI_PORT (INET_PORT + 1000); the runtime folder is .run/<port> in the project root.
+set -euo pipefail
+root=$(cd "$(dirname "$0")/.." && pwd)
+port=${INET_PORT:-8080}
+fport=${INET_FCGI_PORT:-$((port + 1000))}
+run=$root/.run/$port
+mkdir -p "$run"
+site=$root/site
+
+export LANG=en_US.UTF-8 MONO_IOMAP=all
+nohup fastcgi-mono-server4 /applications=/:"$site" /socket=tcp:127.0.0.1:$fport /printlog=false > "$run/fastcgi.log" 2>&1 &
+echo $! > "$run/fastcgi.pid"
+
+cat > "$run/nginx.conf" <<NGINX
+daemon off;
+worker_processes 1;
+pid $run/nginx.pid;
+error_log $run/nginx-error.log;
+events { worker_connections 64; }
+http {
+  access_log off;
+  client_body_temp_path $run/tmp;
+  fastcgi_temp_path $run/tmp;
+  proxy_temp_path $run/tmp;
+  server {
+    listen 127.0.0.1:$port;
+    root $site;
+    location / {
+      fastcgi_pass 127.0.0.1:$fport;
+      include /etc/nginx/fastcgi_params;
+      fastcgi_param PATH_INFO "";
+      fastcgi_param SCRIPT_FILENAME \$document_root\$fastcgi_script_name;
+    }
+  }
+}
+NGINX
+mkdir -p "$run/tmp"
+nohup nginx -c "$run/nginx.conf" > "$run/nginx.log" 2>&1 &
+echo $! > "$run/nginx.run.pid"
+
+for i in $(seq 1 120); do
+  if curl -sf -o /dev/null -m 30 "http://127.0.0.1:$port/sysapp/QLogin.aspx"; then echo "INET web site: http://127.0.0.1:$port/"; exit 0; fi
+  sleep 1
+done
+echo "the site did not answer; see $run" >&2
+exit 1

@@ -1,0 +1,9 @@
+<%@ Page Language="C#" Inherits="sysapp_qSchedules" %>
+<!DOCTYPE html>
+<html>
+<head runat="server"><title>qSchedules</title></head>
+<body>
+    <form id="form1" runat="server">
+    </form>
+</body>
+</html>
