@@ -1,29 +1,41 @@
 using System.Diagnostics;
 using System.Net;
 using System.Xml.Linq;
+using Microsoft.Data.SqlClient;
 using Xunit;
 
 namespace Inet.Tests;
 
-/// <summary>Starts the site (scripts/start.sh) on a test port for the whole run and stops it afterwards.</summary>
-public sealed class SiteFixture : IDisposable
+/// <summary>Starts the site and its stand-ins (scripts/start.sh) on test ports with a fresh data folder, and stops them afterwards.</summary>
+public class SiteFixture : IDisposable
 {
     public static readonly string Root = FindRoot();
-    public const int Port = 18080;
+    public readonly int Port, SqlPort;
+    readonly string data = Path.Combine(Path.GetTempPath(), "inet-test-" + Guid.NewGuid().ToString("N"));
     public string Url => $"http://127.0.0.1:{Port}/";
 
-    public SiteFixture()
+    public SiteFixture() : this(18080, 11433) { }
+
+    protected SiteFixture(int port, int sqlPort)
     {
+        Port = port;
+        SqlPort = sqlPort;
         Run("scripts/stop.sh");
         if (Run("scripts/start.sh") != 0) throw new InvalidOperationException("the site did not start");
     }
 
-    public void Dispose() => Run("scripts/stop.sh");
+    public void Dispose()
+    {
+        Run("scripts/stop.sh");
+        Directory.Delete(data, true);
+    }
 
-    public static int Run(string script)
+    public int Run(string script)
     {
         var psi = new ProcessStartInfo("bash", Path.Combine(Root, script)) { WorkingDirectory = Root };
         psi.Environment["INET_PORT"] = Port.ToString();
+        psi.Environment["INET_SQL_PORT"] = SqlPort.ToString();
+        psi.Environment["INET_DATA"] = data;
         using var p = Process.Start(psi);
         p.WaitForExit();
         return p.ExitCode;
@@ -36,8 +48,26 @@ public sealed class SiteFixture : IDisposable
         return dir;
     }
 
+    /// <summary>Runs a batch on the site's SQL Server stand-in; returns the first column of the first row, if any.</summary>
+    public object Sql(string database, string sql, params (string, object)[] args)
+    {
+        using var conn = new SqlConnection($"Data Source=127.0.0.1,{SqlPort};Initial Catalog={database};User ID=test;Password=test;Encrypt=false;Pooling=false");
+        conn.Open();
+        using var cmd = new SqlCommand(sql, conn);
+        foreach (var (n, v) in args) cmd.Parameters.AddWithValue(n, v);
+        return cmd.ExecuteScalar();
+    }
+
     /// <summary>A browser-like client with its own session cookie.</summary>
     public Client NewClient() => new Client(Url);
+
+    /// <summary>A client logged in as the administrator of a fresh install.</summary>
+    public async Task<Client> Admin()
+    {
+        var c = NewClient();
+        Assert.Contains("<ID>", await c.Call("wsWebUsers", "getUserInfo", ("userName", "admin"), ("password", "admin")));
+        return c;
+    }
 }
 
 public sealed class Client
@@ -51,6 +81,12 @@ public sealed class Client
         return (r.StatusCode, await r.Content.ReadAsStringAsync());
     }
 
+    public async Task<string> Post(string path, IEnumerable<KeyValuePair<string, string>> form)
+    {
+        var r = await http.PostAsync(path, new FormUrlEncodedContent(form));
+        return await r.Content.ReadAsStringAsync();
+    }
+
     /// <summary>Calls a web method over HTTP POST and returns the string it answers.</summary>
     public async Task<string> Call(string service, string method, params (string, object)[] args)
     {
@@ -59,6 +95,19 @@ public sealed class Client
         var body = await r.Content.ReadAsStringAsync();
         Assert.True(r.IsSuccessStatusCode, body);
         return XDocument.Parse(body).Root.Value;
+    }
+
+    /// <summary>Calls a web method over SOAP (for parameters that HTTP POST cannot carry, such as XML documents).</summary>
+    public async Task<string> Soap(string service, string ns, string method, XElement parameters)
+    {
+        XNamespace soap = "http://schemas.xmlsoap.org/soap/envelope/";
+        var envelope = new XElement(soap + "Envelope", new XElement(soap + "Body", parameters));
+        var content = new StringContent(envelope.ToString(), System.Text.Encoding.UTF8, "text/xml");
+        content.Headers.Add("SOAPAction", $"\"{ns}{method}\"");
+        var r = await http.PostAsync($"{service}.asmx", content);
+        var body = await r.Content.ReadAsStringAsync();
+        Assert.True(r.IsSuccessStatusCode, body);
+        return XDocument.Parse(body).Descendants().First(e => e.Name.LocalName == method + "Result").Value;
     }
 }
 

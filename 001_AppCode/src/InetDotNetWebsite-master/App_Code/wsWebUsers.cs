@@ -40,6 +40,12 @@ public class wsWebUsers : System.Web.Services.WebService
                 while (rValues.Read())
                 {
                     Session["AG_UserName"] = rValues.GetValue(0);
+                    Session["MM_Username"] = rValues["UserName"].ToString();
+                    Session["MM_UserAuthorization"] = rValues["AccessLevel"].ToString();
+                    Session["AG_AllowEditUsers"] = rValues["AllowEditUsers"].ToString();
+                    Session["AG_AllowTrends"] = rValues["AllowTrends"].ToString();
+                    Session["AG_AllowPointEdit"] = rValues["AllowPointEdit"].ToString();
+                    Session["AG_AllowSchedules"] = rValues["AllowSchedules"].ToString();
                     Session.Timeout = 60;
                     for (int i = 0; i < rValues.FieldCount; i++)
                     {

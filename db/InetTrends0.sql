@@ -1,0 +1,39 @@
+-- The InetTrends0 database (T-SQL as it runs on SQL Server; the SQL Server stand-in creates it from this file).
+CREATE TABLE Trends (
+    ID int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    PointID int NULL,
+    LogicName nvarchar(100) NULL,
+    PointValue float NULL,
+    TimeStamp datetime NULL,
+    SiteID int NULL DEFAULT 1,
+    SiteSampleID int NULL,
+    IsArchived bit NULL DEFAULT 0
+)
+GO
+CREATE PROCEDURE qGroupByHour @PointID int, @StartDate datetime, @EndDate datetime, @TimeOffset int, @Precision int
+AS
+SELECT DATEPART(year, DATEADD(hour, @TimeOffset, TimeStamp)) AS [Year], DATEPART(month, DATEADD(hour, @TimeOffset, TimeStamp)) AS [Month], DATEPART(day, DATEADD(hour, @TimeOffset, TimeStamp)) AS [Day],
+    DATEPART(hour, DATEADD(hour, @TimeOffset, TimeStamp)) AS [Hour], ROUND(AVG(PointValue), @Precision) AS PointValue
+FROM Trends
+WHERE PointID = @PointID AND DATEADD(hour, @TimeOffset, TimeStamp) BETWEEN @StartDate AND @EndDate
+GROUP BY DATEPART(year, DATEADD(hour, @TimeOffset, TimeStamp)), DATEPART(month, DATEADD(hour, @TimeOffset, TimeStamp)), DATEPART(day, DATEADD(hour, @TimeOffset, TimeStamp)), DATEPART(hour, DATEADD(hour, @TimeOffset, TimeStamp))
+ORDER BY [Year], [Month], [Day], [Hour]
+GO
+CREATE PROCEDURE qGroupByDate @PointID int, @StartDate datetime, @EndDate datetime, @TimeOffset int, @Precision int
+AS
+SELECT DATEPART(year, DATEADD(hour, @TimeOffset, TimeStamp)) AS [Year], DATEPART(month, DATEADD(hour, @TimeOffset, TimeStamp)) AS [Month], DATEPART(day, DATEADD(hour, @TimeOffset, TimeStamp)) AS [Date],
+    ROUND(AVG(PointValue), @Precision) AS PointValue
+FROM Trends
+WHERE PointID = @PointID AND DATEADD(hour, @TimeOffset, TimeStamp) BETWEEN @StartDate AND @EndDate
+GROUP BY DATEPART(year, DATEADD(hour, @TimeOffset, TimeStamp)), DATEPART(month, DATEADD(hour, @TimeOffset, TimeStamp)), DATEPART(day, DATEADD(hour, @TimeOffset, TimeStamp))
+ORDER BY [Year], [Month], [Date]
+GO
+CREATE PROCEDURE qGroupByMinutes @PointID int, @StartDate datetime, @EndDate datetime, @TimeOffset int, @Precision int, @Interval int, @Site int
+AS
+SELECT DATEADD(minute, (DATEDIFF(minute, 0, DATEADD(hour, @TimeOffset, TimeStamp)) / @Interval) * @Interval, 0) AS [Time],
+    ROUND(AVG(PointValue), @Precision) AS PointValue
+FROM Trends
+WHERE PointID = @PointID AND SiteID = @Site AND DATEADD(hour, @TimeOffset, TimeStamp) BETWEEN @StartDate AND @EndDate
+GROUP BY DATEADD(minute, (DATEDIFF(minute, 0, DATEADD(hour, @TimeOffset, TimeStamp)) / @Interval) * @Interval, 0)
+ORDER BY [Time]
+GO
