@@ -11,21 +11,22 @@ CREATE TABLE TrendsArchive (
     ValueStdDev float NULL
 )
 GO
-CREATE PROCEDURE qGroupByHour @PointID int, @StartDate datetime, @EndDate datetime, @TimeOffset int, @Precision int
+-- @PointID is a point's ID, or 'PointID,SiteID' as wsTrends hands them out
+CREATE PROCEDURE qGroupByHour @PointID nvarchar(20), @StartDate datetime, @EndDate datetime, @TimeOffset int, @Precision int
 AS
 SELECT DATEPART(year, DATEADD(hour, @TimeOffset, TimeStamp)) AS [Year], DATEPART(month, DATEADD(hour, @TimeOffset, TimeStamp)) AS [Month], DATEPART(day, DATEADD(hour, @TimeOffset, TimeStamp)) AS [Day],
     DATEPART(hour, DATEADD(hour, @TimeOffset, TimeStamp)) AS [Hour], ROUND(AVG(ValueAvg), @Precision) AS PointValue
 FROM TrendsArchive
-WHERE PointID = @PointID AND DATEADD(hour, @TimeOffset, TimeStamp) BETWEEN @StartDate AND @EndDate
+WHERE CAST(@PointID AS nvarchar(20)) IN (CONCAT(PointID, ''), CONCAT(PointID, ',', SiteID)) AND DATEADD(hour, @TimeOffset, TimeStamp) BETWEEN @StartDate AND @EndDate
 GROUP BY DATEPART(year, DATEADD(hour, @TimeOffset, TimeStamp)), DATEPART(month, DATEADD(hour, @TimeOffset, TimeStamp)), DATEPART(day, DATEADD(hour, @TimeOffset, TimeStamp)), DATEPART(hour, DATEADD(hour, @TimeOffset, TimeStamp))
 ORDER BY [Year], [Month], [Day], [Hour]
 GO
-CREATE PROCEDURE qGroupByDate @PointID int, @StartDate datetime, @EndDate datetime, @TimeOffset int, @Precision int
+CREATE PROCEDURE qGroupByDate @PointID nvarchar(20), @StartDate datetime, @EndDate datetime, @TimeOffset int, @Precision int
 AS
 SELECT DATEPART(year, DATEADD(hour, @TimeOffset, TimeStamp)) AS [Year], DATEPART(month, DATEADD(hour, @TimeOffset, TimeStamp)) AS [Month], DATEPART(day, DATEADD(hour, @TimeOffset, TimeStamp)) AS [Date],
     ROUND(AVG(ValueAvg), @Precision) AS PointValue
 FROM TrendsArchive
-WHERE PointID = @PointID AND DATEADD(hour, @TimeOffset, TimeStamp) BETWEEN @StartDate AND @EndDate
+WHERE CAST(@PointID AS nvarchar(20)) IN (CONCAT(PointID, ''), CONCAT(PointID, ',', SiteID)) AND DATEADD(hour, @TimeOffset, TimeStamp) BETWEEN @StartDate AND @EndDate
 GROUP BY DATEPART(year, DATEADD(hour, @TimeOffset, TimeStamp)), DATEPART(month, DATEADD(hour, @TimeOffset, TimeStamp)), DATEPART(day, DATEADD(hour, @TimeOffset, TimeStamp))
 ORDER BY [Year], [Month], [Date]
 GO

@@ -103,10 +103,13 @@ public static class Functions
         c.CreateFunction("tsql_conv", (object v, string type) => Convert(v, type));
     }
 
-    /// <summary>A date in a string as SQL Server reads it (month/day/year), in the stored form; other values as they are.</summary>
+    /// <summary>A parameter as SQL Server compares it: a date in a string (month/day/year) in the stored form, a number
+    /// written as a string as that number (as SQL Server converts it next to a number); other values as they are.</summary>
     public static object Normalize(object v)
     {
         if (v is DateTime d) return d.ToString(DateFormat);
+        if (v is string n && long.TryParse(n, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out var l) && l.ToString(CultureInfo.InvariantCulture) == n) return l;
+        if (v is string f && double.TryParse(f, NumberStyles.Float, CultureInfo.InvariantCulture, out var x) && x.ToString("R", CultureInfo.InvariantCulture) == f) return x;
         if (v is string s && DateLike.IsMatch(s) && DateTime.TryParse(s, US, DateTimeStyles.None, out var parsed)) return parsed.ToString(DateFormat);
         return v;
     }

@@ -17,12 +17,13 @@ public record Token(Kind Kind, string Text)
     };
 }
 
-/// <summary>A statement, an IF with its branches, or a BEGIN … END block.</summary>
+/// <summary>A statement, an IF with its branches, a WHILE with its body, or a BEGIN … END block.</summary>
 public class Stmt
 {
     public List<Token> Tokens;
     public List<Stmt> Block;
     public Stmt Then, Else;
+    public bool Loop;
     public string Raw;
 }
 
@@ -160,10 +161,11 @@ public static class Parser
             pos++;
             return new Stmt { Block = block };
         }
-        if (seg[0].Is("IF"))
+        if (seg[0].Is("IF") || seg[0].Is("WHILE"))
         {
-            if (pos >= segments.Count) throw new TSqlException("Incorrect syntax near the end of the IF statement.");
-            var s = new Stmt { Tokens = seg.Skip(1).ToList(), Then = Build(segments, ref pos) };
+            if (pos >= segments.Count) throw new TSqlException($"Incorrect syntax near the end of the {seg[0].Upper} statement.");
+            var s = new Stmt { Tokens = seg.Skip(1).ToList(), Then = Build(segments, ref pos), Loop = seg[0].Is("WHILE") };
+            if (s.Loop) return s;
             if (pos < segments.Count && segments[pos][0].Is("ELSE"))
             {
                 pos++;

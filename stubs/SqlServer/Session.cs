@@ -103,10 +103,18 @@ public class Session : IDisposable
     {
         if (returned) return;
         if (s.Block != null) { foreach (var x in s.Block) Run(x); return; }
+        if (s.Loop)
+        {
+            for (int n = 0; !returned && Holds(s.Tokens); n++)
+            {
+                if (n == 100000) throw new TSqlException("WHILE ran 100000 times: stopped.");
+                Run(s.Then);
+            }
+            return;
+        }
         if (s.Then != null)
         {
-            var cond = Query(new Translator(this, Parser.Tokenize("SELECT CASE WHEN (").Concat(s.Tokens).Concat(Parser.Tokenize(") THEN 1 ELSE 0 END")).ToList()).Translate());
-            if (Convert.ToInt64(cond.Rows[0][0]) == 1) Run(s.Then);
+            if (Holds(s.Tokens)) Run(s.Then);
             else if (s.Else != null) Run(s.Else);
             return;
         }
@@ -166,6 +174,12 @@ public class Session : IDisposable
         }
         rowCount = result.Columns != null ? result.Rows.Count : Math.Max(result.Count, 0);
         if (first is "SELECT" or "INSERT" or "UPDATE" or "DELETE" || result.Columns != null) results.Add(result);
+    }
+
+    bool Holds(List<Token> condition)
+    {
+        var r = Query(new Translator(this, Parser.Tokenize("SELECT CASE WHEN (").Concat(condition).Concat(Parser.Tokenize(") THEN 1 ELSE 0 END")).ToList()).Translate());
+        return Convert.ToInt64(r.Rows[0][0]) == 1;
     }
 
     static object FromResult(object v) => v is DateTime d ? d.ToString(Functions.DateFormat) : v;

@@ -129,7 +129,7 @@ public class Translator(Session session, List<Token> input)
             case Kind.String:
                 if (x.Text.Equals("true", StringComparison.OrdinalIgnoreCase)) return "1";
                 if (x.Text.Equals("false", StringComparison.OrdinalIgnoreCase)) return "0";
-                return new Token(Kind.String, (string)Functions.Normalize(x.Text)).ToString();
+                return Functions.Normalize(x.Text) is string date ? new Token(Kind.String, date).ToString() : x.ToString();
             case Kind.Var:
                 if (!session.HasVariable(x.Text)) throw new TSqlException($"Must declare the scalar variable \"{x.Text}\".");
                 parameters.Add(x.Text);

@@ -94,7 +94,7 @@ public sealed class Client
         var r = await http.PostAsync($"{service}.asmx/{method}", form);
         var body = await r.Content.ReadAsStringAsync();
         Assert.True(r.IsSuccessStatusCode, body);
-        return XDocument.Parse(body).Root.Value;
+        return body.Length == 0 ? "" : XDocument.Parse(body).Root.Value;
     }
 
     /// <summary>Calls a web method over SOAP (for parameters that HTTP POST cannot carry, such as XML documents).</summary>

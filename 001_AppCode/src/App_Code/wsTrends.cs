@@ -299,7 +299,7 @@ public class wsTrends : System.Web.Services.WebService
                             statistics.AppendChild(xmlMin);
 
                             XmlElement xmlTicNumber = doc.CreateElement("tics");
-                            xmlTicNumber.SetAttribute("value", (doc.FirstChild.FirstChild.ChildNodes.Count - 1).ToString());
+                            xmlTicNumber.SetAttribute("value", (doc.FirstChild.LastChild.ChildNodes.Count - 1).ToString());
                             statistics.AppendChild(xmlTicNumber);
 
                             //is digital
@@ -490,7 +490,7 @@ public class wsTrends : System.Web.Services.WebService
                             statistics.AppendChild(xmlMin);
 
                             XmlElement xmlTicNumber = doc.CreateElement("tics");
-                            xmlTicNumber.SetAttribute("value", (doc.FirstChild.FirstChild.ChildNodes.Count - 1).ToString());
+                            xmlTicNumber.SetAttribute("value", (doc.FirstChild.LastChild.ChildNodes.Count - 1).ToString());
                             statistics.AppendChild(xmlTicNumber);
 
                             //is digital
@@ -655,7 +655,7 @@ public class wsTrends : System.Web.Services.WebService
                             statistics.AppendChild(xmlMin);
 
                             XmlElement xmlTicNumber = doc.CreateElement("tics");
-                            xmlTicNumber.SetAttribute("value", (doc.FirstChild.FirstChild.ChildNodes.Count - 1).ToString());
+                            xmlTicNumber.SetAttribute("value", (doc.FirstChild.LastChild.ChildNodes.Count - 1).ToString());
                             statistics.AppendChild(xmlTicNumber);
 
                             //is digital
@@ -1182,7 +1182,7 @@ public class wsTrends : System.Web.Services.WebService
                 string query = "SELECT COUNT(*) AS count FROM TrendsArchive WHERE PointID = @PointID AND DATEADD(hour,@TimeOffset,TimeStamp) > @StartDate";
 
                 SqlCommand queryCommand = new SqlCommand(query, SqlDBconn);
-                queryCommand.Parameters.Add(new SqlParameter("@PointID", id));
+                queryCommand.Parameters.Add(new SqlParameter("@PointID", id.Split(',')[0]));
                 queryCommand.Parameters.Add(new SqlParameter("@TimeOffset", timeOffset));
                 queryCommand.Parameters.Add(new SqlParameter("@StartDate", startDate));
                 SqlDataReader sqlDBreader = null;
@@ -2174,8 +2174,8 @@ public class wsTrends : System.Web.Services.WebService
                                                     break;
                                                 case "timestamp":
                                                     DateTime ttime = reader.GetDateTime(ii);
-                                                    ttime.AddHours(timeOffset);
-                                                    tempLine[3] = reader.GetValue(ii).ToString();
+                                                    ttime = ttime.AddHours(timeOffset);
+                                                    tempLine[3] = ttime.ToString();
                                                     break;
                                                 case "pointvalue":
                                                     tempLine[4] = reader.GetValue(ii).ToString();
@@ -2189,7 +2189,7 @@ public class wsTrends : System.Web.Services.WebService
                                                 case "valuemax":
                                                     tempLine[7] = reader.GetValue(ii).ToString();
                                                     break;
-                                                case "valuestdev":
+                                                case "valuestddev":
                                                     tempLine[8] = reader.GetValue(ii).ToString();
                                                     break;
                                             }
@@ -2819,9 +2819,9 @@ public class wsTrends : System.Web.Services.WebService
 
                         //commands
                         command.CommandText = "IF @cmd < 0 BEGIN DELETE FROM SFPrimaryCriteria WHERE ReportID=@rid AND GroupID=@gid; DELETE FROM SFPrimaryCriteriaGroup WHERE ReportID=@rid AND GroupID=@gid END " +
-                                                "ELSE UPDATE SFPrimaryCriteriaGroup SET Description=@desc,StatFunction=@stat WHERE ReportID=@rid AND GroupID=@gid IF @@ROWCOUNT=0 " +
+                                                "ELSE BEGIN UPDATE SFPrimaryCriteriaGroup SET Description=@desc,StatFunction=@stat WHERE ReportID=@rid AND GroupID=@gid IF @@ROWCOUNT=0 " +
                                                 "INSERT INTO SFPrimaryCriteriaGroup(ReportID,GroupID,StatFunction,Description) " +
-                                                "VALUES (@rid,@gid,@stat,@desc)";
+                                                "VALUES (@rid,@gid,@stat,@desc) END";
 
                         foreach (var pcg in doc.Root.Elements("primaryCriteriaGroup").ToList())
                         {
@@ -2853,12 +2853,12 @@ public class wsTrends : System.Web.Services.WebService
                         }
 
                         //commands
-                        command.CommandText = "IF @cmd < 0 DELETE FROM SFSecondaryCriteria WHERE ID=@id ELSE UPDATE SFSecondaryCriteria " +
+                        command.CommandText = "IF @cmd < 0 DELETE FROM SFSecondaryCriteria WHERE ID=@id ELSE BEGIN UPDATE SFSecondaryCriteria " +
                                                 "SET SFPointID=@pid,LowLimit=@lowLimit,LowLimitComparativeOperator=@llC,LowHighLimitDifference=@lld" +
                                                 ",HighLimitComparativeOperator=@hlc, LowLimitPtID=@lptid,HighLimitPtID=@hptid " +
                                                 "WHERE ID=@id IF @@ROWCOUNT=0 INSERT INTO SFSecondaryCriteria(ReportID,SFPointID,LowLimit" +
                                                 ",LowLimitComparativeOperator,LowHighLimitDifference,HighLimitComparativeOperator,LowLimitPtID" +
-                                                ",HighLimitPtID) VALUES (@rid,@pid,@lowLimit,@llc,@lld,@hlc,@lptid,@hptid)";
+                                                ",HighLimitPtID) VALUES (@rid,@pid,@lowLimit,@llc,@lld,@hlc,@lptid,@hptid) END";
 
                         foreach (var sc in doc.Root.Elements("secondaryCriteria").ToList())
                         {
@@ -2878,12 +2878,12 @@ public class wsTrends : System.Web.Services.WebService
                         }
 
                         //commands
-                        command.CommandText = "IF @cmd < 0 DELETE FROM SFDayStartStopCriteria WHERE ID=@id ELSE UPDATE " +
+                        command.CommandText = "IF @cmd < 0 DELETE FROM SFDayStartStopCriteria WHERE ID=@id ELSE BEGIN UPDATE " +
                                                 "SFDayStartStopCriteria SET StartDayHrMinFactor=@startF,StartComparativeOperator=@startC" +
                                                 ",EndComparativeOperator=@endC,MinuteDifference=@minDif " +
                                                 "WHERE ID=@id IF @@ROWCOUNT=0 INSERT INTO SFDayStartStopCriteria" +
                                                 "(ReportID,StartDayHrMinFactor,StartComparativeOperator,EndComparativeOperator,MinuteDifference)" +
-                                                " VALUES (@rid,@startF,@startC,@endC,@minDif)";
+                                                " VALUES (@rid,@startF,@startC,@endC,@minDif) END";
 
                         foreach (var ds in doc.Root.Elements("dayStartStopCriteria").ToList())
                         {
@@ -3015,10 +3015,10 @@ public class wsTrends : System.Web.Services.WebService
 
 
                         //commands
-                        command.CommandText = "IF @pointType < 0 DELETE FROM SFPointsList WHERE PointID=@pid AND SiteID=@sid ELSE UPDATE SFPointsList" +
+                        command.CommandText = "IF @pointType < 0 DELETE FROM SFPointsList WHERE PointID=@pid AND SiteID=@sid ELSE BEGIN UPDATE SFPointsList" +
                                                 " SET FunctionType=@funcType,PointTypeID=@pointType,Description=@desc " +
                                                 "WHERE PointID=@pid AND SiteID=@sid IF @@ROWCOUNT=0 INSERT INTO SFPointsList (PointID,FunctionType,PointTypeID,Description,SiteID) " +
-                                                "VALUES (@pid,@funcType,@pointType,@desc,@sid)";
+                                                "VALUES (@pid,@funcType,@pointType,@desc,@sid) END";
 
                         foreach (var ptg in doc.Root.Elements("point").ToList())
                         {

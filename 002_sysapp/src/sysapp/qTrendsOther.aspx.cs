@@ -229,7 +229,7 @@ public partial class QTrendsOther : System.Web.UI.Page
                 sortingBy = "PointValue";
                 break;
             case "LogicName":
-                sortingBy = "PointValue";
+                sortingBy = "LogicName";
                 break;
             case "PointID":
                 sortingBy = "PointID";
