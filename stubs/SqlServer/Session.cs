@@ -195,6 +195,37 @@ public class Session : IDisposable
     public bool HasVariable(string name) => vars.ContainsKey(name);
     public string CurrentDatabase => Database;
 
+    readonly Dictionary<string, string> kinds = new(StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>INT, FLOAT, BIT or DATETIME for a column of those types in one of the tables; null otherwise.</summary>
+    public string ColumnKind(List<(string Db, string Table)> tables, string column)
+    {
+        foreach (var (db, table) in tables)
+        {
+            string schema = db == null ? "main" : Attach(db) ?? "main";
+            string key = Database + "|" + schema + "|" + table + "|" + column;
+            if (!kinds.TryGetValue(key, out var kind))
+            {
+                using var cmd = new SqliteCommand("SELECT type FROM pragma_table_info(@t, @s) WHERE name = @c COLLATE NOCASE", Conn);
+                cmd.Parameters.AddWithValue("@t", table);
+                cmd.Parameters.AddWithValue("@s", schema);
+                cmd.Parameters.AddWithValue("@c", column);
+                kinds[key] = kind = KindOf(cmd.ExecuteScalar() as string);
+            }
+            if (kind != null) return kind;
+        }
+        return null;
+    }
+
+    public static string KindOf(string declared) => declared?.Split('(')[0].ToLowerInvariant() switch
+    {
+        "bit" => "BIT",
+        "int" or "bigint" or "smallint" or "tinyint" or "integer" => "INT",
+        "float" or "real" or "decimal" or "numeric" or "money" => "FLOAT",
+        "datetime" or "date" or "smalldatetime" or "datetime2" => "DATETIME",
+        _ => null,
+    };
+
     /// <summary>Attaches another database so that its three-part names resolve.</summary>
     public string Attach(string database)
     {
@@ -339,15 +370,7 @@ public class Session : IDisposable
                 constraints.Append(' ').Append(rest[j].ToString());
             }
             columns.Add($"\"{name}\" {type}{constraints}");
-            string baseType = type.Split('(')[0];
-            string conv = baseType switch
-            {
-                "bit" => "BIT",
-                "int" or "bigint" or "smallint" or "tinyint" => "INT",
-                "float" or "real" or "decimal" or "numeric" or "money" => "FLOAT",
-                "datetime" or "date" or "smalldatetime" or "datetime2" => "DATETIME",
-                _ => null,
-            };
+            string conv = KindOf(type);
             if (conv != null) conversions.Add($"\"{name}\" = tsql_conv(\"{name}\", '{conv}')");
         }
         var sql = new StringBuilder($"CREATE TABLE \"{table}\" ({string.Join(", ", columns)});");

@@ -14,8 +14,19 @@ public class Translator(Session session, List<Token> input)
     static bool Op(Token x, string op) => x.Kind == Kind.Op && x.Text == op;
     static bool IsIdentity(Token x) => x.Kind == Kind.SysVar && x.Text.Equals("@@IDENTITY", StringComparison.OrdinalIgnoreCase);
 
+    static readonly string[] Comparisons = { "=", "<>", "!=", "<", ">", "<=", ">=" };
+    readonly List<(string Db, string Table)> tables = new();
+
     public (string, List<string>) Translate()
     {
+        for (int i = 0; i + 1 < t.Count; i++)
+            if (t[i].Kind == Kind.Word && t[i].Upper is "FROM" or "JOIN" or "UPDATE" or "INTO" && t[i + 1].Kind is Kind.Word or Kind.Quoted)
+            {
+                var parts = new List<string> { t[i + 1].Text };
+                for (int j = i + 2; j + 1 < t.Count && Op(t[j], "."); j += Op(t[j + 1], ".") ? 1 : 2)
+                    parts.Add(Op(t[j + 1], ".") ? "" : t[j + 1].Text);
+                tables.Add((parts.Count >= 3 ? parts[0] : null, parts[^1]));
+            }
         DefaultValues();
         Output();
         UpdateFrom();
@@ -126,14 +137,14 @@ public class Translator(Session session, List<Token> input)
         var x = t[i];
         switch (x.Kind)
         {
+            case Kind.String or Kind.Var when ComparedKind(i) is string kind:
+                return $"tsql_conv({(x.Kind == Kind.Var ? Parameter(x) : x.ToString())}, '{kind}')";
             case Kind.String:
                 if (x.Text.Equals("true", StringComparison.OrdinalIgnoreCase)) return "1";
                 if (x.Text.Equals("false", StringComparison.OrdinalIgnoreCase)) return "0";
                 return Functions.Normalize(x.Text) is string date ? new Token(Kind.String, date).ToString() : x.ToString();
             case Kind.Var:
-                if (!session.HasVariable(x.Text)) throw new TSqlException($"Must declare the scalar variable \"{x.Text}\".");
-                parameters.Add(x.Text);
-                return x.Text;
+                return Parameter(x);
             case Kind.SysVar:
                 return x.Upper.ToUpperInvariant() switch
                 {
@@ -148,6 +159,24 @@ public class Translator(Session session, List<Token> input)
                 return Name(ref i);
         }
         return x.Text;
+    }
+
+    string Parameter(Token x)
+    {
+        if (!session.HasVariable(x.Text)) throw new TSqlException($"Must declare the scalar variable \"{x.Text}\".");
+        parameters.Add(x.Text);
+        return x.Text;
+    }
+
+    /// <summary>The kind (INT, FLOAT, BIT, DATETIME) of the column that the value at i is compared with or assigned to:
+    /// SQL Server converts the value to the column's type.</summary>
+    string ComparedKind(int i)
+    {
+        string column = null;
+        if (i >= 2 && t[i - 1].Kind == Kind.Op && Comparisons.Contains(t[i - 1].Text) && t[i - 2].Kind is Kind.Word or Kind.Quoted) column = t[i - 2].Text;
+        else if (i + 2 < t.Count && t[i + 1].Kind == Kind.Op && Comparisons.Contains(t[i + 1].Text) && t[i + 2].Kind is Kind.Word or Kind.Quoted
+            && !(i + 3 < t.Count && Op(t[i + 3], "(")) && !(i + 3 < t.Count && Op(t[i + 3], "."))) column = t[i + 2].Text;
+        return column == null ? null : session.ColumnKind(tables, column);
     }
 
     string Function(ref int i)
