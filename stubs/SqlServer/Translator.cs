@@ -66,7 +66,7 @@ public class Translator(Session session, List<Token> input)
         int o = t.FindIndex(x => x.Is("OUTPUT"));
         if (o < 0) return;
         int end = ClauseEnd(o + 1, "WHERE", "VALUES", "FROM", "SELECT", "DEFAULT");
-        var columns = t.GetRange(o + 1, end - o - 1).Where(x => !x.Is("deleted") && !x.Is("inserted")).ToList();
+        var columns = t.GetRange(o + 1, end - o - 1).Where(x => !x.Is("DELETED") && !x.Is("INSERTED")).ToList();
         columns.RemoveAll(x => Op(x, "."));
         t.RemoveRange(o, end - o);
         t.Add(Word("RETURNING"));

@@ -107,7 +107,8 @@ public sealed class Client
         var r = await http.PostAsync($"{service}.asmx", content);
         var body = await r.Content.ReadAsStringAsync();
         Assert.True(r.IsSuccessStatusCode, body);
-        return XDocument.Parse(body).Descendants().First(e => e.Name.LocalName == method + "Result").Value;
+        var result = XDocument.Parse(body).Descendants().First(e => e.Name.LocalName == method + "Result");
+        return result.HasElements ? result.Elements().First().ToString() : result.Value;
     }
 }
 

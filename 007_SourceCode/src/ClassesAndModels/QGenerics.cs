@@ -189,7 +189,7 @@ namespace ScheduleSupport {
                     DateTime et = DateTime.ParseExact(item.XPathSelectElement("*[@name='EndDateTime']").Attribute("value").Value, "M/d/yyyy h:mm:ss tt", null); //EndDateTime
 
                     //set up for switch
-                    DayOfWeek systemDayOfWeek = output.DayOfWeek;
+                    DayOfWeek systemDayOfWeek = compareDate.DayOfWeek;
                     bool isActive = Convert.ToBoolean(item.XPathSelectElement("*[@name='IsActive']").Attribute("value").Value);
                     bool isHoliday = Convert.ToBoolean(item.XPathSelectElement("*[@name='IsHoliday']").Attribute("value").Value);
 
