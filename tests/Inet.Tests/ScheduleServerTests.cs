@@ -9,11 +9,11 @@ namespace Inet.Tests;
 public class ScheduleServerTests(SiteFixture site)
 {
     /// <summary>Runs a console program under mono from a copy whose config points at the test's SQL Server stand-in.</summary>
-    public static string RunProgram(SiteFixture site, string folder, string exe, params string[] args)
+    public static string RunProgram(int sqlPort, string folder, string exe, params string[] args)
     {
         var dir = Directory.CreateTempSubdirectory("inet-program-").FullName;
         foreach (var f in Directory.GetFiles(Path.Combine(SiteFixture.Root, folder)))
-            if (f.EndsWith(".config")) File.WriteAllText(Path.Combine(dir, Path.GetFileName(f)), File.ReadAllText(f).Replace("127.0.0.1,1433", $"127.0.0.1,{site.SqlPort}"));
+            if (f.EndsWith(".config")) File.WriteAllText(Path.Combine(dir, Path.GetFileName(f)), File.ReadAllText(f).Replace("127.0.0.1,1433", $"127.0.0.1,{sqlPort}"));
             else File.Copy(f, Path.Combine(dir, Path.GetFileName(f)), true);
         var psi = new ProcessStartInfo("mono", new[] { Path.Combine(dir, exe) }.Concat(args)) { RedirectStandardOutput = true, RedirectStandardError = true };
         psi.Environment["LANG"] = "en_US.UTF-8";
@@ -38,7 +38,7 @@ public class ScheduleServerTests(SiteFixture site)
         site.Sql("DradaDor", "INSERT INTO Points (LogicName, EnableScheduling, Schedule1ID) VALUES ('Boiler A', 'True', @s)", ("@s", early));
         site.Sql("DradaDor", "INSERT INTO Points (LogicName, EnableScheduling, Schedule1ID, Schedule2ID) VALUES ('Boiler B', 'True', @s, @h)", ("@s", early), ("@h", closed));
 
-        var lines = RunProgram(site, "007_SourceCode/bin/Debug/net48", "ScheduleServer.exe", "2880").Split('\n', StringSplitOptions.RemoveEmptyEntries);
+        var lines = RunProgram(site.SqlPort, "007_SourceCode/bin/Debug/net48", "ScheduleServer.exe", "2880").Split('\n', StringSplitOptions.RemoveEmptyEntries);
         var start = tomorrow.AddHours(3).ToString("M/d/yyyy h:mm:ss tt", CultureInfo.InvariantCulture);
         Assert.EndsWith("\tBoiler A\t" + start, Assert.Single(lines, l => l.Contains("Boiler A")));
         Assert.DoesNotContain(start, Assert.Single(lines, l => l.Contains("Boiler B")));

@@ -49,9 +49,11 @@ public class SiteFixture : IDisposable
     }
 
     /// <summary>Runs a batch on the site's SQL Server stand-in; returns the first column of the first row, if any.</summary>
-    public object Sql(string database, string sql, params (string, object)[] args)
+    public object Sql(string database, string sql, params (string, object)[] args) => Sql(SqlPort, database, sql, args);
+
+    public static object Sql(int sqlPort, string database, string sql, params (string, object)[] args)
     {
-        using var conn = new SqlConnection($"Data Source=127.0.0.1,{SqlPort};Initial Catalog={database};User ID=test;Password=test;Encrypt=false;Pooling=false");
+        using var conn = new SqlConnection($"Data Source=127.0.0.1,{sqlPort};Initial Catalog={database};User ID=test;Password=test;Encrypt=false;Pooling=false");
         conn.Open();
         using var cmd = new SqlCommand(sql, conn);
         foreach (var (n, v) in args) cmd.Parameters.AddWithValue(n, v);
