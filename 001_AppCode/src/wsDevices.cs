@@ -1551,7 +1551,7 @@ public class wsDevices : System.Web.Services.WebService
 	                byte[] body = new byte[0];
 	                byte[] blob = { 0x01 };
 	                System.IO.BACnet.BACnetEncryption.EncryptPacket(ref body, blob, 0, blob.Length, clsDriverComm.KeyId, 0);
-	                DriverComm.AsynchronousDriverClient.CallDriver(clsDriverComm.DriverAddress, DriverComm.DriverTypes.dtBACnet, body, 1, 100);
+	                DriverComm.AsynchronousDriverClient.CallDriver(clsDriverComm.DriverAddress, DriverComm.DriverTypes.DRIVER_BACNET, body, 1, 100);
 				} catch {
 				}
 			}

@@ -9,11 +9,13 @@ namespace Inet.Tests;
 public class ScheduleServerTests(SiteFixture site)
 {
     /// <summary>Runs a console program under mono from a copy whose config points at the test's SQL Server stand-in.</summary>
-    public static string RunProgram(int sqlPort, string folder, string exe, params string[] args)
+    public static string RunProgram(int sqlPort, string folder, string exe, params string[] args) => RunProgram(c => c.Replace("127.0.0.1,1433", $"127.0.0.1,{sqlPort}"), folder, exe, args);
+
+    public static string RunProgram(Func<string, string> config, string folder, string exe, params string[] args)
     {
         var dir = Directory.CreateTempSubdirectory("inet-program-").FullName;
         foreach (var f in Directory.GetFiles(Path.Combine(SiteFixture.Root, folder)))
-            if (f.EndsWith(".config")) File.WriteAllText(Path.Combine(dir, Path.GetFileName(f)), File.ReadAllText(f).Replace("127.0.0.1,1433", $"127.0.0.1,{sqlPort}"));
+            if (f.EndsWith(".config")) File.WriteAllText(Path.Combine(dir, Path.GetFileName(f)), config(File.ReadAllText(f)));
             else File.Copy(f, Path.Combine(dir, Path.GetFileName(f)), true);
         var psi = new ProcessStartInfo("mono", new[] { Path.Combine(dir, exe) }.Concat(args)) { RedirectStandardOutput = true, RedirectStandardError = true };
         psi.Environment["LANG"] = "en_US.UTF-8";

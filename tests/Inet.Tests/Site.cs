@@ -10,7 +10,7 @@ namespace Inet.Tests;
 public class SiteFixture : IDisposable
 {
     public static readonly string Root = FindRoot();
-    public readonly int Port, SqlPort;
+    public readonly int Port, SqlPort, DriverPort;
     readonly string data = Path.Combine(Path.GetTempPath(), "inet-test-" + Guid.NewGuid().ToString("N"));
     public string Url => $"http://127.0.0.1:{Port}/";
 
@@ -20,6 +20,7 @@ public class SiteFixture : IDisposable
     {
         Port = port;
         SqlPort = sqlPort;
+        DriverPort = port - 1000;
         Run("scripts/stop.sh");
         if (Run("scripts/start.sh") != 0) throw new InvalidOperationException("the site did not start");
     }
@@ -35,6 +36,7 @@ public class SiteFixture : IDisposable
         var psi = new ProcessStartInfo("bash", Path.Combine(Root, script)) { WorkingDirectory = Root };
         psi.Environment["INET_PORT"] = Port.ToString();
         psi.Environment["INET_SQL_PORT"] = SqlPort.ToString();
+        psi.Environment["INET_DRIVER_PORT"] = DriverPort.ToString();
         psi.Environment["INET_DATA"] = data;
         using var p = Process.Start(psi);
         p.WaitForExit();

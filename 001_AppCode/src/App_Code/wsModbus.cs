@@ -61,7 +61,7 @@ public class wsModbus : System.Web.Services.WebService
             BACnetEncryption.EncryptPacket(ref encrypted, clearText, 0, clearText.Length, clsDriverComm.KeyId);
             bool rc = AsynchronousDriverClient.CallDriver(
                                         clsDriverComm.DriverAddress,
-                                        DriverTypes.DRIVER_TYPE_EQUIPMENT,
+                                        DriverTypes.DRIVER_MODBUS,
                                         encrypted,
                                         GET_PORTS,
                                         OPERATION_TIMEOUT);
@@ -120,7 +120,7 @@ public class wsModbus : System.Web.Services.WebService
             BACnetEncryption.EncryptPacket(ref encrypted, clearText, 0, clearText.Length, clsDriverComm.KeyId);
             bool rc = AsynchronousDriverClient.CallDriver(
                                         clsDriverComm.DriverAddress,
-                                        DriverTypes.DRIVER_TYPE_EQUIPMENT,
+                                        DriverTypes.DRIVER_MODBUS,
                                         encrypted,
                                         CALL_MODBUS_DEVICE,
                                         OPERATION_TIMEOUT);
@@ -158,7 +158,7 @@ public class wsModbus : System.Web.Services.WebService
             BACnetEncryption.EncryptPacket(ref encrypted, clearText, 0, clearText.Length, clsDriverComm.KeyId);
             bool rc = AsynchronousDriverClient.CallDriver(
                                         clsDriverComm.DriverAddress,
-                                        DriverTypes.DRIVER_TYPE_EQUIPMENT,
+                                        DriverTypes.DRIVER_MODBUS,
                                         encrypted,
                                         GET_MESSAGE,
                                         OPERATION_TIMEOUT);
@@ -191,7 +191,7 @@ public class wsModbus : System.Web.Services.WebService
             BACnetEncryption.EncryptPacket(ref encrypted, clearText, 0, clearText.Length, clsDriverComm.KeyId);
             bool rc = AsynchronousDriverClient.CallDriver(
                                         clsDriverComm.DriverAddress,
-                                        DriverTypes.DRIVER_TYPE_EQUIPMENT,
+                                        DriverTypes.DRIVER_MODBUS,
                                         encrypted,
                                         RESTART_DRIVER,
                                         OPERATION_TIMEOUT);
@@ -270,7 +270,7 @@ public class wsModbus : System.Web.Services.WebService
                         // Call the driver without waiting for a response
                         AsynchronousDriverClient.CallDriver(
                             clsDriverComm.DriverAddress,
-                            DriverTypes.DRIVER_TYPE_1WIRE,
+                            DriverTypes.DRIVER_MODBUS,
                             encrypted,
                             CALL_1WIRE_DEVICE,
                             OPERATION_TIMEOUT);

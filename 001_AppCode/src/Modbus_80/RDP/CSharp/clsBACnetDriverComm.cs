@@ -12,7 +12,7 @@ public class clsBACnetDriverComm
             System.IO.BACnet.BACnetEncryption.EncryptPacket(ref EncData, OutData, 0, OutData.Length, clsDriverComm.KeyId);
 
             // Call the driver
-            if (DriverComm.AsynchronousDriverClient.CallDriver(clsDriverComm.DriverAddress, DriverComm.DriverTypes.BACnetIP, EncData, 1, 10000))
+            if (DriverComm.AsynchronousDriverClient.CallDriver(clsDriverComm.DriverAddress, DriverComm.DriverTypes.DRIVER_BACNET, EncData, 1, 10000))
             {
                 if (System.IO.BACnet.BACnetEncryption.DecryptPacket(ref EncData, DriverComm.AsynchronousDriverClient.Response))
                 {
@@ -54,7 +54,7 @@ public class clsBACnetDriverComm
             System.IO.BACnet.BACnetEncryption.EncryptPacket(ref EncData, OutData, 0, OutData.Length, clsDriverComm.KeyId);
 
             // Call the driver
-            if (DriverComm.AsynchronousDriverClient.CallDriver(clsDriverComm.DriverAddress, DriverComm.DriverTypes.BACnetIP, EncData, 2, 2000))
+            if (DriverComm.AsynchronousDriverClient.CallDriver(clsDriverComm.DriverAddress, DriverComm.DriverTypes.DRIVER_BACNET, EncData, 2, 2000))
             {
                 if (System.IO.BACnet.BACnetEncryption.DecryptPacket(ref EncData, DriverComm.AsynchronousDriverClient.Response))
                 {
@@ -90,7 +90,7 @@ public class clsBACnetDriverComm
         System.IO.BACnet.BACnetEncryption.EncryptPacket(ref EncData, new byte[] { 1 }, 0, 1, clsDriverComm.KeyId); // 1=do whois
 
         // Call the driver
-        DriverComm.AsynchronousDriverClient.CallDriver(clsDriverComm.DriverAddress, DriverComm.DriverTypes.BACnetIP, EncData, 5, 1000);
+        DriverComm.AsynchronousDriverClient.CallDriver(clsDriverComm.DriverAddress, DriverComm.DriverTypes.DRIVER_BACNET, EncData, 5, 1000);
     }
 
     public static string ReadLogs()
@@ -102,7 +102,7 @@ public class clsBACnetDriverComm
             System.IO.BACnet.BACnetEncryption.EncryptPacket(ref EncData, new byte[] { 1 }, 0, 1, clsDriverComm.KeyId);
 
             // Call the driver
-            if (DriverComm.AsynchronousDriverClient.CallDriver(clsDriverComm.DriverAddress, DriverComm.DriverTypes.BACnetIP, EncData, 8, 10000))
+            if (DriverComm.AsynchronousDriverClient.CallDriver(clsDriverComm.DriverAddress, DriverComm.DriverTypes.DRIVER_BACNET, EncData, 8, 10000))
             {
                 if (System.IO.BACnet.BACnetEncryption.DecryptPacket(ref EncData, DriverComm.AsynchronousDriverClient.Response))
                 {
@@ -130,7 +130,7 @@ public class clsBACnetDriverComm
             System.IO.BACnet.BACnetEncryption.EncryptPacket(ref EncData, OutData, 0, OutData.Length, clsDriverComm.KeyId);
 
             // Call the driver
-            if (DriverComm.AsynchronousDriverClient.CallDriver(clsDriverComm.DriverAddress, DriverComm.DriverTypes.BACnetIP, EncData, 9, 2000))
+            if (DriverComm.AsynchronousDriverClient.CallDriver(clsDriverComm.DriverAddress, DriverComm.DriverTypes.DRIVER_BACNET, EncData, 9, 2000))
             {
                 if (System.IO.BACnet.BACnetEncryption.DecryptPacket(ref EncData, DriverComm.AsynchronousDriverClient.Response))
                 {
