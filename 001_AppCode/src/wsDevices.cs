@@ -1451,6 +1451,7 @@ public class wsDevices : System.Web.Services.WebService
 								try {
 									retStat = inputPoint.Root.Descendants().ToList()[0].Attribute("ID").Value;
 									listOfNewPoints.Add(retStat);
+									break;
 								}
 								catch {
 									return "Error: Failed on import";

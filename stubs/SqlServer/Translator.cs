@@ -152,6 +152,8 @@ public class Translator(Session session, List<Token> input)
                     "@@ROWCOUNT" => session.RowCount.ToString(CultureInfo.InvariantCulture),
                     _ => throw new TSqlException($"{x.Text} is not supported by the stand-in."),
                 };
+            case Kind.Op when x.Text == "+" && ((i > 0 && t[i - 1].Kind == Kind.String) || (i + 1 < t.Count && t[i + 1].Kind == Kind.String)):
+                return "||"; // SQL Server's + joins strings
             case Kind.Word or Kind.Quoted:
                 if (x.Kind == Kind.Word && i + 1 < t.Count && Op(t[i + 1], "("))
                     return Function(ref i);

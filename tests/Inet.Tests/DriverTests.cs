@@ -62,16 +62,20 @@ public class DriverTests(SiteFixture site)
     }
 }
 
-/// <summary>The example program of the driver calls that nothing in the site makes.</summary>
+/// <summary>The example program of the driver and LNS calls that nothing in the site makes.</summary>
 [Collection("site")]
 public class DriverExampleTests(SiteFixture site)
 {
     [Fact]
-    public void OverrideThenTransferReadsTheOverriddenValue()
+    public void ValuesWrittenThroughTheDriversAreTheValuesRead()
     {
-        var output = ScheduleServerTests.RunProgram(c => c.Replace("\"47808\"", $"\"{site.DriverPort}\""), "examples/DriverExample/bin/Debug/net48", "DriverExample.exe");
+        var output = ScheduleServerTests.RunProgram(c => c.Replace("\"47808\"", $"\"{site.DriverPort}\"").Replace(":8733/", $":{site.LnsPort}/"), "examples/DriverExample/bin/Debug/net48", "DriverExample.exe");
         Assert.Contains("TransferPointValues: <root><Point Device=\"1001\" Object=\"AV:1\" Value=\"42.5\" /></root>", output);
         Assert.Contains("DeleteDevice: Device 1001 on channel 1 deleted", output);
         Assert.Contains("DRIVER_BACNET command 5", output);
+        Assert.Contains("SendValue: 72.5", output);
+        Assert.Contains("GetLnsValue: 1~Channel1.Vav1.nvoSpaceTemp = 72.5", output);
+        Assert.Contains("<GatStr4>4,0,0</GatStr4>", output);
     }
+
 }

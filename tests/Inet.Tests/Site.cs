@@ -10,7 +10,7 @@ namespace Inet.Tests;
 public class SiteFixture : IDisposable
 {
     public static readonly string Root = FindRoot();
-    public readonly int Port, SqlPort, DriverPort;
+    public readonly int Port, SqlPort, DriverPort, LnsPort;
     readonly string data = Path.Combine(Path.GetTempPath(), "inet-test-" + Guid.NewGuid().ToString("N"));
     public string Url => $"http://127.0.0.1:{Port}/";
 
@@ -21,6 +21,7 @@ public class SiteFixture : IDisposable
         Port = port;
         SqlPort = sqlPort;
         DriverPort = port - 1000;
+        LnsPort = port - 2000;
         Run("scripts/stop.sh");
         if (Run("scripts/start.sh") != 0) throw new InvalidOperationException("the site did not start");
     }
@@ -37,6 +38,7 @@ public class SiteFixture : IDisposable
         psi.Environment["INET_PORT"] = Port.ToString();
         psi.Environment["INET_SQL_PORT"] = SqlPort.ToString();
         psi.Environment["INET_DRIVER_PORT"] = DriverPort.ToString();
+        psi.Environment["INET_LNS_PORT"] = LnsPort.ToString();
         psi.Environment["INET_DATA"] = data;
         using var p = Process.Start(psi);
         p.WaitForExit();
@@ -111,8 +113,8 @@ public sealed class Client
         var r = await http.PostAsync($"{service}.asmx", content);
         var body = await r.Content.ReadAsStringAsync();
         Assert.True(r.IsSuccessStatusCode, body);
-        var result = XDocument.Parse(body).Descendants().First(e => e.Name.LocalName == method + "Result");
-        return result.HasElements ? result.Elements().First().ToString() : result.Value;
+        var result = XDocument.Parse(body).Descendants().FirstOrDefault(e => e.Name.LocalName == method + "Result");
+        return result == null ? "" : result.HasElements ? result.Elements().First().ToString() : result.Value;
     }
 }
 
