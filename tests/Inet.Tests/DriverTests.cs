@@ -77,5 +77,4 @@ public class DriverExampleTests(SiteFixture site)
         Assert.Contains("GetLnsValue: 1~Channel1.Vav1.nvoSpaceTemp = 72.5", output);
         Assert.Contains("<GatStr4>4,0,0</GatStr4>", output);
     }
-
 }
