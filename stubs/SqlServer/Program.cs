@@ -181,19 +181,19 @@ class TdsSession
 
     byte[] Rpc(byte[] p)
     {
-        var r = new TdsReader(p, BitConverter.ToInt32(p, 0));
-        ushort nameLength = r.UShort();
-        string procedure = nameLength == 0xFFFF ? "#" + r.UShort() : r.Unicode(nameLength);
-        r.UShort(); // option flags
-        var parameters = new List<(string, object)>();
-        while (!r.End)
-        {
-            string name = r.Unicode(r.Byte());
-            r.Byte(); // status flags
-            parameters.Add((name, r.TypedValue()));
-        }
         return Execute(() =>
         {
+            var r = new TdsReader(p, BitConverter.ToInt32(p, 0));
+            ushort nameLength = r.UShort();
+            string procedure = nameLength == 0xFFFF ? "#" + r.UShort() : r.Unicode(nameLength);
+            r.UShort(); // option flags
+            var parameters = new List<(string, object)>();
+            while (!r.End)
+            {
+                string name = r.Unicode(r.Byte());
+                r.Byte(); // status flags
+                parameters.Add((name, r.TypedValue()));
+            }
             if (procedure == "#10") // sp_executesql: statement, declarations, values
             {
                 var values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
@@ -213,7 +213,7 @@ class TdsSession
         {
             results = run();
         }
-        catch (Exception e) when (e is TSqlException || e is Microsoft.Data.Sqlite.SqliteException || e is FormatException || e is InvalidCastException || e is OverflowException)
+        catch (Exception e)
         {
             Console.WriteLine("error: " + e.Message);
             return ErrorTokens(e.Message, rpc);

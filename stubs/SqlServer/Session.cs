@@ -163,8 +163,15 @@ public class Session : IDisposable
                 return;
         }
         var tr = new Translator(this, t);
-        var sql = tr.Translate();
-        var result = Query(sql, tr.NumericColumns);
+        Result result;
+        try
+        {
+            result = Query(tr.Translate(), tr.NumericColumns);
+        }
+        catch (SqliteException e)
+        {
+            throw new TSqlException($"{e.Message} The statement: {string.Join(" ", t)}");
+        }
         if (tr.Assignments != null)
         {
             if (result.Rows.Count > 0)
@@ -193,7 +200,6 @@ public class Session : IDisposable
     public long RowCount => rowCount;
     public object Variable(string name) => vars.TryGetValue(name, out var v) ? v : throw new TSqlException($"Must declare the scalar variable \"{name}\".");
     public bool HasVariable(string name) => vars.ContainsKey(name);
-    public string CurrentDatabase => Database;
 
     readonly Dictionary<string, string> kinds = new(StringComparer.OrdinalIgnoreCase);
 
