@@ -14,6 +14,7 @@ public class Translator(Session session, List<Token> input)
     static bool Op(Token x, string op) => x.Kind == Kind.Op && x.Text == op;
     static bool IsIdentity(Token x) => x.Kind == Kind.SysVar && x.Text.Equals("@@IDENTITY", StringComparison.OrdinalIgnoreCase);
 
+    static readonly string[] SelectListEnds = { "FROM", "INTO", "WHERE", "GROUP", "ORDER", "UNION", "LIMIT", "HAVING" };
     static readonly string[] Comparisons = { "=", "<>", "!=", "<", ">", "<=", ">=" };
     readonly List<(string Db, string Table)> tables = new();
 
@@ -99,7 +100,7 @@ public class Translator(Session session, List<Token> input)
                 t.Insert(end, Word("LIMIT"));
                 t.InsertRange(end + 1, limit);
             }
-            int listEnd = ClauseEnd(i, "FROM", "INTO", "WHERE", "GROUP", "ORDER", "UNION", "LIMIT", "HAVING");
+            int listEnd = ClauseEnd(i, SelectListEnds);
             while (i < listEnd)
             {
                 int itemEnd = i;
@@ -126,7 +127,7 @@ public class Translator(Session session, List<Token> input)
                     itemEnd += 2;
                     NumericColumns.Add("");
                 }
-                listEnd = ClauseEnd(s + 1, "FROM", "INTO", "WHERE", "GROUP", "ORDER", "UNION", "LIMIT", "HAVING");
+                listEnd = ClauseEnd(i, SelectListEnds);
                 i = itemEnd + 1;
             }
         }
