@@ -217,6 +217,13 @@ CREATE TABLE Overrides (
     SeriesID int NULL DEFAULT -1
 )
 GO
+CREATE TABLE TrendViews (
+    ID int IDENTITY(1,1) NOT NULL,
+    Name nvarchar(100) NULL,
+    WebUser int NOT NULL,
+    ViewDefinition xml NULL
+)
+GO
 -- The administrator of a fresh install: user admin, password admin (change it at the first login).
 INSERT INTO WebUsers (UserName, Password, AccessLevel, AuthorizedPoints, Email, Fax, ReceiveAlarmsLevelGT, ReceiveAlarmsLevelLT,
     AllowOverrides, AllowTrends, AllowAlarms, AllowSchedules, AllowAlarmDelivery, AllowAlarmsStartTime, AllowAlarmEndTime,

@@ -17,7 +17,7 @@ AS
 SELECT DATEPART(year, DATEADD(hour, @TimeOffset, TimeStamp)) AS [Year], DATEPART(month, DATEADD(hour, @TimeOffset, TimeStamp)) AS [Month], DATEPART(day, DATEADD(hour, @TimeOffset, TimeStamp)) AS [Day],
     DATEPART(hour, DATEADD(hour, @TimeOffset, TimeStamp)) AS [Hour], ROUND(AVG(ValueAvg), @Precision) AS PointValue
 FROM TrendsArchive
-WHERE CAST(@PointID AS nvarchar(20)) IN (CONCAT(PointID, ''), CONCAT(PointID, ',', SiteID)) AND DATEADD(hour, @TimeOffset, TimeStamp) BETWEEN @StartDate AND @EndDate
+WHERE CAST(@PointID AS nvarchar(20)) IN (CONCAT(PointID, ''), CONCAT(PointID, ',', SiteID)) AND DATEADD(hour, @TimeOffset, TimeStamp) >= @StartDate AND DATEADD(hour, @TimeOffset, TimeStamp) < DATEADD(day, 1, @EndDate)
 GROUP BY DATEPART(year, DATEADD(hour, @TimeOffset, TimeStamp)), DATEPART(month, DATEADD(hour, @TimeOffset, TimeStamp)), DATEPART(day, DATEADD(hour, @TimeOffset, TimeStamp)), DATEPART(hour, DATEADD(hour, @TimeOffset, TimeStamp))
 ORDER BY [Year], [Month], [Day], [Hour]
 GO
@@ -26,7 +26,7 @@ AS
 SELECT DATEPART(year, DATEADD(hour, @TimeOffset, TimeStamp)) AS [Year], DATEPART(month, DATEADD(hour, @TimeOffset, TimeStamp)) AS [Month], DATEPART(day, DATEADD(hour, @TimeOffset, TimeStamp)) AS [Date],
     ROUND(AVG(ValueAvg), @Precision) AS PointValue
 FROM TrendsArchive
-WHERE CAST(@PointID AS nvarchar(20)) IN (CONCAT(PointID, ''), CONCAT(PointID, ',', SiteID)) AND DATEADD(hour, @TimeOffset, TimeStamp) BETWEEN @StartDate AND @EndDate
+WHERE CAST(@PointID AS nvarchar(20)) IN (CONCAT(PointID, ''), CONCAT(PointID, ',', SiteID)) AND DATEADD(hour, @TimeOffset, TimeStamp) >= @StartDate AND DATEADD(hour, @TimeOffset, TimeStamp) < DATEADD(day, 1, @EndDate)
 GROUP BY DATEPART(year, DATEADD(hour, @TimeOffset, TimeStamp)), DATEPART(month, DATEADD(hour, @TimeOffset, TimeStamp)), DATEPART(day, DATEADD(hour, @TimeOffset, TimeStamp))
 ORDER BY [Year], [Month], [Date]
 GO

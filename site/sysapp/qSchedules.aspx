@@ -1,4 +1,4 @@
-<%@ Page Language="C#" Inherits="sysapp_qSchedules" %>
+<%@ Page Language="C#" Inherits="qSchedules" %>
 <!DOCTYPE html>
 <html>
 <head runat="server"><title>qSchedules</title></head>

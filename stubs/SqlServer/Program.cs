@@ -1,7 +1,7 @@
 // Stand-in for Microsoft SQL Server (no SQL Server can be had on Linux here).
 // A TDS 7.4 server on 127.0.0.1 that accepts any login without TLS and hands the SQL work on to SQLite:
 // one SQLite file per SQL Server database in the data folder, created from db/<Database>.sql when missing.
-// The T-SQL the project sends is translated by TSql.cs; what it cannot translate is answered with an error.
+// The T-SQL the project sends is translated by Translator.cs; what it cannot translate is answered with an error.
 // Usage: SqlServer --port 1433 --data <folder> --schema <folder of <Database>.sql files>
 using System.Net;
 using System.Net.Sockets;

@@ -12,13 +12,14 @@ public class SiteTests(SiteFixture site)
         Assert.Equal("<root />", await site.NewClient().Call("wsTrends", "getTrendViews"));
     }
 
-    [Theory]
-    [InlineData("sysapp/qTrends.aspx", "<form")]
-    [InlineData("sysapp/QLogin.aspx", "name=\"password\"")]
-    public async Task PagesOpen(string page, string expected)
+    [Fact]
+    public async Task PagesOpen()
     {
-        var (status, body) = await site.NewClient().Get(page);
-        Assert.Equal(HttpStatusCode.OK, status);
-        Assert.Contains(expected, body);
+        foreach (var page in Directory.GetFiles(Path.Combine(SiteFixture.Root, "site", "sysapp"), "*.aspx"))
+        {
+            var (status, body) = await site.NewClient().Get("sysapp/" + Path.GetFileName(page));
+            Assert.True(status == HttpStatusCode.OK, page + ": " + body);
+            Assert.Contains(page.EndsWith("ddnsSubmit.aspx") ? "IP:" : "<form", body);
+        }
     }
 }

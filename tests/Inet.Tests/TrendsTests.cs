@@ -33,7 +33,7 @@ public class TrendsTests
     [Fact]
     public async Task GroupedByHourReadsTheArchives()
     {
-        var root = XElement.Parse(await (await site.Admin()).Call("wsTrends", "getTrendsGroupedByHour", Range("6/5/2025", "6/12/2025", "501,1", "502,1")));
+        var root = XElement.Parse(await (await site.Admin()).Call("wsTrends", "getTrendsGroupedByHour", Range("6/5/2025", "6/11/2025", "501,1", "502,1")));
         var p501 = Point(root, "501,1");
         Assert.Equal("5", ValueAt(p501, "6/5/25 12:00PM"));
         Assert.Equal("15", ValueAt(p501, "6/10/25 8:00AM"));
@@ -42,9 +42,13 @@ public class TrendsTests
     }
 
     [Fact]
-    public async Task GroupedByDayAveragesEachDay()
+    public async Task GroupedByDayAveragesEachDayAndFlagsADigitalPoint()
     {
-        var p501 = Point(XElement.Parse(await (await site.Admin()).Call("wsTrends", "getTrendsGroupedByDay", Range("6/5/2025", "6/12/2025", "501,1"))), "501,1");
+        var fan = Convert.ToInt64(site.Sql("DradaDor", "INSERT INTO Points (LogicName, LonIsDigital) VALUES ('Fan status', 'True') SELECT @@IDENTITY"));
+        site.Sql("InetTrends0", "INSERT INTO Trends (PointID, LogicName, PointValue, TimeStamp, SiteID) VALUES (@p, 'Fan status', 1, '6/11/2025 9:00 AM', 1)", ("@p", fan));
+        var root = XElement.Parse(await (await site.Admin()).Call("wsTrends", "getTrendsGroupedByDay", Range("6/5/2025", "6/11/2025", "501,1", fan + ",1")));
+        Assert.Equal("true", (string)Point(root, fan + ",1").Element("statistics").Element("isdigital").Attribute("value"));
+        var p501 = Point(root, "501,1");
         Assert.Equal("5", ValueAt(p501, "6/5/25"));
         Assert.Equal("20", ValueAt(p501, "6/10/25"));
         Assert.Equal("40", ValueAt(p501, "6/11/25"));
@@ -101,6 +105,7 @@ public class TrendsTests
     public async Task TrendViewsAreSavedListedAndDeleted()
     {
         var admin = await site.Admin();
+        Assert.Equal("<root><Error3>No Template</Error3></root>", XElement.Parse(await admin.Call("wsTrends", "getTrendViews")).ToString(SaveOptions.DisableFormatting));
         var view = new XElement("view", new XElement("ViewInfo", new XAttribute("Name", "Supply temps")), new XElement("point", new XAttribute("id", "501,1")));
         var id = await admin.Soap("wsTrends", Ns.NamespaceName + "/", "saveTrendView", new XElement(Ns + "saveTrendView", new XElement(Ns + "view", new XElement("doc", view.ToString()))));
         var views = XElement.Parse(await admin.Call("wsTrends", "getTrendViews"));

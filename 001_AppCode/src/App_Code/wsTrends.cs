@@ -304,7 +304,7 @@ public class wsTrends : System.Web.Services.WebService
 
                             //is digital
                             XmlElement xmlIsDigital = doc.CreateElement("isdigital");
-                            xmlIsDigital.SetAttribute("value", PointIsDigital(id).ToString().ToLower());
+                            xmlIsDigital.SetAttribute("value", PointIsDigital(id.Split(',')[0]).ToString().ToLower());
                             statistics.AppendChild(xmlIsDigital);
 
                         }
@@ -495,7 +495,7 @@ public class wsTrends : System.Web.Services.WebService
 
                             //is digital
                             XmlElement xmlIsDigital = doc.CreateElement("isdigital");
-                            xmlIsDigital.SetAttribute("value", PointIsDigital(id).ToString().ToLower());
+                            xmlIsDigital.SetAttribute("value", PointIsDigital(id.Split(',')[0]).ToString().ToLower());
                             statistics.AppendChild(xmlIsDigital);
                         }
                         catch (Exception ex)
@@ -660,7 +660,7 @@ public class wsTrends : System.Web.Services.WebService
 
                             //is digital
                             XmlElement xmlIsDigital = doc.CreateElement("isdigital");
-                            xmlIsDigital.SetAttribute("value", PointIsDigital(id).ToString().ToLower());
+                            xmlIsDigital.SetAttribute("value", PointIsDigital(id.Split(',')[0]).ToString().ToLower());
                             statistics.AppendChild(xmlIsDigital);
                         }
                         catch (Exception ex)
