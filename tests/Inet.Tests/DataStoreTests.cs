@@ -10,7 +10,7 @@ public class DataStoreTests(SiteFixture site)
     [Fact]
     public async Task RemoteDevicesComeBackWithTheirLocalEventTime()
     {
-        site.Sql("DradaDor", "INSERT INTO DDNS (EventTime, IpAddressPrivate, IpAddressPublic, JobID, CustomerID, URLDescription1, EnableGetTrends) VALUES ('3/4/2025 10:30:00 AM', '127.0.0.9', 'public.example', 71, 70, 'Store site', 'True')");
+        site.Sql("DradaDor", "INSERT INTO DDNS (EventTime, IpAddressPrivate, IpAddressPublic, JobID, CustomerID, URLDescription1, EnableGetTrends) VALUES ('3/4/2025 10:30:00 AM', '127.0.0.9', '127.0.0.10', 71, 70, 'Store site', 'True')");
         var list = XElement.Parse(await site.NewClient().Call("wsDdns", "GetAllRemoteDevices"));
         var device = list.Elements("Device").Single(d => d.Element("JobId").Value == "71");
         var offset = DateTime.Now - DateTime.UtcNow;
@@ -22,10 +22,10 @@ public class DataStoreTests(SiteFixture site)
     [Fact]
     public async Task HmiUrlIsTheSitesPrivateOrPublicAddress()
     {
-        site.Sql("DradaDor", "INSERT INTO DDNS (IpAddressPrivate, IpAddressPublic, JobID, CustomerID) VALUES ('127.0.0.8:81', 'hmi.example', 81, 80)");
+        site.Sql("DradaDor", "INSERT INTO DDNS (IpAddressPrivate, IpAddressPublic, JobID, CustomerID) VALUES ('127.0.0.8:81', '127.0.0.7', 81, 80)");
         var c = site.NewClient();
         Assert.Equal("http://127.0.0.8:81/", await c.Call("wsDdns", "GetHmiUrl", ("custId", 80), ("jobId", 81), ("isPrivate", true)));
-        Assert.Equal("http://hmi.example/", await c.Call("wsDdns", "GetHmiUrl", ("custId", 80), ("jobId", 81), ("isPrivate", false)));
+        Assert.Equal("http://127.0.0.7/", await c.Call("wsDdns", "GetHmiUrl", ("custId", 80), ("jobId", 81), ("isPrivate", false)));
         Assert.Equal("", await c.Call("wsDdns", "GetHmiUrl", ("custId", 80), ("jobId", 99), ("isPrivate", false)));
     }
 

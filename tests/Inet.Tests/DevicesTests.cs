@@ -40,6 +40,8 @@ public class DevicesTests
     Task<string> Soap(Client c, string method, params XElement[] args) => c.Soap("wsDevices", Ns.NamespaceName, method, new XElement(Ns + method, args));
 
     static XElement Doc(string name, object content) => new(Ns + name, content);
+    /// <summary>How many times the driver stand-in's log holds the entry (read through wsModbus.GetMessages).</summary>
+    static async Task<int> Logged(Client c, string entry) => (await c.Call("wsModbus", "GetMessages")).Split('\n').Count(l => l.EndsWith(entry));
     static XElement Pending(XElement nv) { nv.Add(new XAttribute("ImportStatus", "pending")); return nv; }
 
     [Fact]
@@ -118,10 +120,11 @@ public class DevicesTests
             new XAttribute("GatStr4", "4,0,2"), new XAttribute("GatStr5", ""), new XAttribute("GatStr6", ""), new XAttribute("GatStr7", ""), new XAttribute("GatInt1", "0"), new XAttribute("GatInt2", "7"),
             new XAttribute("GatInt3", "40010"), new XAttribute("GatInt4", "0"), new XAttribute("GatBool1", "False"))));
         var attributes = Doc("attributes", new XElement("Root", new XElement("Attributes")));
+        var told = await Logged(admin, "DRIVER_MODBUS command 1");
         var id = await Soap(admin, "ConvertModbusToSqlPoint", point, attributes, new XElement(Ns + "doAll", "false"));
         Assert.Equal(15L * 60 * 1000, Convert.ToInt64(site.Sql("DradaDor", "SELECT TrendInterval FROM Points WHERE ID = @id AND LogicName = 'Meter kW'", ("@id", id))));
         Assert.Equal(id, await Soap(admin, "ConvertModbusToSqlPoint", point, attributes, new XElement(Ns + "doAll", "false")));
-        Assert.Contains("DRIVER_MODBUS command 1", await admin.Call("wsModbus", "GetMessages"));
+        Assert.Equal(told + 1, await Logged(admin, "DRIVER_MODBUS command 1"));
     }
 
     [Fact]
@@ -129,9 +132,10 @@ public class DevicesTests
     {
         var admin = await site.Admin();
         var id = site.Sql("DradaDor", "INSERT INTO Devices (Name, DeviceType, AddressChannelName, AddressDeviceName, AddressChannelHandle, AddressDeviceHandle) VALUES ('Old AHU', 'BACnet', 'BACnet IP', '2002', 1, 2002) SELECT @@IDENTITY");
+        var deletions = await Logged(admin, "DRIVER_BACNET command 9");
         await Soap(admin, "RemoveLnsDeviceXml", new XElement(Ns + "id", id));
         Assert.Null(site.Sql("DradaDor", "SELECT ID FROM Devices WHERE ID = @id", ("@id", id)));
-        Assert.Contains("DRIVER_BACNET command 9", await admin.Call("wsModbus", "GetMessages"));
+        Assert.Equal(deletions + 1, await Logged(admin, "DRIVER_BACNET command 9"));
     }
 
     [Fact]

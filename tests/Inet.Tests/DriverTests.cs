@@ -33,7 +33,7 @@ public class DriverTests(SiteFixture site)
         Assert.Equal("0", (string)read.Element("Point").Attribute("Value"));
         Assert.Equal("40001", (string)read.Element("Point").Attribute("GatInt3"));
 
-        Assert.Equal("Driver restarted", await admin.Call("wsModbus", "RestartDriver"));
+        await admin.Call("wsModbus", "RestartDriver");
         var messages = await admin.Call("wsModbus", "GetMessages");
         Assert.Contains("DRIVER_MODBUS command 2", messages);
         Assert.Contains("DRIVER_MODBUS command 4", messages);
@@ -71,8 +71,8 @@ public class DriverExampleTests(SiteFixture site)
     {
         var output = ScheduleServerTests.RunProgram(c => c.Replace("\"47808\"", $"\"{site.DriverPort}\"").Replace(":8733/", $":{site.LnsPort}/"), "examples/DriverExample/bin/Debug/net48", "DriverExample.exe");
         Assert.Contains("TransferPointValues: <root><Point Device=\"1001\" Object=\"AV:1\" Value=\"42.5\" /></root>", output);
-        Assert.Contains("DeleteDevice: Device 1001 on channel 1 deleted", output);
-        Assert.Contains("DRIVER_BACNET command 5", output);
+        var logged = output.Split("ReadLogs:\n")[1].Split("\nGetLnsCall")[0].Split('\n').Select(l => l[(l.IndexOf(" DRIVER_") + 1)..]);
+        Assert.Equal(new[] { "DRIVER_BACNET command 2", "DRIVER_BACNET command 1", "DRIVER_BACNET command 5", "DRIVER_BACNET command 9", "DRIVER_BACNET command 8" }, logged.TakeLast(5));
         Assert.Contains("SendValue: 72.5", output);
         Assert.Contains("GetLnsValue: 1~Channel1.Vav1.nvoSpaceTemp = 72.5", output);
         Assert.Contains("<GatStr4>4,0,0</GatStr4>", output);

@@ -11,6 +11,12 @@ public sealed class QuestFixture : IDisposable
 
     public QuestFixture()
     {
+        try
+        {
+            using var probe = new System.Net.Sockets.TcpClient("127.0.0.1", 1433);
+            throw new InvalidOperationException("Port 1433 is in use (a site started with scripts/start.sh?): the Quest tests would change the data of the SQL Server there. Stop it first (scripts/stop.sh).");
+        }
+        catch (System.Net.Sockets.SocketException) { }
         server = Process.Start(new ProcessStartInfo("dotnet", new[] { Path.Combine(SiteFixture.Root, "stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll"), "--port", "1433", "--data", data, "--schema", Path.Combine(SiteFixture.Root, "db") }) { RedirectStandardOutput = true });
         server.StandardOutput.ReadLine(); // listening
     }

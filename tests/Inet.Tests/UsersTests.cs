@@ -82,14 +82,14 @@ public class UsersTests(SiteFixture site, SecondSite second) : IClassFixture<Sec
     public async Task EnterpriseSitesAreRecordedByEditorsAndByTheirHeartbeat()
     {
         var admin = await site.Admin();
-        Assert.Equal("0", await admin.Call("wsDdns", "SetNewRecord", ("ipAddressPrivate", ""), ("ipAddressPublic", "site3.example"), ("jobId", 3), ("custId", 30),
+        Assert.Equal("0", await admin.Call("wsDdns", "SetNewRecord", ("ipAddressPrivate", ""), ("ipAddressPublic", "127.0.0.30"), ("jobId", 3), ("custId", 30),
             ("url1", ""), ("urlDescription1", "Third"), ("url2", ""), ("urlDescription2", ""), ("url3", ""), ("urlDescription3", ""), ("url4", ""), ("urlDescription4", ""),
             ("adminPass", "x"), ("usePrivate", false), ("getTrends", true), ("getAlarms", false)));
         var id = site.Sql("DradaDor", "SELECT ID FROM DDNS WHERE JobID = 3");
-        Assert.Equal("0", await admin.Call("wsDdns", "ModifyRecord", ("id", id), ("ipAddressPrivate", ""), ("ipAddressPublic", "site3b.example"), ("jobId", 3), ("custId", 30),
+        Assert.Equal("0", await admin.Call("wsDdns", "ModifyRecord", ("id", id), ("ipAddressPrivate", ""), ("ipAddressPublic", "127.0.0.31"), ("jobId", 3), ("custId", 30),
             ("url1", ""), ("urlDescription1", "Third"), ("url2", ""), ("urlDescription2", ""), ("url3", ""), ("urlDescription3", ""), ("url4", ""), ("urlDescription4", ""),
             ("adminPass", "x"), ("usePrivate", false), ("getTrends", true), ("getAlarms", true)));
-        Assert.Equal("http://site3b.example/", await admin.Call("wsDdns", "GetHmiUrl", ("custId", 30), ("jobId", 3), ("isPrivate", false)));
+        Assert.Equal("http://127.0.0.31/", await admin.Call("wsDdns", "GetHmiUrl", ("custId", 30), ("jobId", 3), ("isPrivate", false)));
         Assert.Equal(1, Logged("modified Enterprise Site. CustID: 30"));
 
         // the site's heartbeat records its address, name and time
