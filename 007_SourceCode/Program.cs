@@ -12,6 +12,7 @@ namespace ScheduleSupport
     {
         static void Main(string[] args)
         {
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("en-US");
             string conn = ConfigurationManager.AppSettings["connDradaDor"];
             int horizon = Convert.ToInt32(args.Length > 0 ? args[0] : ConfigurationManager.AppSettings["HorizonMinutes"]);
 

@@ -404,27 +404,37 @@ namespace LNS
 
         public LnsUrlAddress GetLnsCall(string address)
         {
-            
+            lock (LnsCallList.List)
+            {
                 //See if the list already has this address in list...
                 foreach (var call in LnsCallList.List.Where(call => call.FullLnsAddress == address))
                 {
                     return call;
                 }
 
-                //Add Call if not in list...
+                //Add Call if not in list (only an address that reads back the same, so that it is found again)...
                 LnsUrlAddress newCall = new LnsUrlAddress(address);
-                LnsCallList.List.Add(newCall);
+                if (newCall.FullLnsAddress == address)
+                    LnsCallList.List.Add(newCall);
                 GetLnsValue(newCall);
                 return newCall;
+            }
         }
 
         public void RunCallList()
         {
-            if (!LnsCallList.IsRunning)
+            bool run;
+            lock (LnsCallList)
             {
+                run = !LnsCallList.IsRunning;
                 LnsCallList.IsRunning = true;
-                
-                foreach (var call in LnsCallList.List.Where(call => call.NeedsUpdate).ToList())
+            }
+            if (run)
+            {
+                List<LnsUrlAddress> calls;
+                lock (LnsCallList.List)
+                    calls = LnsCallList.List.Where(call => call.NeedsUpdate).ToList();
+                foreach (var call in calls)
                 {
                     GetLnsValue(call);
                     LnsCallList.RunCount++;
@@ -436,7 +446,8 @@ namespace LNS
                     if (LnsCallList.RunCount > Convert.ToDouble(ConfigurationManager.AppSettings["UpdateCountStoreCache"]))
                     {
                         LnsCallList.RunCount = 0;
-                        SqlCallList = LnsCallList;
+                        lock (LnsCallList.List)
+                            SqlCallList = LnsCallList;
                     }
                 }
                 catch
@@ -534,29 +545,35 @@ namespace LNS
         public LnsDevice GetLnsDevice(LnsUrlAddress call)
         {
             LnsDevice newDevice = new LnsDevice(call);
-            
-            foreach (var device in LnsDeviceList.ToList())
+            lock (LnsDeviceList)
             {
-                if (device.UnuiqeName == newDevice.UnuiqeName) return device;
-            }
+                foreach (var device in LnsDeviceList.ToList())
+                {
+                    if (device.UnuiqeName == newDevice.UnuiqeName) return device;
+                }
 
-            LnsDeviceList.Add(newDevice);
-            return newDevice;
+                LnsDeviceList.Add(newDevice);
+                return newDevice;
+            }
         }
 
         public LnsDevice AddDeviceToBadList(LnsDevice newDevice)
         {
-            foreach (var device in BadLnsDeviceList.ToList())
-	        {
-                if(newDevice.UnuiqeName == device.UnuiqeName) return device;
-	        }
+            lock (BadLnsDeviceList)
+            {
+                foreach (var device in BadLnsDeviceList.ToList())
+	            {
+                    if(newDevice.UnuiqeName == device.UnuiqeName) return device;
+	            }
 
-            BadLnsDeviceList.Add(newDevice);
-            return newDevice;
+                BadLnsDeviceList.Add(newDevice);
+                return newDevice;
+            }
         }
 
         public bool CanCallDevice(LnsDevice device)
         {
+            lock (BadLnsDeviceList)
             foreach (var d in BadLnsDeviceList.ToList())
             {
                 if (d.UnuiqeName == device.UnuiqeName)

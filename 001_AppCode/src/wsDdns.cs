@@ -253,17 +253,19 @@ public class wsDdns : System.Web.Services.WebService
     }
 
 
-    [WebMethod]
+    [WebMethod(EnableSession = true)]
     public string GetAllRemoteDevices()
     {
         string rtnVal = null;
+        if (!(Session["AG_AllowEditUsers"] != null && Session["AG_AllowEditUsers"].ToString().ToLower() == "true"))
+            return "Error 2: User not allowed to perform this operation";
 
         using (System.Data.SqlClient.SqlConnection myConnection = new System.Data.SqlClient.SqlConnection(ConfigurationManager.AppSettings["connDradaDor"]))
         {
-            string sqlCmd = "USE DradaDor SELECT ID, DATEADD(hour,@hourOffset,EventTime) AS EventTime, IpAddressPrivate, IpAddressPublic, JobID, CustomerID, URL1, URLDescription1, URL2, URLDescription2, URL3, URLDescription3, URL4,URLDescription4,InetAdminPassword, EnableGetTrends, EnableGetAlarms, UseInternalSlaveIP FROM DDNS";
+            string sqlCmd = "USE DradaDor SELECT ID, DATEADD(minute,@minuteOffset,EventTime) AS EventTime, IpAddressPrivate, IpAddressPublic, JobID, CustomerID, URL1, URLDescription1, URL2, URLDescription2, URL3, URLDescription3, URL4,URLDescription4,InetAdminPassword, EnableGetTrends, EnableGetAlarms, UseInternalSlaveIP FROM DDNS";
 
             System.Data.SqlClient.SqlCommand myCommand = new System.Data.SqlClient.SqlCommand(sqlCmd, myConnection);
-            myCommand.Parameters.AddWithValue("@hourOffset", System.DateTime.Now.Subtract(System.DateTime.UtcNow).Hours);
+            myCommand.Parameters.AddWithValue("@minuteOffset", (int)System.TimeZoneInfo.Local.GetUtcOffset(System.DateTime.UtcNow).TotalMinutes);
             System.Data.SqlClient.SqlDataReader objRead = null;
 
             try

@@ -182,7 +182,9 @@ public class wsDevices : System.Web.Services.WebService
 	                log.LogThis(DateTime.UtcNow, new GuiUserInfo().userName + " imported point " + nextPoint.ToString() + ".", "InetWeb", Convert.ToInt16(new GuiUserInfo().userId), "InetWeb", Context.Request.UserHostAddress.ToString(), ConfigurationManager.AppSettings["connInetLogs"]);
                 } catch { }
             }
-        } catch { }
+        } catch (Exception ex) {
+            return "Error2 " + ex.Message;
+        }
         
         return nextPoint.ToString();
     }
@@ -993,6 +995,7 @@ public class wsDevices : System.Web.Services.WebService
 			pointsDoc = XDocument.Parse(pointsToImport.OuterXml);
 		}
     	catch {
+        	pointsDoc = XDocument.Parse("<Points/>");
         	pointsDoc.Root.Add(new XElement("Error1", "the xml was not formatted corectly"));
         	return clsGeneric.ToXmlDocument(pointsDoc);
 		}
@@ -1450,6 +1453,9 @@ public class wsDevices : System.Web.Services.WebService
 								inputPoint = clsGeneric.ToXDocument(ImportPoints(clsGeneric.ToXmlDocument(XDocument.Parse("<Points>" + nvToSubmit.ToString() + "</Points>"))));
 								try {
 									retStat = inputPoint.Root.Descendants().ToList()[0].Attribute("ID").Value;
+									if (retStat == "Unable to import") {
+										return "Error: Failed on import";
+									}
 									listOfNewPoints.Add(retStat);
 									break;
 								}
@@ -1465,7 +1471,7 @@ public class wsDevices : System.Web.Services.WebService
 				
 				if (doAll) {
 					//using the program id get all other channel.device combos to import the same exact points
-					if (!string.IsNullOrEmpty(retStat)) {
+					if (listOfNewPoints.Count > 0) {
 						textCmd.CommandText = "Select AddressChannelName,AddressDeviceName from Devices where ProgramId = @programId AND DeviceType = 'LNS'";
 						textCmd.Parameters.Clear();
 						textCmd.Parameters.AddWithValue("@programId", prgName);
@@ -1489,7 +1495,11 @@ public class wsDevices : System.Web.Services.WebService
 									nvToSubmit.Attribute("CallAddress").Value = new_adrs.CallAddress;
 									try {
 										inputPoint = clsGeneric.ToXDocument(ImportPoints(clsGeneric.ToXmlDocument(XDocument.Parse("<Points>" + nvToSubmit.ToString() + "</Points>"))));
-										listOfNewPoints.Add(inputPoint.Root.Descendants().ToList()[0].Attribute("ID").Value);
+										string newId = inputPoint.Root.Descendants().ToList()[0].Attribute("ID").Value;
+										if (newId == "Unable to import") {
+											return "Error: Failed on import";
+										}
+										listOfNewPoints.Add(newId);
 									}
 									catch {
 										return "Error: Failed on import";
@@ -1521,13 +1531,15 @@ public class wsDevices : System.Web.Services.WebService
 						textCmd.Parameters.Clear();
 						var root = inputPoint.Root.Descendants("Attributes").ToList()[0];
 						foreach (var el in root.Descendants()) {
+							string column = "[" + el.Name.ToString().Replace("]", "]]") + "]";
+							string prm = "@a" + textCmd.Parameters.Count.ToString();
 							if (el.Attribute("prepend") != null && el.Attribute("prepend").Value == "true") {
-								textCmd.CommandText += el.Name.ToString() + "=(LonDeviceName + ' ' + @" + el.Name.ToString() + "),";
-								textCmd.Parameters.Add(new SqlParameter("@" + el.Name.ToString(), el.Value));
+								textCmd.CommandText += column + "=(LonDeviceName + ' ' + " + prm + "),";
+								textCmd.Parameters.Add(new SqlParameter(prm, el.Value));
 							}
 							else {
-								textCmd.CommandText += el.Name.ToString() + "=@" + el.Name.ToString() + ",";
-								textCmd.Parameters.Add(new SqlParameter("@" + el.Name.ToString(), el.Value));
+								textCmd.CommandText += column + "=" + prm + ",";
+								textCmd.Parameters.Add(new SqlParameter(prm, el.Value));
 							}
 						}
 						textCmd.CommandText = textCmd.CommandText.TrimEnd(',');

@@ -11,10 +11,10 @@ public class DataStoreTests(SiteFixture site)
     public async Task RemoteDevicesComeBackWithTheirLocalEventTime()
     {
         site.Sql("DradaDor", "INSERT INTO DDNS (EventTime, IpAddressPrivate, IpAddressPublic, JobID, CustomerID, URLDescription1, EnableGetTrends) VALUES ('3/4/2025 10:30:00 AM', '127.0.0.9', '127.0.0.10', 71, 70, 'Store site', 'True')");
-        var list = XElement.Parse(await site.NewClient().Call("wsDdns", "GetAllRemoteDevices"));
+        Assert.Equal("Error 2: User not allowed to perform this operation", await site.NewClient().Call("wsDdns", "GetAllRemoteDevices"));
+        var list = XElement.Parse(await (await site.Admin()).Call("wsDdns", "GetAllRemoteDevices"));
         var device = list.Elements("Device").Single(d => d.Element("JobId").Value == "71");
-        var offset = DateTime.Now - DateTime.UtcNow;
-        Assert.Equal(new DateTime(2025, 3, 4, 10, 30, 0).AddHours(offset.Hours), DateTime.Parse(device.Element("EventTime").Value, System.Globalization.CultureInfo.GetCultureInfo("en-US")));
+        Assert.Equal(new DateTime(2025, 3, 4, 10, 30, 0).Add(TimeZoneInfo.Local.GetUtcOffset(DateTime.UtcNow)), DateTime.Parse(device.Element("EventTime").Value, System.Globalization.CultureInfo.GetCultureInfo("en-US")));
         Assert.Equal("True", device.Element("EnableGetTrends").Value);
         Assert.Equal("Store site", device.Element("UrlDesc1").Value);
     }

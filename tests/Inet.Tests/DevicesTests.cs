@@ -51,6 +51,7 @@ public class DevicesTests
         var channel = XElement.Parse(await Soap(admin, "GetAllLnsDevices")).Elements("Channel").Single(c => (string)c.Attribute("Name") == "Channel1");
         Assert.Equal(new[] { "Vav1", "Vav2" }, channel.Elements("Device").Select(d => (string)d.Attribute("AddressDeviceName")));
 
+        Assert.Contains("the xml was not formatted corectly", await Soap(admin, "ImportPoints", Doc("pointsToImport", "")));
         var imported = XElement.Parse(await Soap(admin, "ImportPoints", Doc("pointsToImport", new XElement("Points", Pending(Nv("Vav1", "nvoFlow", 8))))));
         var id = (string)imported.Element("Nv").Attribute("ID");
         Assert.Equal("yes", (string)imported.Element("Nv").Attribute("ImportStatus"));
@@ -81,6 +82,10 @@ public class DevicesTests
         // the same point through its Points row: the address comes from the row
         var again = Doc("pointToImport", new XElement("Root", new XElement("Point", new XAttribute("PointUrl", "ID=" + id), new XAttribute("IsStruct", "0"), new XAttribute("LonVariableIndex", "7"))));
         Assert.Equal(id, await Soap(admin, "ConvertLnsToSqlPoint", again, attributes, new XElement(Ns + "doAll", "false")));
+
+        // a variable that the device does not have imports nothing, on no device
+        var missing = Doc("pointToImport", new XElement("Root", new XElement("Point", new XAttribute("PointUrl", "1~Channel1.Vav1.nvoMissing"), new XAttribute("IsStruct", "0"))));
+        Assert.StartsWith("Error: The first point did not import", await Soap(admin, "ConvertLnsToSqlPoint", missing, attributes, new XElement(Ns + "doAll", "true")));
     }
 
     [Fact]
@@ -125,6 +130,12 @@ public class DevicesTests
         Assert.Equal(15L * 60 * 1000, Convert.ToInt64(site.Sql("DradaDor", "SELECT TrendInterval FROM Points WHERE ID = @id AND LogicName = 'Meter kW'", ("@id", id))));
         Assert.Equal(id, await Soap(admin, "ConvertModbusToSqlPoint", point, attributes, new XElement(Ns + "doAll", "false")));
         Assert.Equal(told + 1, await Logged(admin, "DRIVER_MODBUS command 1"));
+
+        // a new point that lacks an attribute is refused with the cause
+        var incomplete = new XElement(point);
+        incomplete.Descendants("Point").Single().Attribute("GatInt3").Value = "40011";
+        incomplete.Descendants("Point").Single().Attribute("GatInt1").Remove();
+        Assert.StartsWith("Error2 The point lacks an attribute", await Soap(admin, "ConvertModbusToSqlPoint", incomplete, attributes, new XElement(Ns + "doAll", "false")));
     }
 
     [Fact]

@@ -20,6 +20,7 @@ public class PointDataTests(SiteFixture site)
         var answer = await site.NewClient().Call("wsInetDriverService", "GetPointValues", ("inPoints", $"a^{analog}\nb^{digital}\n"));
         Assert.Equal($"a^72.5~~0110^{analog}^^b^ON~~1001^{digital}^^", answer);
         Assert.Equal(true, site.Sql("DradaDor", "SELECT UpdateRequest FROM Points WHERE ID = @id", ("@id", digital)));
+        Assert.StartsWith("Error: Index", await site.NewClient().Call("wsInetDriverService", "GetPointValues", ("inPoints", $"a^{analog}\nb\n")));
     }
 
     [Fact]
@@ -27,12 +28,14 @@ public class PointDataTests(SiteFixture site)
     {
         var analog = AddPoint("Setpoint", false, "70", DateTime.UtcNow, false, false, "Normal", false);
         var digital = AddPoint("Pump", true, "0", DateTime.UtcNow, false, false, "Normal", false);
-        var c = site.NewClient();
+        Assert.StartsWith("Error: Your Override Failed!", await site.NewClient().Call("wsInetDriverService", "SetPointValues", ("inOvr", $"x^{analog}^74\n")));
+        var c = await site.Admin();
         Assert.Equal("OK", await c.Call("wsInetDriverService", "SetPointValues", ("inOvr", $"x^{analog}^74\n")));
         Assert.Equal("OK", await c.Call("wsInetDriverService", "SetPointValues", ("inOvr", $"x^{digital}^ON\n")));
         Assert.Equal("74", site.Sql("DradaDor", "SELECT OverrideValue FROM Points WHERE ID = @id AND OverrideRequest = 1 AND UpdateRequest = 1", ("@id", analog)));
         Assert.Equal("1", site.Sql("DradaDor", "SELECT OverrideValue FROM Points WHERE ID = @id AND OverrideRequest = 1", ("@id", digital)));
         Assert.StartsWith("Error: No rows where updated", await c.Call("wsInetDriverService", "SetPointValues", ("inOvr", "x^999999^1\n")));
+        Assert.StartsWith("Error: No rows where updated", await c.Call("wsInetDriverService", "SetPointValues", ("inOvr", $"x^999999^1\nx^{analog}^75\n")));
     }
 
     [Fact]

@@ -43,6 +43,6 @@ public class ScheduleServerTests(SiteFixture site)
         var lines = RunProgram(site.SqlPort, "007_SourceCode/bin/Debug/net48", "ScheduleServer.exe", "2880").Split('\n', StringSplitOptions.RemoveEmptyEntries);
         var start = tomorrow.AddHours(3).ToString("M/d/yyyy h:mm:ss tt", CultureInfo.InvariantCulture);
         Assert.EndsWith("\tBoiler A\t" + start, Assert.Single(lines, l => l.Contains("Boiler A")));
-        Assert.DoesNotContain(start, Assert.Single(lines, l => l.Contains("Boiler B")));
+        Assert.EndsWith("\tBoiler B\tNo start within 2880 minutes", Assert.Single(lines, l => l.Contains("Boiler B")));
     }
 }

@@ -107,10 +107,10 @@ public class SchedulesTests(SiteFixture site)
         var added = await Process(admin, Ref("holiday", "add", "Labor Day", Field("int", "ID", 0), Field("str", "HolidayName", "Labor Day"), Field("abstime", "HolidayDate", "9/7/2026"),
             Field("abstime", "StartDate", "9/7/2026"), Field("abstime", "EndDate", "9/8/2026"), Field("int", "SeriesID", -1)));
         var id = Value(added, "ID");
-        await Process(admin, Ref("holiday", "change", "Labor Day", Field("int", "ID", id), Field("int", "SeriesID", -1), Field("str", "HolidayName", "Labour Day", update: true)));
-        var got = await Process(admin, Ref("holiday", "get", "Labour Day", Field("int", "ID", id)));
-        Assert.Equal(("Labour Day", "9/7/2026 12:00:00 AM"), (Value(got, "HolidayName"), Value(got, "HolidayDate")));
-        await Process(admin, Ref("holiday", "remove", "Labour Day", Field("int", "ID", id), Field("int", "SeriesID", -1)));
+        await Process(admin, Ref("holiday", "change", "Labor Day", Field("int", "ID", id), Field("int", "SeriesID", -1), Field("str", "HolidayName", "Workers' Day", update: true)));
+        var got = await Process(admin, Ref("holiday", "get", "Workers' Day", Field("int", "ID", id)));
+        Assert.Equal(("Workers' Day", "9/7/2026 12:00:00 AM"), (Value(got, "HolidayName"), Value(got, "HolidayDate")));
+        await Process(admin, Ref("holiday", "remove", "Workers' Day", Field("int", "ID", id), Field("int", "SeriesID", -1)));
         Assert.Null(site.Sql("DradaDor", "SELECT ID FROM Holidays WHERE ID = @id", ("@id", id)));
     }
 
@@ -131,6 +131,32 @@ public class SchedulesTests(SiteFixture site)
         await Process(admin, Ref("exception", "remove", "Tournament for Gym AHU", Field("int", "ID", id), Field("int", "SeriesID", -1)));
         Assert.Null(site.Sql("DradaDor", "SELECT ID FROM Overrides WHERE ID = @id", ("@id", id)));
         Assert.Equal(1, Logged("removed Schedule Override: " + id));
+    }
+
+    /// <summary>Sends one ref in its list; returns the answer's root, errors included.</summary>
+    static async Task<XElement> Send(Client c, XElement r) => XElement.Parse(await c.Soap("wsSchedules", Ns.NamespaceName, "processScheduleObject",
+        new XElement(Ns + "processScheduleObject", new XElement(Ns + "scheduleObject", new XElement("obj", new XElement("list", new XAttribute("name", r.Attribute("of").Value.TrimStart('/')), r))))));
+
+    static string[] Errors(XElement answer) => answer.Descendants("err").Select(e => (string)e.Attribute("display")).ToArray();
+
+    [Fact]
+    public async Task FailedChangesRemovesAndReadsAreReported()
+    {
+        var admin = await site.Admin();
+        var holiday = site.Sql("DradaDor", "INSERT INTO Holidays (HolidayName, HolidayDate, StartDate, EndDate, SeriesID) VALUES ('Bad dates', '1/1/2020', '1/1/2020', '1/1/2020', -1) SELECT @@IDENTITY");
+        var answer = await Send(admin, Ref("holiday", "change", "Bad dates", Field("int", "ID", holiday), Field("int", "SeriesID", -1),
+            Field("abstime", "StartDate", "soon", update: true), Field("abstime", "EndDate", "later", update: true)));
+        Assert.Equal(2, Errors(answer).Count(e => e.StartsWith("Error1: ")));
+        var schedule = site.Sql("DradaDor", "INSERT INTO Schedules (Description, SeriesID) VALUES ('Bad times', -1) SELECT @@IDENTITY");
+        answer = await Send(admin, Ref("schedule", "change", "Bad times", Field("int", "ID", schedule), Field("int", "SeriesID", -1),
+            Field("abstime", "StartDateTime", "soon", update: true), Field("abstime", "EndDateTime", "later", update: true)));
+        Assert.Equal(2, Errors(answer).Count(e => e.StartsWith("Error1: ")));
+
+        Assert.Equal(new[] { "The Schedule was not deleted, please see your system administrator for help." },
+            Errors(await Send(admin, Ref("schedule", "remove", "Gone", Field("int", "ID", 999999), Field("int", "SeriesID", -1)))));
+        Assert.Equal(new[] { "The Exception could not be deleted, please see your system administrator for help." },
+            Errors(await Send(admin, Ref("exception", "remove", "Gone", Field("int", "ID", 999999), Field("int", "SeriesID", -1)))));
+        Assert.Empty(Errors(await Send(admin, Ref("scheduledPoint", "getall", "Gone", Field("int", "ID", 999999)))));
     }
 
     [Fact]

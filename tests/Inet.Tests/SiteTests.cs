@@ -10,6 +10,7 @@ public class SiteTests(SiteFixture site)
     public async Task TrendViewsRefuseAVisitorWhoIsNotLoggedIn()
     {
         Assert.Equal("<root />", await site.NewClient().Call("wsTrends", "getTrendViews"));
+        Assert.StartsWith("You do not have the proper credentials", await site.NewClient().Call("wsTrends", "getPointsInTrendsDatabase"));
     }
 
     [Fact]

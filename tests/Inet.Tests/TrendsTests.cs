@@ -70,6 +70,20 @@ public class TrendsTests
     }
 
     [Fact]
+    public async Task EveryArchiveIsReadAndOneWithoutRowsInTheRangeIsPassedOver()
+    {
+        for (int db = 1; db <= 4; db++)
+            site.Sql("InetTrends" + db, "INSERT INTO TrendsArchive (PointID, LogicName, TimeStamp, SiteID, ValueAvg, ValueMin, ValueMax, ValueStdDev) VALUES (503, 'Point 503', @t, 1, @v, @v, @v, 0)", ("@t", $"7/{db}/2025 12:00 PM"), ("@v", db * 10));
+        var admin = await site.Admin();
+        var hours = Point(XElement.Parse(await admin.Call("wsTrends", "getTrendsGroupedByHour", Range("6/30/2025", "7/4/2025", "503,1"))), "503,1");
+        Assert.Equal(new[] { "10", "20", "30", "40" }, new[] { 1, 2, 3, 4 }.Select(d => ValueAt(hours, $"7/{d}/25 12:00PM")));
+
+        // archive 4 has rows after the start but none in the range
+        var stats = Point(XElement.Parse(await admin.Call("wsTrends", "getStatistics", Range("6/30/2025", "7/3/2025 11:59 PM", "503,1"))), "503,1");
+        Assert.Equal(("30", "10", "20"), ((string)stats.Attribute("max"), (string)stats.Attribute("min"), (string)stats.Attribute("avg")));
+    }
+
+    [Fact]
     public async Task GroupedByMinutesAveragesEachInterval()
     {
         var root = XElement.Parse(await (await site.Admin()).Call("wsTrends", "getTrendsGroupedByMin", Range("6/10/2025", "6/10/2025", "501,1").Append(("interval", 60)).ToArray()));
@@ -83,13 +97,15 @@ public class TrendsTests
     {
         var request = new XElement("root",
             new XElement("point", new XAttribute("id", "501,1"), new XAttribute("startDate", "6/10/2025"), new XAttribute("endDate", "6/10/2025"), new XAttribute("valuePrecision", 1), new XAttribute("timeOffset", 0), new XAttribute("interval", 60)),
-            new XElement("point", new XAttribute("id", "502,1"), new XAttribute("startDate", "6/10/2025"), new XAttribute("endDate", "6/10/2025"), new XAttribute("valuePrecision", 1), new XAttribute("timeOffset", 0), new XAttribute("interval", 0)));
+            new XElement("point", new XAttribute("id", "502,1"), new XAttribute("startDate", "6/10/2025"), new XAttribute("endDate", "6/10/2025"), new XAttribute("valuePrecision", 1), new XAttribute("timeOffset", 0), new XAttribute("interval", 0)),
+            new XElement("point", new XAttribute("id", "501,1"), new XAttribute("startDate", "6/5/2025"), new XAttribute("endDate", "6/6/2025"), new XAttribute("valuePrecision", 1), new XAttribute("timeOffset", 0), new XAttribute("interval", 0)));
         var answer = XElement.Parse(await (await site.Admin()).Soap("wsTrends", Ns.NamespaceName + "/", "getTrendedPointValues",
             new XElement(Ns + "getTrendedPointValues", new XElement(Ns + "inDoc", new XElement("doc", request.ToString())))));
         var points = answer.Elements("point").ToList();
-        Assert.Equal(2, points.Count);
+        Assert.Equal(3, points.Count);
         Assert.Contains(points[0].Elements("record"), r => (string)r.Attribute("value") == "15");
         Assert.Contains(points[1].Elements("record"), r => (string)r.Attribute("value") == "1");
+        Assert.Contains(points[2].Elements("record"), r => (string)r.Attribute("value") == "5"); // only in the archive
     }
 
     [Fact]
@@ -112,6 +128,10 @@ public class TrendsTests
         Assert.Equal(id, (string)views.Descendants().Single(e => (string)e.Attribute("Name") == "Supply temps").Attribute("Id"));
         await admin.Call("wsTrends", "deleteTrendView", ("id", id));
         Assert.DoesNotContain("Supply temps", await admin.Call("wsTrends", "getTrendViews"));
+
+        var others = site.Sql("DradaDor", "INSERT INTO TrendViews (Name, WebUser, ViewDefinition) VALUES ('Not mine', 999, '<view/>') SELECT @@IDENTITY");
+        await admin.Call("wsTrends", "deleteTrendView", ("id", others));
+        Assert.Equal("Not mine", site.Sql("DradaDor", "SELECT Name FROM TrendViews WHERE ID = @id", ("@id", others)));
     }
 
     [Fact]

@@ -31,7 +31,10 @@ public class UsersTests(SiteFixture site, SecondSite second) : IClassFixture<Sec
         Assert.Equal("", me.Element("Password").Value);
 
         var stranger = site.NewClient();
-        Assert.Equal("<user />", await stranger.Call("wsWebUsers", "getUserInfo", ("userName", "admin"), ("password", "wrong")));
+        const string wrong = "User: admin tried access user information with the wrong UserName or Password";
+        var wrongBefore = Logged(wrong);
+        Assert.Equal("admin", await stranger.Call("wsWebUsers", "getUserInfo", ("userName", "admin"), ("password", "wrong")));
+        Assert.Equal(wrongBefore + 1, Logged(wrong));
         Assert.Equal("No user is logged in", await stranger.Call("wsWebUsers", "getCurrentUser"));
         Assert.Equal("Error 1: User is not allowed to modify web-users", await stranger.Call("wsWebUsers", "getAllUsers"));
     }
@@ -51,9 +54,10 @@ public class UsersTests(SiteFixture site, SecondSite second) : IClassFixture<Sec
     public async Task UsersAreAddedUpdatedAndDeletedByAnEditorOnly()
     {
         var admin = await site.Admin();
+        var addedBefore = Logged("Added a new user");
         var added = XElement.Parse(await admin.Call("wsWebUsers", "addNewUser")).Elements("user").Last();
         Assert.StartsWith("NewUser", added.Element("UserName").Value);
-        Assert.Equal(1, Logged("Added a new user"));
+        Assert.Equal(addedBefore + 1, Logged("Added a new user"));
 
         // rename, rights and password
         added.Element("UserName").Value = "dave";
@@ -72,6 +76,12 @@ public class UsersTests(SiteFixture site, SecondSite second) : IClassFixture<Sec
         Assert.Equal(refused, await dave.Call("wsWebUsers", "deleteUser", ("ID", "1")));
         var adminRow = await UserNamed(admin, "admin");
         Assert.Equal(refused, await Update(dave, adminRow));
+
+        // dave may change his own record, but not his rights
+        row.Element("Email").Value = "dave@new.example";
+        row.Element("AllowEditUsers").Value = "True";
+        Assert.Contains("Updated: Email", await Update(dave, row));
+        Assert.Equal(false, site.Sql("DradaDor", "SELECT AllowEditUsers FROM WebUsers WHERE ID = @id", ("@id", row.Element("ID").Value)));
 
         var left = XElement.Parse(await admin.Call("wsWebUsers", "deleteUser", ("ID", row.Element("ID").Value)));
         Assert.DoesNotContain(left.Elements("user"), u => u.Element("UserName").Value == "dave");
@@ -114,6 +124,16 @@ public class UsersTests(SiteFixture site, SecondSite second) : IClassFixture<Sec
         try
         {
             var admin = await site.Admin(); // also logs in on the second site
+
+            // a wrong login is not tried on the other site, and another user's login does not take over the admin's
+            Assert.Equal("admin", await site.NewClient().Call("wsWebUsers", "getUserInfo", ("userName", "admin"), ("password", "wrong")));
+            Assert.Equal(0L, Convert.ToInt64(second.Sql("InetLogs", "SELECT COUNT(*) FROM Logs WHERE Message LIKE '%wrong UserName%'")));
+            var erin = XElement.Parse(await admin.Call("wsWebUsers", "addNewUser")).Elements("user").Last();
+            erin.Element("UserName").Value = "erin";
+            erin.Element("Password").Value = "erin-pass";
+            await Update(admin, erin);
+            Assert.Contains("<ID>", await site.NewClient().Call("wsWebUsers", "getUserInfo", ("userName", "erin"), ("password", "erin-pass")));
+
             var carol = await UserNamed(admin, "carol");
             carol.Element("Email").Value = "carol@new.example";
             Assert.Contains("Updated: Email", await Update(admin, carol));
@@ -121,6 +141,7 @@ public class UsersTests(SiteFixture site, SecondSite second) : IClassFixture<Sec
 
             await admin.Call("wsWebUsers", "deleteUser", ("ID", carol.Element("ID").Value));
             Assert.Null(second.Sql("DradaDor", "SELECT ID FROM WebUsers WHERE UserName = 'carol'"));
+            await admin.Call("wsWebUsers", "deleteUser", ("ID", erin.Element("ID").Value));
         }
         finally
         {

@@ -42,7 +42,8 @@ public class DradaDorHoliday
         switch (op.ToLower())
         {
             case "get":
-                holiday = getHolidays(Convert.ToInt32(holiday.XPathSelectElement("*[@name='ID']").Attribute("value").Value)).XPathSelectElement("//*[@of='/holiday']");
+                XDocument got = getHolidays(Convert.ToInt32(holiday.XPathSelectElement("*[@name='ID']").Attribute("value").Value));
+                holiday = got.XPathSelectElement("//*[@of='/holiday']") ?? got.Root;
                 break;
             case "change":
                 {
@@ -57,7 +58,8 @@ public class DradaDorHoliday
                 break;
             case "remove":
             {
-                String[] idlist = removeHoliday(holiday).Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+                String removed = removeHoliday(holiday);
+                String[] idlist = removed.StartsWith("Error") ? new String[0] : removed.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                 if (idlist.Length > 0)
                 {
                     holiday.Descendants().Remove();
@@ -114,7 +116,7 @@ public class DradaDorHoliday
             {
 
 
-                err.Add(new XAttribute("display", "Error1: " + e.Message));
+                err = new XElement("err", new XAttribute("display", "Error1: " + e.Message));
                 outDoc.Document.Root.Add(err);
 
             }
@@ -150,7 +152,7 @@ public class DradaDorHoliday
             catch (Exception e)
             {
 
-                err.Add(new XAttribute("display", "Error2: " + e.Message));
+                err = new XElement("err", new XAttribute("display", "Error2: " + e.Message));
                 outDoc.Document.Root.Add(err);
             }
             finally
@@ -220,7 +222,7 @@ public class DradaDorHoliday
                     }
                     catch (Exception e)
                     {
-                        err.Add(new XAttribute("display", "Error1: " + e.Message));
+                        err = new XElement("err", new XAttribute("display", "Error1: " + e.Message));
                         sch.Add(err);
                     }
                     finally
@@ -235,7 +237,7 @@ public class DradaDorHoliday
             catch (Exception e)
             {
 
-                err.Add(new XAttribute("display", "Error2: " + e.Message));
+                err = new XElement("err", new XAttribute("display", "Error2: " + e.Message));
                 sch.Add(err);
 
             }
@@ -293,7 +295,7 @@ public class DradaDorHoliday
                 }
                 catch (Exception e)
                 {
-                    err.Add(new XAttribute("display", "Error1: " + e.Message));
+                    err = new XElement("err", new XAttribute("display", "Error1: " + e.Message));
                     sch.Add(err);
 
                 }
@@ -310,7 +312,7 @@ public class DradaDorHoliday
             catch (Exception e)
             {
 
-                err.Add(new XAttribute("display", "Error2: " + e.Message));
+                err = new XElement("err", new XAttribute("display", "Error2: " + e.Message));
                 sch.Add(err);
 
             }

@@ -33,7 +33,8 @@ public class DradaDorSchedule {
         switch (op.ToLower())
         {
             case "get":
-                schedule = getSchedules(Convert.ToInt32(schedule.XPathSelectElement("*[@name='ID']").Attribute("value").Value)).XPathSelectElement("//*[@of='/schedule']");
+                XDocument got = getSchedules(Convert.ToInt32(schedule.XPathSelectElement("*[@name='ID']").Attribute("value").Value));
+                schedule = got.XPathSelectElement("//*[@of='/schedule']") ?? got.Root;
                 break;
             case "change":
                 changeSchedule(schedule);
@@ -42,7 +43,8 @@ public class DradaDorSchedule {
                 addSchedule(schedule);
                 break;
             case "remove":
-                string[] id = removeSchedule(schedule).Split(',');
+                string removed = removeSchedule(schedule);
+                string[] id = removed.StartsWith("Error") ? new string[0] : removed.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                 if (id.Length > 0) //-- this takes the 'id' of the delete and sets it as the 'id' from the ajaxCall.
                 {
                     schedule.Descendants().Remove();
@@ -89,7 +91,7 @@ public class DradaDorSchedule {
             }
             catch (Exception ex)
             {
-                xError.Add(new XAttribute("display", "Error1: " + ex.Message));
+                xError = new XElement("err", new XAttribute("display", "Error1: " + ex.Message));
                 xRet.Document.Root.Add(xError);
             }
             try
@@ -118,7 +120,7 @@ public class DradaDorSchedule {
             }
             catch (Exception ex)
             {
-                xError.Add(new XAttribute("display", "Error2: " + ex.Message));
+                xError = new XElement("err", new XAttribute("display", "Error2: " + ex.Message));
                 xRet.Document.Root.Add(xError);
             }
             finally
@@ -164,11 +166,11 @@ public class DradaDorSchedule {
                         node.Attribute("update").Value = "false";
                         sch.XPathSelectElement("//*[@name='" + colName + "']").ReplaceWith(node);
                     }
-                    catch (Exception ex) { xError.Add(new XAttribute("display", "Error1: " + ex.Message)); sch.Add(xError); }
+                    catch (Exception ex) { xError = new XElement("err", new XAttribute("display", "Error1: " + ex.Message)); sch.Add(xError); }
                     finally { conn.Dispose(); cmd.Dispose(); }
                 }
             }
-            catch (Exception ex) { xError.Add(new XAttribute("display", "Error2: " + ex.Message)); sch.Add(xError); }
+            catch (Exception ex) { xError = new XElement("err", new XAttribute("display", "Error2: " + ex.Message)); sch.Add(xError); }
         }
         return sch;
     }
@@ -209,10 +211,10 @@ public class DradaDorSchedule {
                     log.LogThis(DateTime.UtcNow, "User: " + new UserInfo().userName + " added Schedule: " + addRes, "Schedule Editor", (int)Convert.ToInt16(new UserInfo().userId), "InetWeb", new UserInfo().ipAddress, ConfigurationManager.AppSettings["connInetLogs"]);
                     sch.XPathSelectElement("//*[@name='ID']").Attribute("value").Value = addRes;
                 }
-                catch (Exception ex) { xError.Add(new XAttribute("display", "Error1: " + ex.Message)); sch.Add(xError); }
+                catch (Exception ex) { xError = new XElement("err", new XAttribute("display", "Error1: " + ex.Message)); sch.Add(xError); }
                 finally { conn.Dispose(); cmd.Dispose(); }
             }
-            catch (Exception ex) { xError.Add(new XAttribute("display", "Error2: " + ex.Message)); sch.Add(xError); }
+            catch (Exception ex) { xError = new XElement("err", new XAttribute("display", "Error2: " + ex.Message)); sch.Add(xError); }
         }
         return sch;
     }

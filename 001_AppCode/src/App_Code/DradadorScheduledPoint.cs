@@ -32,10 +32,13 @@ public class DradadorScheduledPoint {
         switch (op.ToLower()) 
         {
             case "get":
-                scheduledPoint = getScheduledPoints(Convert.ToInt32(scheduledPoint.XPathSelectElement("*[@name='ID']").Attribute("value").Value)).XPathSelectElement("//*[@of='/scheduledPoint']");
+                XDocument got = getScheduledPoints(Convert.ToInt32(scheduledPoint.XPathSelectElement("*[@name='ID']").Attribute("value").Value));
+                scheduledPoint = got.XPathSelectElement("//*[@of='/scheduledPoint']") ?? got.Root;
                 break;
             case "getall":
-                scheduledPoint = getScheduledPoints(Convert.ToInt32(scheduledPoint.XPathSelectElement("*[@name='ID']").Attribute("value").Value)).XPathSelectElement("//*[@of='/scheduledPoint']");
+                got = getScheduledPoints(Convert.ToInt32(scheduledPoint.XPathSelectElement("*[@name='ID']").Attribute("value").Value));
+                scheduledPoint = got.XPathSelectElement("//*[@of='/scheduledPoint']");
+                if (scheduledPoint == null) { scheduledPoint = got.Root; break; }
                 //-- find schedules             
                 IEnumerable<XElement> thePtSch = scheduledPoint.Descendants().Where(obj => obj.Name.LocalName == "bool" && obj.Attribute("value").Value != "0");
                 XElement xPtScheduleList = new XElement("list", new XAttribute("name", "schedule"), new XAttribute("displayName", "Schedules"));
@@ -84,7 +87,7 @@ public class DradadorScheduledPoint {
                 myReader = myCommand.ExecuteReader();
             }
             catch (Exception ex) {
-                xError.Add(new XAttribute("display", "Error1: " + ex.Message));
+                xError = new XElement("err", new XAttribute("display", "Error1: " + ex.Message));
                 xRet.Document.Root.Add(xError);
             }
             try
@@ -108,7 +111,7 @@ public class DradadorScheduledPoint {
             }
             catch (Exception ex)
             {
-                xError.Add(new XAttribute("display", "Error2: " + ex.Message));
+                xError = new XElement("err", new XAttribute("display", "Error2: " + ex.Message));
                 xRet.Document.Root.Add(xError);
             }
             finally
@@ -154,11 +157,11 @@ public class DradadorScheduledPoint {
                         node.Attribute("update").Value = "false";
                         sch.XPathSelectElement("//*[@name='" + colName + "']").ReplaceWith(node);
                     }
-                    catch (Exception ex) { xError.Add(new XAttribute("display", "Error1: " + ex.Message)); sch.Add(xError); }
+                    catch (Exception ex) { xError = new XElement("err", new XAttribute("display", "Error1: " + ex.Message)); sch.Add(xError); }
                     finally { conn.Dispose(); cmd.Dispose(); }
                 }
             }
-            catch (Exception ex) { xError.Add(new XAttribute("display", "Error2: " + ex.Message)); sch.Add(xError); }
+            catch (Exception ex) { xError = new XElement("err", new XAttribute("display", "Error2: " + ex.Message)); sch.Add(xError); }
         }
         return sch;
     }

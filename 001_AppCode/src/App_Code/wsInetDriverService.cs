@@ -65,7 +65,7 @@ public class wsInetDriverService : System.Web.Services.WebService
             }
             catch (Exception ex)
             {
-                inPoints = "Error: " + ex.Message;
+                return "Error: " + ex.Message;
             }
             comm.CommandText = sql2;
             comm.Connection = myConnection;
@@ -134,7 +134,7 @@ public class wsInetDriverService : System.Web.Services.WebService
     [WebMethod(EnableSession = true)]
     public string SetPointValues(string inOvr)
     {
-        Boolean logged = true;
+        Boolean logged = Session["AG_AllowOverrides"] != null && Convert.ToBoolean(Session["AG_AllowOverrides"]);
 
         string retResult = "";
         if (logged)
@@ -164,7 +164,8 @@ public class wsInetDriverService : System.Web.Services.WebService
                         int commRet = comm.ExecuteNonQuery();
                         if (commRet > 0)
                         {
-                            retResult = "OK";
+                            if (retResult == "")
+                                retResult = "OK";
                             qGenerics UTIL = new qGenerics();
                         }
                         else
@@ -207,6 +208,7 @@ public class wsInetDriverService : System.Web.Services.WebService
             catch
             {
                 errorCount++;
+                return new XElement("Error", errorCount.ToString()).ToString();
             }
             myReader = myCommand.ExecuteReader();
 
@@ -274,6 +276,7 @@ public class wsInetDriverService : System.Web.Services.WebService
             catch
             {
                 errorCount++;
+                return new XElement("Error", errorCount.ToString()).ToString();
             }
             myReader = myCommand.ExecuteReader();
 

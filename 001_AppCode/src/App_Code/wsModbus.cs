@@ -344,7 +344,7 @@ public class wsModbus : System.Web.Services.WebService
             retVal.Add(new SqlParameter("@GatBool1", point.Attribute("GatBool1").Value));
             return retVal;
         }
-        catch { return null; }
+        catch (Exception ex) { throw new ArgumentException("The point lacks an attribute or has a non-numeric one: " + ex.Message, ex); }
     }
     /// <summary>
     /// Tests to see if we have created this point already.

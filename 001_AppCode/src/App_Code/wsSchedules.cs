@@ -29,7 +29,7 @@ public class wsSchedules : System.Web.Services.WebService {
         catch (Exception e)
         {
             err.SetAttribute("display", e.ToString());
-            outDoc.DocumentElement.AppendChild(err);
+            outDoc.DocumentElement.AppendChild(err.CloneNode(true));
 
         }
 
@@ -50,7 +50,7 @@ public class wsSchedules : System.Web.Services.WebService {
         catch (Exception e)
         {
             err.SetAttribute("display", e.ToString());
-            outDoc.DocumentElement.AppendChild(err);
+            outDoc.DocumentElement.AppendChild(err.CloneNode(true));
         }
         {
             try
@@ -70,7 +70,7 @@ public class wsSchedules : System.Web.Services.WebService {
             catch (Exception e)
             {
                 err.SetAttribute("display", e.ToString());
-                outDoc.DocumentElement.AppendChild(err);
+                outDoc.DocumentElement.AppendChild(err.CloneNode(true));
             }
             {
                 try
@@ -90,7 +90,7 @@ public class wsSchedules : System.Web.Services.WebService {
                 catch (Exception e)
                 {
                     err.SetAttribute("display", e.ToString());
-                    outDoc.DocumentElement.AppendChild(err);
+                    outDoc.DocumentElement.AppendChild(err.CloneNode(true));
                 }
                 {
                     try
@@ -110,7 +110,7 @@ public class wsSchedules : System.Web.Services.WebService {
                     catch (Exception e)
                     {
                         err.SetAttribute("display", e.ToString());
-                        outDoc.DocumentElement.AppendChild(err);
+                        outDoc.DocumentElement.AppendChild(err.CloneNode(true));
                     }
                     return outDoc;
 
@@ -165,22 +165,22 @@ public class wsSchedules : System.Web.Services.WebService {
                         String refOf = refXML.Attribute("of").Value;
                         if (refOf.ToLower().Contains("scheduledpoint"))
                         {
-                            outDoc.XPathSelectElement("//*[@of='/scheduledPoint' and @displayName='" + refXML.Attribute("displayName").Value + "']").ReplaceWith(new DradadorScheduledPoint().processDradaDorScheduledPoint(refXML));
+                            outDoc.Descendants().FirstOrDefault(x => (string)x.Attribute("of") == "/scheduledPoint" && (string)x.Attribute("displayName") == refXML.Attribute("displayName").Value).ReplaceWith(new DradadorScheduledPoint().processDradaDorScheduledPoint(refXML));
 
                         }
                         else if (refOf.ToLower().Contains("schedule"))
                         {
-                            outDoc.XPathSelectElement("//*[@of='/schedule' and @displayName='" + refXML.Attribute("displayName").Value + "']").ReplaceWith(new DradaDorSchedule().processDradaDorSchedule(refXML));
+                            outDoc.Descendants().FirstOrDefault(x => (string)x.Attribute("of") == "/schedule" && (string)x.Attribute("displayName") == refXML.Attribute("displayName").Value).ReplaceWith(new DradaDorSchedule().processDradaDorSchedule(refXML));
 
                         }
                         else if (refOf.ToLower().Contains("holiday"))
                         {
-                            outDoc.XPathSelectElement("//*[@of='/holiday' and @displayName='" + refXML.Attribute("displayName").Value + "']").ReplaceWith(new DradaDorHoliday().processDradaDorHoliday(refXML));
+                            outDoc.Descendants().FirstOrDefault(x => (string)x.Attribute("of") == "/holiday" && (string)x.Attribute("displayName") == refXML.Attribute("displayName").Value).ReplaceWith(new DradaDorHoliday().processDradaDorHoliday(refXML));
 
                         }
                         else if (refOf.ToLower().Contains("exception"))
                         {
-                            outDoc.XPathSelectElement("//*[@of='/exception' and @displayName='" + refXML.Attribute("displayName").Value + "']").ReplaceWith(new DradaDorOverride().processDradaDorOverride(refXML));
+                            outDoc.Descendants().FirstOrDefault(x => (string)x.Attribute("of") == "/exception" && (string)x.Attribute("displayName") == refXML.Attribute("displayName").Value).ReplaceWith(new DradaDorOverride().processDradaDorOverride(refXML));
 
                         }
                     }

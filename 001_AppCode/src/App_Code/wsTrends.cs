@@ -60,6 +60,8 @@ public class wsTrends : System.Web.Services.WebService
     public string getPointsInTrendsDatabase()
     {
         string error = "";
+        if (!(Session["AG_AllowTrends"] != null && Session["AG_AllowTrends"].ToString().ToLower() == "true"))
+            return "You do not have the proper credentials or your sesion has expired. To view this data please re-login or see your system administrator.";
 
         XmlDocument doc = new XmlDocument();
         doc.LoadXml("<root/>");
@@ -807,7 +809,9 @@ public class wsTrends : System.Web.Services.WebService
                                 {
                                     while (sqlDBreader.Read())
                                     {
-                                        if (oldestDB == i)
+                                        if (sqlDBreader.IsDBNull(2))
+                                            continue;
+                                        if (avgs.Count == 0)
                                         {
                                             max = sqlDBreader.GetDouble(0);
                                             min = sqlDBreader.GetDouble(1);
@@ -1214,6 +1218,10 @@ public class wsTrends : System.Web.Services.WebService
                     {
                         numVals = i - 1;
                         i = 5;
+                    }
+                    else
+                    {
+                        numVals = i;
                     }
                 }
                 catch
@@ -1931,7 +1939,7 @@ public class wsTrends : System.Web.Services.WebService
                 for (int i = 0; i < 5; i++)
                 {
                     string val = "";
-                    DateTime time = default(DateTime);
+                    DateTime time = DateTime.MaxValue;
                     string temp_qry = "";
                     //basic query
                     if (i == 0)
@@ -2491,8 +2499,9 @@ public class wsTrends : System.Web.Services.WebService
                     System.Data.SqlClient.SqlCommand command = new System.Data.SqlClient.SqlCommand();
                     command.Connection = SqlDBconn;
                     command.Parameters.Add("@id", System.Data.SqlDbType.Int).Value = id;
+                    command.Parameters.Add("@user", System.Data.SqlDbType.Int).Value = uid;
 
-                    string temp_qqury = "DELETE from TrendViews Where ID = @id";
+                    string temp_qqury = "DELETE from TrendViews Where ID = @id AND WebUser = @user";
 
                     command.CommandText = temp_qqury;
 

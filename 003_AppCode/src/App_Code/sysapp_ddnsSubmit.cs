@@ -41,7 +41,7 @@ public class sysapp_ddnsSubmit : System.Web.UI.Page
                 {
 
                     string strSQLDDNS = null;
-                    if (userIp1.StartsWith("127.0.0.1") || userIp1.StartsWith("192.168.") || userIp1.StartsWith("172.16.") || userIp1.StartsWith("10."))
+                    if (userIp1.StartsWith("127.0.0.1") || userIp1.StartsWith("192.168.") || System.Text.RegularExpressions.Regex.IsMatch(userIp1, @"^172\.(1[6-9]|2[0-9]|3[01])\.") || userIp1.StartsWith("10."))
                     {
                         strSQLDDNS = "Use DradaDor UPDATE DDNS Set EventTime = @eventTime,IpAddressPrivate = @userIp,UrlDescription1=@UrlDescription1 WHERE JobID = @JobID and CustomerID = @CustomerID";
                     }

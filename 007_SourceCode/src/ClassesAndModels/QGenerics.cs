@@ -38,6 +38,7 @@ namespace ScheduleSupport {
         /// <returns></returns>
         public DateTime nextStartDateTime(int scheduledPointID, DateTime searchStart, int checkFor, string strDradaDorDbConn) {
             compareDate = searchStart;
+            errorMessage = "";
             bool overrideFound = false;
 
             //create ref 1
@@ -86,13 +87,17 @@ namespace ScheduleSupport {
                                 }
                             }
                         }
+                        if (errorMessage.Length > 0) {
+                            return new DateTime(1974, 2, 7);
+                        }
                     }
                 }
                 catch (Exception e) {
                     errorMessage = "Error1:" + e.Message;
                     return new DateTime(1974, 2, 7);
                 }
-            return output;
+            errorMessage = "No start within " + checkFor.ToString() + " minutes";
+            return new DateTime(1974, 2, 7);
         }
 
         /// <summary>

@@ -46,6 +46,7 @@ public class wsWebUsers : System.Web.Services.WebService
                     Session["AG_AllowTrends"] = rValues["AllowTrends"].ToString();
                     Session["AG_AllowPointEdit"] = rValues["AllowPointEdit"].ToString();
                     Session["AG_AllowSchedules"] = rValues["AllowSchedules"].ToString();
+                    Session["AG_AllowOverrides"] = rValues["AllowOverrides"].ToString();
                     Session.Timeout = 60;
                     for (int i = 0; i < rValues.FieldCount; i++)
                     {
@@ -54,11 +55,13 @@ public class wsWebUsers : System.Web.Services.WebService
                         rXMLDoc.DocumentElement.AppendChild(newCol);
                     }
                 }
+                if (!rXMLDoc.DocumentElement.HasChildNodes)
+                    throw new InvalidOperationException("wrong UserName or Password");
             }
             catch (Exception err1)
             {
                 generics.LogThis(DateTime.UtcNow, "User: " + userName + " tried access user information with the wrong UserName or Password", "LogIn Page",
-                    Convert.ToInt16('0'), "InetWeb", Context.Request.UserHostAddress.ToString(), System.Configuration.ConfigurationManager.AppSettings["connInetLogs"]);
+                    Convert.ToInt16(0), "InetWeb", Context.Request.UserHostAddress.ToString(), System.Configuration.ConfigurationManager.AppSettings["connInetLogs"]);
 
                 System.Threading.Thread.Sleep(5000);
                 error = userName;
@@ -75,6 +78,7 @@ public class wsWebUsers : System.Web.Services.WebService
 
         //Go ahead and log the user into the sites since User management and password are correct
         //This is a proxy login and is keep in the cache for 60 minutes and then removed.
+        if (error == "")
         try
         {
             try
@@ -87,7 +91,7 @@ public class wsWebUsers : System.Web.Services.WebService
                 tmpEnt.UserName = userName;
                 tmpEnt.UserToken = password;
 
-                Session["ProxyName"] = "ProxyListTemp"; //Should just be a get session
+                Session["ProxyName"] = "ProxyList" + Session.SessionID; //Should just be a get session
                 System.Web.HttpContext.Current.Cache.Insert(Session["ProxyName"].ToString(), tmpEnt, null, System.Web.Caching.Cache.NoAbsoluteExpiration, TimeSpan.FromMinutes(60));
 
                 tmpEnt.LoginToSites();
@@ -143,6 +147,7 @@ public class wsWebUsers : System.Web.Services.WebService
             //Compare each one to the database
             foreach (XmlNode node in nodes)
             {
+                bool mayEditUsers = Session["AG_AllowEditUsers"] != null && Convert.ToBoolean(Session["AG_AllowEditUsers"]);
                 //Check Permissions for Editing
                 if (Session["AG_UserName"] == null || Convert.ToString(Session["AG_UserName"]) != node.SelectSingleNode("ID").InnerText.ToString())
                 {
@@ -202,7 +207,8 @@ public class wsWebUsers : System.Web.Services.WebService
                             string webUserID = node.SelectSingleNode("ID").InnerText.ToString();
                             string oldvalue = rValues.GetValue(i).ToString().ToLower();
 
-                            if ((oldvalue != newValue.ToLower()) && (columnName.ToLower() != "id"))
+                            //Without the edit-users right a user may change his own record but not his rights
+                            if ((oldvalue != newValue.ToLower()) && (columnName.ToLower() != "id") && (mayEditUsers || !(columnName == "AccessLevel" || columnName == "AuthorizedPoints" || columnName.StartsWith("Allow"))))
                             {
 
                                 //Is it a Password, encode it with SHA-256

@@ -38,7 +38,8 @@ public class DradaDorOverride
         switch (op.ToLower())
         {
             case "get":
-                this.exception = this.getOverrides(Convert.ToInt32(this.exception.XPathSelectElement("*[@name='ID']").Attribute("value").Value)).XPathSelectElement("//*[@of='/exception']");
+                XDocument got = this.getOverrides(Convert.ToInt32(this.exception.XPathSelectElement("*[@name='ID']").Attribute("value").Value));
+                this.exception = got.XPathSelectElement("//*[@of='/exception']") ?? got.Root;
                 break;
             case "change":
                 this.exception = this.changeOverride(this.exception);
@@ -47,7 +48,8 @@ public class DradaDorOverride
                 this.exception = this.addOverride(this.exception);
                 break;
             case "remove":
-                string[] stIDs = this.removeOverride(this.exception).Split(',');
+                string removed = this.removeOverride(this.exception);
+                string[] stIDs = removed.StartsWith("Error") ? new string[0] : removed.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                 if (stIDs.Length > 0)
                 {
                     this.exception.Descendants().Remove();
@@ -99,7 +101,7 @@ public class DradaDorOverride
             }
             catch (Exception ex)
             {
-                err.Add(new XAttribute("display", "Error1: " + ex.Message));
+                err = new XElement("err", new XAttribute("display", "Error1: " + ex.Message));
                 doc.Document.Root.Add(err);
             }
             try
@@ -122,7 +124,7 @@ public class DradaDorOverride
             }
             catch (Exception ex)
             {
-                err.Add(new XAttribute("display", "Error2: " + ex.Message));
+                err = new XElement("err", new XAttribute("display", "Error2: " + ex.Message));
                 doc.Document.Root.Add(err);
             }
             finally
@@ -185,7 +187,7 @@ public class DradaDorOverride
                     }
                     catch (Exception ex)
                     {
-                        err.Add(new XAttribute("display", "Error1: " + ex.Message));
+                        err = new XElement("err", new XAttribute("display", "Error1: " + ex.Message));
                         sch.Add(err);
                     }
                     finally
@@ -197,7 +199,7 @@ public class DradaDorOverride
             }
             catch (Exception ex)
             {
-                err.Add(new XAttribute("display", "Error2: " + ex.Message));
+                err = new XElement("err", new XAttribute("display", "Error2: " + ex.Message));
                 sch.Add(err);
             } 
         }
@@ -250,7 +252,7 @@ public class DradaDorOverride
                 }
                 catch (Exception ex)
                 {
-                    err.Add(new XAttribute("display", "Error1: " + ex.Message));
+                    err = new XElement("err", new XAttribute("display", "Error1: " + ex.Message));
                     sch.Add(err);
                 }
                 finally
@@ -267,7 +269,7 @@ public class DradaDorOverride
             }
             catch (Exception ex)
             {
-                err.Add(new XAttribute("display", "Error2: " + ex.Message));
+                err = new XElement("err", new XAttribute("display", "Error2: " + ex.Message));
                 sch.Add(err);
             }
         }
@@ -373,7 +375,7 @@ public class DradaDorOverride
             }
             catch (Exception ex)
             {
-                err.Add(new XAttribute("display", "Error1: " + ex.Message));
+                err = new XElement("err", new XAttribute("display", "Error1: " + ex.Message));
                 doc.Document.Root.Add(err);
             }
             try
@@ -396,7 +398,7 @@ public class DradaDorOverride
             }
             catch (Exception ex)
             {
-                err.Add(new XAttribute("display", "Error2: " + ex.Message));
+                err = new XElement("err", new XAttribute("display", "Error2: " + ex.Message));
                 doc.Document.Root.Add(err);
             }
             finally

@@ -35,6 +35,7 @@ namespace DriverComm
                 connectDone.Reset();
                 sendDone.Reset();
                 receiveDone.Reset();
+                Response = null;
 
                 if (OpenConnection(remoteEP))
                 {
@@ -49,7 +50,7 @@ namespace DriverComm
                     {
                         // Receive the driver response.
                         Receive(client);
-                        if (receiveDone.WaitOne(waitTime))   
+                        if (receiveDone.WaitOne(waitTime) && Response != null)
                         {
                             // Release the socket.
                             CloseConnection();
@@ -64,6 +65,7 @@ namespace DriverComm
             catch (Exception ex)
             {
                  ServerError?.Invoke(null, new ServerErrorEventArg { Message = ex.Message });
+                 CloseConnection();
             }
             return false;
         }
@@ -82,7 +84,8 @@ namespace DriverComm
 
                     client.BeginConnect(remoteEP,
                         new AsyncCallback(ConnectCallback), client);
-                    connectDone.WaitOne(managementWait);
+                    if (!connectDone.WaitOne(managementWait))
+                        return false;
                 }
                 return true;
             }

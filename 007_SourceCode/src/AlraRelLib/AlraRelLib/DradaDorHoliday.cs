@@ -38,7 +38,8 @@ namespace ScheduleSupport
 
                 case "get":
                     int intID = Convert.ToInt32(holiday.XPathSelectElement("*[@name='ID']").Attribute("value").Value);
-                    holiday = getHolidays(intID, strDradaDorDbConn).XPathSelectElement("//*[@of='/holiday']");
+                    XDocument got = getHolidays(intID, strDradaDorDbConn);
+                    holiday = intID < 0 ? got.Root : got.XPathSelectElement("//*[@of='/holiday']") ?? got.Root;
                     break;
 
                 case "change":
@@ -50,7 +51,8 @@ namespace ScheduleSupport
                     break;
 
                 case "remove":
-                    string[] strRemIDs = removeHoliday(holiday, strDradaDorDbConn).Split(',');
+                    string strRemoved = removeHoliday(holiday, strDradaDorDbConn);
+                    string[] strRemIDs = strRemoved.StartsWith("Error") ? new string[0] : strRemoved.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                     if (strRemIDs.Length > 0)
                     {
                         holiday.Descendants().Remove();
@@ -99,7 +101,7 @@ namespace ScheduleSupport
                 }
                 catch (Exception ex)
                 {
-                    xeErr.Add(new XAttribute("display", "Error1: " + ex.Message));
+                    xeErr = new XElement("err", new XAttribute("display", "Error1: " + ex.Message));
                     xmlHoliday.Document.Root.Add(xeErr);
                 }
 
@@ -141,7 +143,7 @@ namespace ScheduleSupport
                 }
                 catch (Exception ex)
                 {
-                    xeErr.Add(new XAttribute("display", "Error2: " + ex.Message));
+                    xeErr = new XElement("err", new XAttribute("display", "Error2: " + ex.Message));
                     xmlHoliday.Document.Root.Add(xeErr);
                 }
                 finally
@@ -199,7 +201,7 @@ namespace ScheduleSupport
                         }
                         catch (Exception ex)
                         {
-                            xeErr.Add(new XAttribute("display", "Error1: " + ex.Message));
+                            xeErr = new XElement("err", new XAttribute("display", "Error1: " + ex.Message));
                             sch.Add(xeErr);
                         }
                         finally
@@ -211,7 +213,7 @@ namespace ScheduleSupport
                 }
                 catch (Exception ex)
                 {
-                    xeErr.Add(new XAttribute("display", "Error2: " + ex.Message));
+                    xeErr = new XElement("err", new XAttribute("display", "Error2: " + ex.Message));
                     sch.Add(xeErr);
                 }
             }
@@ -255,7 +257,7 @@ namespace ScheduleSupport
                     }
                     catch (Exception ex)
                     {
-                        xeErr.Add(new XAttribute("display", "Error1: " + ex.Message));
+                        xeErr = new XElement("err", new XAttribute("display", "Error1: " + ex.Message));
                         sch.Add(xeErr);
                     }
                     finally
@@ -267,7 +269,7 @@ namespace ScheduleSupport
                 }
                 catch (Exception ex)
                 {
-                    xeErr.Add(new XAttribute("display", "Error2: " + ex.Message));
+                    xeErr = new XElement("err", new XAttribute("display", "Error2: " + ex.Message));
                     sch.Add(xeErr);
                 }
             }

@@ -33,7 +33,9 @@ namespace ScheduleSupport
             {
                 case "get":
                     {
-                        schedule = getSchedules(Convert.ToInt32(schedule.XPathSelectElement("*[@name='ID']").Attribute("value").Value), strDradaDorDbConn).XPathSelectElement("//*[@of='/schedule']");
+                        int id = Convert.ToInt32(schedule.XPathSelectElement("*[@name='ID']").Attribute("value").Value);
+                        XDocument got = getSchedules(id, strDradaDorDbConn);
+                        schedule = id < 0 ? got.Root : got.XPathSelectElement("//*[@of='/schedule']") ?? got.Root;
 
                         break;
                     }
@@ -51,7 +53,8 @@ namespace ScheduleSupport
                     }
                 case "remove":
                     {
-                        var rslt = removeSchedule(schedule, strDradaDorDbConn).Split(',');
+                        var removed = removeSchedule(schedule, strDradaDorDbConn);
+                        var rslt = removed.StartsWith("Error") ? new string[0] : removed.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                         if (rslt.Length > 0)
                         {
                             schedule.Descendants().Remove();
@@ -107,7 +110,7 @@ namespace ScheduleSupport
                 }
                 catch (Exception error)
                 {
-                    err.Add(new XAttribute("display", "Error1: " + error.Message));
+                    err = new XElement("err", new XAttribute("display", "Error1: " + error.Message));
                     output.Document.Root.Add(err);
                 }
 
@@ -166,7 +169,7 @@ namespace ScheduleSupport
                 }
                 catch (Exception error)
                 {
-                    err.Add(new XAttribute("display", "Error2: " + error.Message));
+                    err = new XElement("err", new XAttribute("display", "Error2: " + error.Message));
                     output.Document.Root.Add(err);
                 }
                 finally
@@ -224,7 +227,7 @@ namespace ScheduleSupport
                         }
                         catch (Exception error)
                         {
-                            err.Add(new XAttribute("display", "Error1: " + error.Message));
+                            err = new XElement("err", new XAttribute("display", "Error1: " + error.Message));
                             sch.Add(err);
                         }
                         finally
@@ -236,7 +239,7 @@ namespace ScheduleSupport
                 }
                 catch (Exception error)
                 {
-                    err.Add(new XAttribute("display", "Error2: " + error.Message));
+                    err = new XElement("err", new XAttribute("display", "Error2: " + error.Message));
                     sch.Add(err);
                 }
             }
@@ -280,7 +283,7 @@ namespace ScheduleSupport
                             }
                             catch (Exception error)
                             {
-                                err.Add(new XAttribute("display", "Error1: " + error.Message));
+                                err = new XElement("err", new XAttribute("display", "Error1: " + error.Message));
                                 sch.Add(err);
                             }
                             finally
@@ -293,7 +296,7 @@ namespace ScheduleSupport
                 }
                 catch (Exception error)
                 {
-                    err.Add(new XAttribute("display", "Error2: " + error.Message));
+                    err = new XElement("err", new XAttribute("display", "Error2: " + error.Message));
                     sch.Add(err);
                 }
             }

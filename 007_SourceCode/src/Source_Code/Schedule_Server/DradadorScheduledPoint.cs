@@ -32,12 +32,15 @@ namespace ScheduleSupport
             {
                 case "get":
                     {
-                        scheduledPoint = getScheduledPoints(Convert.ToInt32(scheduledPoint.XPathSelectElement("*[@name='ID']").Attribute("value").Value), strDradaDorDbConn).XPathSelectElement("//*[@of='/scheduledPoint']");
+                        XDocument got = getScheduledPoints(Convert.ToInt32(scheduledPoint.XPathSelectElement("*[@name='ID']").Attribute("value").Value), strDradaDorDbConn);
+                        scheduledPoint = got.XPathSelectElement("//*[@of='/scheduledPoint']") ?? got.Root;
                         break;
                     }
                 case "getall":
                     {
-                        scheduledPoint = getScheduledPoints(Convert.ToInt32(scheduledPoint.XPathSelectElement("*[@name='ID']").Attribute("value").Value), strDradaDorDbConn).XPathSelectElement("//*[@of='/scheduledPoint']");
+                        XDocument got = getScheduledPoints(Convert.ToInt32(scheduledPoint.XPathSelectElement("*[@name='ID']").Attribute("value").Value), strDradaDorDbConn);
+                        scheduledPoint = got.XPathSelectElement("//*[@of='/scheduledPoint']");
+                        if (scheduledPoint == null) { scheduledPoint = got.Root; break; }
                         var boolChildren = scheduledPoint.Descendants().Where(obj => obj.Name.LocalName == "bool" && obj.Attribute("value").Value != "0");
 
                         XElement scheduleChildren = new XElement("list",
@@ -112,7 +115,7 @@ namespace ScheduleSupport
                 }
                 catch (Exception error)
                 {
-                    err.Add(new XAttribute("display", "Error1: " + error.Message));
+                    err = new XElement("err", new XAttribute("display", "Error1: " + error.Message));
                     output.Document.Root.Add(err);
                 }
 
@@ -152,7 +155,7 @@ namespace ScheduleSupport
                 }
                 catch (Exception error)
                 {
-                    err.Add(new XAttribute("display", "Error2: " + error.Message));
+                    err = new XElement("err", new XAttribute("display", "Error2: " + error.Message));
                     output.Document.Root.Add(err);
                 }
                 finally
@@ -202,7 +205,7 @@ namespace ScheduleSupport
                         }
                         catch (Exception error)
                         {
-                            err.Add(new XAttribute("display", "Error1: " + error.Message));
+                            err = new XElement("err", new XAttribute("display", "Error1: " + error.Message));
                             sch.Add(err);
                         }
                         finally
@@ -214,7 +217,7 @@ namespace ScheduleSupport
                 }
                 catch (Exception error)
                 {
-                    err.Add(new XAttribute("display", "Error2: " + error.Message));
+                    err = new XElement("err", new XAttribute("display", "Error2: " + error.Message));
                     sch.Add(err);
                 }
             }

@@ -41,7 +41,8 @@ namespace ScheduleSupport
             switch (oper.ToLower())
             {
                 case "get":
-                    exception = getOverrides(Convert.ToInt32(exception.XPathSelectElement("*[@name='ID']").Attribute("value").Value), strDradaDorDbConn).XPathSelectElement("//*[@of='/exception']");
+                    XDocument got = getOverrides(Convert.ToInt32(exception.XPathSelectElement("*[@name='ID']").Attribute("value").Value), strDradaDorDbConn);
+                    exception = got.XPathSelectElement("//*[@of='/exception']") ?? got.Root;
                     break;
                 case "change":
                     changeOverride(exception, strDradaDorDbConn);
@@ -50,7 +51,8 @@ namespace ScheduleSupport
                     addOverride(exception, strDradaDorDbConn);
                     break;
                 case "remove":
-                    string[] result = removeOverride(exception, strDradaDorDbConn).Split(',');
+                    string removed = removeOverride(exception, strDradaDorDbConn);
+                    string[] result = removed.StartsWith("Error") ? new string[0] : removed.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                     if (result.Length > 0)
                     {
                         exception.Descendants().Remove();
@@ -107,7 +109,7 @@ namespace ScheduleSupport
                 }
                 catch (Exception exep)
                 {
-                    err.Add(new XAttribute("display", "Error1: "
+                    err = new XElement("err", new XAttribute("display", "Error1: "
                         + exep.Message
                         )
                     );
@@ -168,7 +170,7 @@ namespace ScheduleSupport
                 }
                 catch (Exception exep)
                 {
-                    err.Add(new XAttribute("display", "Error2: "
+                    err = new XElement("err", new XAttribute("display", "Error2: "
                         + exep.Message
                         )
                     );
@@ -233,7 +235,7 @@ namespace ScheduleSupport
                         }
                         catch (Exception exep)
                         {
-                            err.Add(new XAttribute("display", "Error1: "
+                            err = new XElement("err", new XAttribute("display", "Error1: "
                                 + exep.Message
                                 )
                             );
@@ -248,7 +250,7 @@ namespace ScheduleSupport
                 }
                 catch (Exception exep)
                 {
-                    err.Add(new XAttribute("display", "Error2: "
+                    err = new XElement("err", new XAttribute("display", "Error2: "
                         + exep.Message
                         )
                     );
@@ -310,7 +312,7 @@ namespace ScheduleSupport
                         }
                         catch (Exception exep)
                         {
-                            err.Add(new XAttribute("display", "Error1: "
+                            err = new XElement("err", new XAttribute("display", "Error1: "
                                 + exep.Message
                                 )
                             );
@@ -331,7 +333,7 @@ namespace ScheduleSupport
 
                 catch (Exception exep)
                 {
-                    err.Add(new XAttribute("display", "Error2: "
+                    err = new XElement("err", new XAttribute("display", "Error2: "
                         + exep.Message
                         )
                     );
@@ -439,7 +441,7 @@ namespace ScheduleSupport
                 }
                 catch (Exception exep)
                 {
-                    err.Add(new XAttribute("display", "Error1: "
+                    err = new XElement("err", new XAttribute("display", "Error1: "
                         + exep.Message
                         )
                     );
@@ -500,7 +502,7 @@ namespace ScheduleSupport
                 }
                 catch (Exception exep)
                 {
-                    err.Add(new XAttribute("display", "Error2: "
+                    err = new XElement("err", new XAttribute("display", "Error2: "
                         + exep.Message
                         )
                     );

@@ -149,7 +149,7 @@ public sealed class UNIT_SYMBOL
     public static readonly UNIT_SYMBOL KILO_WATTS            = new UNIT_SYMBOL( 22, " kW", " kW");
     public static readonly UNIT_SYMBOL LENGTH_M_FEET         = new UNIT_SYMBOL( 23, " m", " '");
     public static readonly UNIT_SYMBOL LENGTH_KILO_MILES     = new UNIT_SYMBOL( 24, " km", " mile");
-    public static readonly UNIT_SYMBOL VELOCITY              = new UNIT_SYMBOL( 25, " l/s", " FPM");
+    public static readonly UNIT_SYMBOL VELOCITY              = new UNIT_SYMBOL( 25, " m/s", " FPM");
     public static readonly UNIT_SYMBOL PRESSURE_HIGH         = new UNIT_SYMBOL( 26, " KPA", " PSI");
     public static readonly UNIT_SYMBOL TIME_SEC              = new UNIT_SYMBOL( 27, " Sec(s)", " Sec(s)");
     public static readonly UNIT_SYMBOL TIME_MIN              = new UNIT_SYMBOL( 28, " Min(s)", " Min(s)");

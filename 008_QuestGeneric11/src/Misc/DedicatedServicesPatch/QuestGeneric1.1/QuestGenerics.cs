@@ -753,7 +753,7 @@ namespace QuestGenerics
                 }
                 catch (Exception ex) { temp = ex.Message; }
             }
-            return pointsToReturn.TrimEnd(',').Split(',');
+            return pointsToReturn.TrimEnd(',').Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
         }
 
         private bool timeForTrends(out string[] activeSchedules) //returns a boolean only, updating the schedule ID's via activeSchedules
