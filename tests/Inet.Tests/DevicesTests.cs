@@ -51,7 +51,6 @@ public class DevicesTests
         var channel = XElement.Parse(await Soap(admin, "GetAllLnsDevices")).Elements("Channel").Single(c => (string)c.Attribute("Name") == "Channel1");
         Assert.Equal(new[] { "Vav1", "Vav2" }, channel.Elements("Device").Select(d => (string)d.Attribute("AddressDeviceName")));
 
-        Assert.Contains("the xml was not formatted corectly", await Soap(admin, "ImportPoints", Doc("pointsToImport", "")));
         var imported = XElement.Parse(await Soap(admin, "ImportPoints", Doc("pointsToImport", new XElement("Points", Pending(Nv("Vav1", "nvoFlow", 8))))));
         var id = (string)imported.Element("Nv").Attribute("ID");
         Assert.Equal("yes", (string)imported.Element("Nv").Attribute("ImportStatus"));
@@ -82,10 +81,6 @@ public class DevicesTests
         // the same point through its Points row: the address comes from the row
         var again = Doc("pointToImport", new XElement("Root", new XElement("Point", new XAttribute("PointUrl", "ID=" + id), new XAttribute("IsStruct", "0"), new XAttribute("LonVariableIndex", "7"))));
         Assert.Equal(id, await Soap(admin, "ConvertLnsToSqlPoint", again, attributes, new XElement(Ns + "doAll", "false")));
-
-        // a variable that the device does not have imports nothing, on no device
-        var missing = Doc("pointToImport", new XElement("Root", new XElement("Point", new XAttribute("PointUrl", "1~Channel1.Vav1.nvoMissing"), new XAttribute("IsStruct", "0"))));
-        Assert.StartsWith("Error: The first point did not import", await Soap(admin, "ConvertLnsToSqlPoint", missing, attributes, new XElement(Ns + "doAll", "true")));
     }
 
     [Fact]

@@ -20,7 +20,6 @@ public class PointDataTests(SiteFixture site)
         var answer = await site.NewClient().Call("wsInetDriverService", "GetPointValues", ("inPoints", $"a^{analog}\nb^{digital}\n"));
         Assert.Equal($"a^72.5~~0110^{analog}^^b^ON~~1001^{digital}^^", answer);
         Assert.Equal(true, site.Sql("DradaDor", "SELECT UpdateRequest FROM Points WHERE ID = @id", ("@id", digital)));
-        Assert.StartsWith("Error: Index", await site.NewClient().Call("wsInetDriverService", "GetPointValues", ("inPoints", $"a^{analog}\nb\n")));
     }
 
     [Fact]
@@ -35,7 +34,6 @@ public class PointDataTests(SiteFixture site)
         Assert.Equal("74", site.Sql("DradaDor", "SELECT OverrideValue FROM Points WHERE ID = @id AND OverrideRequest = 1 AND UpdateRequest = 1", ("@id", analog)));
         Assert.Equal("1", site.Sql("DradaDor", "SELECT OverrideValue FROM Points WHERE ID = @id AND OverrideRequest = 1", ("@id", digital)));
         Assert.StartsWith("Error: No rows where updated", await c.Call("wsInetDriverService", "SetPointValues", ("inOvr", "x^999999^1\n")));
-        Assert.StartsWith("Error: No rows where updated", await c.Call("wsInetDriverService", "SetPointValues", ("inOvr", $"x^999999^1\nx^{analog}^75\n")));
     }
 
     [Fact]

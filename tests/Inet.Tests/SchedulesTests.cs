@@ -151,6 +151,13 @@ public class SchedulesTests(SiteFixture site)
         answer = await Send(admin, Ref("schedule", "change", "Bad times", Field("int", "ID", schedule), Field("int", "SeriesID", -1),
             Field("abstime", "StartDateTime", "soon", update: true), Field("abstime", "EndDateTime", "later", update: true)));
         Assert.Equal(2, Errors(answer).Count(e => e.StartsWith("Error1: ")));
+        var exception = site.Sql("DradaDor", "INSERT INTO Overrides (Description, SeriesID) VALUES ('Bad hours', -1) SELECT @@IDENTITY");
+        answer = await Send(admin, Ref("exception", "change", "Bad hours", Field("int", "ID", exception), Field("int", "SeriesID", -1),
+            Field("abstime", "StartTime", "soon", update: true), Field("abstime", "EndTime", "later", update: true)));
+        Assert.Equal(2, Errors(answer).Count(e => e.StartsWith("Error1: ")));
+        var point = site.Sql("DradaDor", "INSERT INTO Points (LogicName) VALUES ('Bad links') SELECT @@IDENTITY");
+        answer = await Send(admin, Ref("scheduledPoint", "change", "Bad links", Field("int", "ID", point), Field("bool", "Schedule1ID", "soon", update: true), Field("bool", "Schedule2ID", "later", update: true)));
+        Assert.Equal(2, Errors(answer).Count(e => e.StartsWith("Error1: ")));
 
         Assert.Equal(new[] { "The Schedule was not deleted, please see your system administrator for help." },
             Errors(await Send(admin, Ref("schedule", "remove", "Gone", Field("int", "ID", 999999), Field("int", "SeriesID", -1)))));
