@@ -243,6 +243,7 @@ public class wsObix : System.Web.Services.WebService
             {
                 sAfail += connE.ToString();
                 util.ws("Error insertPointIntoSQL1: " + connE.ToString(), true, System.Reflection.MethodBase.GetCurrentMethod().ReflectedType.Name);
+                return sAfail;
             }
             SqlCommand dbCmd = new SqlCommand();
             dbCmd.Connection = dbConn;
