@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Inet.Tests;
 
-/// <summary>The Schedule Server program (007) run as a process against the site's SQL Server stand-in.</summary>
+/// <summary>The Schedule Server program (ScheduleSupport) run as a process against the site's SQL Server stand-in.</summary>
 [Collection("site")]
 public class ScheduleServerTests(SiteFixture site)
 {
@@ -40,7 +40,7 @@ public class ScheduleServerTests(SiteFixture site)
         site.Sql("DradaDor", "INSERT INTO Points (LogicName, EnableScheduling, Schedule1ID) VALUES ('Boiler A', 'True', @s)", ("@s", early));
         site.Sql("DradaDor", "INSERT INTO Points (LogicName, EnableScheduling, Schedule1ID, Schedule2ID) VALUES ('Boiler B', 'True', @s, @h)", ("@s", early), ("@h", closed));
 
-        var lines = RunProgram(site.SqlPort, "007_SourceCode/bin/Debug/net48", "ScheduleServer.exe", "2880").Split('\n', StringSplitOptions.RemoveEmptyEntries);
+        var lines = RunProgram(site.SqlPort, "ScheduleSupport/bin/Debug/net48", "ScheduleServer.exe", "2880").Split('\n', StringSplitOptions.RemoveEmptyEntries);
         var start = tomorrow.AddHours(3).ToString("M/d/yyyy h:mm:ss tt", CultureInfo.InvariantCulture);
         Assert.EndsWith("\tBoiler A\t" + start, Assert.Single(lines, l => l.Contains("Boiler A")));
         Assert.EndsWith("\tBoiler B\tNo start within 2880 minutes", Assert.Single(lines, l => l.Contains("Boiler B")));
