@@ -23,7 +23,7 @@ public sealed class QuestFixture : IDisposable
 
     public object Sql(string database, string sql, params (string, object)[] args) => SiteFixture.Sql(1433, database, sql, args);
 
-    public string Run(params string[] args) => ScheduleServerTests.RunProgram(1433, "008_QuestGeneric11/bin/Debug/net48", "QuestHost.exe", args).Trim();
+    public string Run(params string[] args) => ScheduleServerTests.RunProgram(1433, "QuestGenerics/bin/Debug/net48", "QuestHost.exe", args).Trim();
 
     public void Dispose()
     {
@@ -33,7 +33,7 @@ public sealed class QuestFixture : IDisposable
     }
 }
 
-/// <summary>The Quest dedicated-services patch (008) run through its host program.</summary>
+/// <summary>The Quest dedicated-services patch (QuestGenerics) run through its host program.</summary>
 public class QuestTests : IClassFixture<QuestFixture>
 {
     readonly QuestFixture quest;
