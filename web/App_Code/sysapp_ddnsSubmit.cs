@@ -19,29 +19,29 @@ public class sysapp_ddnsSubmit : System.Web.UI.Page
         string _jobid = "";
         string _siteDescription = "";
         QGenerics.qGenerics _myHelpers = new QGenerics.qGenerics();
-        string userHost1 = "";
-        string userIp1 = "";
+        string userHost = "";
+        string userIp = "";
 
         _custid = Request.Params["CustID"];
         _jobid = Request.Params["JobID"];
         _siteDescription = Request.Params["SiteName"];
-        userIp1 = Request.UserHostAddress;
+        userIp = Request.UserHostAddress;
 
-        userHost1 = Request.UserHostName;
+        userHost = Request.UserHostName;
 
 
         if ((_custid != null && _jobid != null))
         {
 
-            int _rowT = 0;
+            int _rowsUpdated = 0;
             using (SqlConnection conn = new SqlConnection(System.Configuration.ConfigurationManager.AppSettings["connDradaDor"]))
             {
-                SqlCommand cmdTitle = null;
+                SqlCommand cmdDdns = null;
                 try
                 {
 
                     string strSQLDDNS = null;
-                    if (userIp1.StartsWith("127.0.0.1") || userIp1.StartsWith("192.168.") || System.Text.RegularExpressions.Regex.IsMatch(userIp1, @"^172\.(1[6-9]|2[0-9]|3[01])\.") || userIp1.StartsWith("10."))
+                    if (userIp.StartsWith("127.0.0.1") || userIp.StartsWith("192.168.") || System.Text.RegularExpressions.Regex.IsMatch(userIp, @"^172\.(1[6-9]|2[0-9]|3[01])\.") || userIp.StartsWith("10."))
                     {
                         strSQLDDNS = "Use DradaDor UPDATE DDNS Set EventTime = @eventTime,IpAddressPrivate = @userIp,UrlDescription1=@UrlDescription1 WHERE JobID = @JobID and CustomerID = @CustomerID";
                     }
@@ -50,34 +50,34 @@ public class sysapp_ddnsSubmit : System.Web.UI.Page
                         strSQLDDNS = "Use DradaDor UPDATE DDNS Set EventTime = @eventTime,IpAddressPublic = @userIp,UrlDescription1=@UrlDescription1 WHERE JobID = @JobID and CustomerID = @CustomerID";
                     }
                     String dtNow = DateTime.UtcNow.ToString("M/d/yyyy hh:mm tt");
-                    cmdTitle = new SqlCommand(strSQLDDNS, conn);
-                    cmdTitle.Parameters.Clear();
-                    cmdTitle.Parameters.Add(new SqlParameter("@JobID", _jobid));
-                    cmdTitle.Parameters.Add(new SqlParameter("@CustomerID", _custid));
-                    cmdTitle.Parameters.Add(new SqlParameter("@UrlDescription1", _siteDescription));
-                    cmdTitle.Parameters.Add(new SqlParameter("@userIp", userIp1));
-                    cmdTitle.Parameters.Add(new SqlParameter("@eventTime", dtNow));
+                    cmdDdns = new SqlCommand(strSQLDDNS, conn);
+                    cmdDdns.Parameters.Clear();
+                    cmdDdns.Parameters.Add(new SqlParameter("@JobID", _jobid));
+                    cmdDdns.Parameters.Add(new SqlParameter("@CustomerID", _custid));
+                    cmdDdns.Parameters.Add(new SqlParameter("@UrlDescription1", _siteDescription));
+                    cmdDdns.Parameters.Add(new SqlParameter("@userIp", userIp));
+                    cmdDdns.Parameters.Add(new SqlParameter("@eventTime", dtNow));
                     conn.Open();
-                    _rowT = cmdTitle.ExecuteNonQuery();
+                    _rowsUpdated = cmdDdns.ExecuteNonQuery();
                 }
                 catch 
                 {
                 }
                 finally
                 {
-                    cmdTitle.Dispose();
+                    cmdDdns.Dispose();
                     if (conn.State != ConnectionState.Closed) { conn.Close(); }
                     conn.Dispose();
                 }
 
             }
 
-            Response.Write(_rowT + "okIP:" + userIp1);
+            Response.Write(_rowsUpdated + "okIP:" + userIp);
 
         }//IF cust jobid
         else
         {
-            Response.Write("IP:" + userIp1);
+            Response.Write("IP:" + userIp);
         }
     }//page load
 
