@@ -263,8 +263,8 @@ namespace DriverComm
         private static byte[] MakeHeader(int dataLength, byte cmd, DriverTypes type)
         {
             List<byte> header = new List<byte>();
-            byte obv = 0x80;
-            header.Add((byte)(obv | (byte)type));
+            byte headerFlag = 0x80;
+            header.Add((byte)(headerFlag | (byte)type));
             if (dataLength < 126)
             {
                 header.Add(Convert.ToByte(dataLength));
