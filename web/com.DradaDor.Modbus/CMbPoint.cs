@@ -115,8 +115,7 @@ namespace com.DradaDor.Modbus
         {
             get { return readFunction; }
             set { readFunction = value;   
-                string t = value.ToString();
-                obxMbPoint.Element("obj").Element("pointStructure").Element("GatStr4").Value = t + "," + this.readParams; }
+                obxMbPoint.Element("obj").Element("pointStructure").Element("GatStr4").Value = value + "," + this.readParams; }
         }
 
         private string readParams = "0,0";
