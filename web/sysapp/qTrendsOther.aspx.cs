@@ -279,12 +279,12 @@ public partial class QTrendsOther : System.Web.UI.Page
         }
 
         string strStartDateRange;
-        string strStringfinishDateRange;
+        string strFinishDateRange;
 
         string strSQL;
 
-        strStartDateRange = this.calStart.SelectedDate.Month.ToString() + "/" + this.calStart.SelectedDate.Day.ToString() + "/" + this.calStart.SelectedDate.Year.ToString() + " " + this.lstStartHour.SelectedValue.ToString();
-        strStringfinishDateRange = this.calEnd.SelectedDate.Month.ToString() + "/" + this.calEnd.SelectedDate.Day.ToString() + "/" + this.calEnd.SelectedDate.Year.ToString() + " " + this.lstEndHour.SelectedValue.ToString();
+        strStartDateRange = this.calStart.SelectedDate.Month.ToString() + "/" + this.calStart.SelectedDate.Day.ToString() + "/" + this.calStart.SelectedDate.Year.ToString() + " " + this.lstStartHour.SelectedValue;
+        strFinishDateRange = this.calEnd.SelectedDate.Month.ToString() + "/" + this.calEnd.SelectedDate.Day.ToString() + "/" + this.calEnd.SelectedDate.Year.ToString() + " " + this.lstEndHour.SelectedValue;
 
         double timeOffset;
         double.TryParse(this.txtTimeOffset.Text, out timeOffset);
@@ -299,7 +299,7 @@ public partial class QTrendsOther : System.Web.UI.Page
             if (myItem.Selected)
             {
                 strSQL = strSQL + "PointID = @Point" + pointValues.Count.ToString() + ") or (";
-                pointValues.Add(myItem.Value.ToString());
+                pointValues.Add(myItem.Value);
 
             }
 
@@ -318,25 +318,23 @@ public partial class QTrendsOther : System.Web.UI.Page
         SqlDataAdapter myDataAdapter = new SqlDataAdapter(strSQL, strConnArchived );
         myDataAdapter.SelectCommand.Parameters.AddWithValue("@TimeOffset", timeOffset);
         myDataAdapter.SelectCommand.Parameters.AddWithValue("@StartDate", strStartDateRange);
-        myDataAdapter.SelectCommand.Parameters.AddWithValue("@EndDate", strStringfinishDateRange);
+        myDataAdapter.SelectCommand.Parameters.AddWithValue("@EndDate", strFinishDateRange);
         for (int pointIndex = 0; pointIndex < pointValues.Count; pointIndex++)
         {
             myDataAdapter.SelectCommand.Parameters.AddWithValue("@Point" + pointIndex.ToString(), pointValues[pointIndex]);
         }
-        DataSet myDataSet1 = new DataSet();
+        DataSet myDataSet = new DataSet();
 
         try
         {
-            myDataAdapter.Fill(myDataSet1, "Trends");
-
-            int intCount = myDataSet1.Tables["Trends"].Rows.Count;
+            myDataAdapter.Fill(myDataSet, "Trends");
         }
         catch (Exception ex)
         {
             this.txtStatus.Text = "\nError in DB access: " + ex.ToString();
         }
 
-        GridView1.DataSource = myDataSet1;
+        GridView1.DataSource = myDataSet;
         GridView1.DataMember = "Trends";
         try
         {
@@ -373,7 +371,7 @@ public partial class QTrendsOther : System.Web.UI.Page
         QGenerics.qGenerics myGenerics;
         myGenerics = new QGenerics.qGenerics();
 
-        myGenerics.LogThis(System.DateTime.UtcNow, takenBy + " reviewed Trend Data", "Trends", Convert.ToInt16(takenByID),"InetWeb", Request.UserHostAddress.ToString(), strConnInetLogs);
+        myGenerics.LogThis(System.DateTime.UtcNow, takenBy + " reviewed Trend Data", "Trends", Convert.ToInt16(takenByID),"InetWeb", Request.UserHostAddress, strConnInetLogs);
  
     }
 }
