@@ -670,7 +670,7 @@ namespace QuestGenerics
             }
         }
 
-        private string[] FilterTrendPointsReadyForUpdate(string[] p) //filters to select only points ready for trend update
+        private string[] FilterTrendPointsReadyForUpdate(string[] pointIds) //filters to select only points ready for trend update
         {
             string temp = "";
             string pointsToReturn = "";
@@ -734,21 +734,21 @@ namespace QuestGenerics
 
             //compare the last log with the trend interval; for a point to be added, the time elapsed since last point sample 
             //should be larger than the trending interval for this schedule
-            foreach (string s in p)
+            foreach (string pointId in pointIds)
             {
-                string l = addMinutesBackForLog(s);
-                string[] x = l.Split('^');
-                int z = 0;
+                string lastLog = addMinutesBackForLog(pointId);
+                string[] logFields = lastLog.Split('^');
+                int minutesBack = 0;
                 try
                 {
-                    z = Convert.ToInt32(x[1]);
+                    minutesBack = Convert.ToInt32(logFields[1]);
                 }
                 catch (Exception ex) { temp = ex.Message; }
                 try
                 {
-                    if (trendInterval < z)
+                    if (trendInterval < minutesBack)
                     {
-                        pointsToReturn = pointsToReturn + x[0] + "^" + x[1] + ",";
+                        pointsToReturn = pointsToReturn + logFields[0] + "^" + logFields[1] + ",";
                     }
                 }
                 catch (Exception ex) { temp = ex.Message; }
