@@ -162,7 +162,7 @@ public class DradaDorSchedule {
                         conn.Open(); cmd.ExecuteNonQuery();
                         qGenerics log = new qGenerics();
                         //-- Log this:
-                        log.LogThis(DateTime.UtcNow, "User: " + new UserInfo().userName + " changed Schedule: " + idExpression + " Col: " + colName + " To:" + newValue, "Schedule Editor", (int)Convert.ToInt16(new UserInfo().userId), "InetWeb", new UserInfo().ipAddress, ConfigurationManager.AppSettings["connInetLogs"]);
+                        log.LogThis(DateTime.UtcNow, "User: " + new UserInfo().userName + " changed Schedule: " + idExpression + " Col: " + colName + " To:" + newValue, "Schedule Editor", Convert.ToInt16(new UserInfo().userId), "InetWeb", new UserInfo().ipAddress, ConfigurationManager.AppSettings["connInetLogs"]);
                         node.Attribute("update").Value = "false";
                         sch.XPathSelectElement("//*[@name='" + colName + "']").ReplaceWith(node);
                     }
@@ -208,7 +208,7 @@ public class DradaDorSchedule {
                     addRes = myReader.GetValue(0).ToString();
                     qGenerics log = new qGenerics();
                     //-- Log this:
-                    log.LogThis(DateTime.UtcNow, "User: " + new UserInfo().userName + " added Schedule: " + addRes, "Schedule Editor", (int)Convert.ToInt16(new UserInfo().userId), "InetWeb", new UserInfo().ipAddress, ConfigurationManager.AppSettings["connInetLogs"]);
+                    log.LogThis(DateTime.UtcNow, "User: " + new UserInfo().userName + " added Schedule: " + addRes, "Schedule Editor", Convert.ToInt16(new UserInfo().userId), "InetWeb", new UserInfo().ipAddress, ConfigurationManager.AppSettings["connInetLogs"]);
                     sch.XPathSelectElement("//*[@name='ID']").Attribute("value").Value = addRes;
                 }
                 catch (Exception ex) { xError = new XElement("err", new XAttribute("display", "Error1: " + ex.Message)); sch.Add(xError); }
@@ -246,7 +246,7 @@ public class DradaDorSchedule {
                             retVal = retVal + myReader.GetValue(0).ToString() + ",";
                             qGenerics log = new qGenerics();
                             //-- Log this:
-                            log.LogThis(DateTime.UtcNow, "User: " + new UserInfo().userName + " removed Schedule: " + myReader.GetValue(0).ToString(), "Schedule Editor", (int)Convert.ToInt16(new UserInfo().userId), "InetWeb", new UserInfo().ipAddress, ConfigurationManager.AppSettings["connInetLogs"]);
+                            log.LogThis(DateTime.UtcNow, "User: " + new UserInfo().userName + " removed Schedule: " + myReader.GetValue(0).ToString(), "Schedule Editor", Convert.ToInt16(new UserInfo().userId), "InetWeb", new UserInfo().ipAddress, ConfigurationManager.AppSettings["connInetLogs"]);
                         }
                     }
                     retVal = retVal.TrimEnd(',');

@@ -153,7 +153,7 @@ public class DradadorScheduledPoint {
                         cmd.ExecuteNonQuery();
                         qGenerics log = new qGenerics();
                         //-- Log this:
-                        log.LogThis(DateTime.UtcNow, "User: " + new UserInfo().userName + " changed Point: " + idExpression + " Col: " + colName + " To:" + newValue, "Schedule Editor", (int)Convert.ToInt16(new UserInfo().userId), "InetWeb", new UserInfo().ipAddress, ConfigurationManager.AppSettings["connInetLogs"]);
+                        log.LogThis(DateTime.UtcNow, "User: " + new UserInfo().userName + " changed Point: " + idExpression + " Col: " + colName + " To:" + newValue, "Schedule Editor", Convert.ToInt16(new UserInfo().userId), "InetWeb", new UserInfo().ipAddress, ConfigurationManager.AppSettings["connInetLogs"]);
                         node.Attribute("update").Value = "false";
                         sch.XPathSelectElement("//*[@name='" + colName + "']").ReplaceWith(node);
                     }

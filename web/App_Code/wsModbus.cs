@@ -262,7 +262,7 @@ public class wsModbus : System.Web.Services.WebService
                         const int OPERATION_TIMEOUT = 100;     //operation time-out in milliseconds
 
                         byte[] encrypted = new byte[0];
-                        byte[] clearText = new byte[] { (byte)1 };
+                        byte[] clearText = new byte[] { 1 };
 
                         BACnetEncryption.EncryptPacket(ref encrypted, clearText, 0, clearText.Length,
                                                        clsDriverComm.KeyId);

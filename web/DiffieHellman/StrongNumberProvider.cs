@@ -26,8 +26,8 @@ namespace DiffieHellman
 
         public float NextSingle()
         {
-            float nint = (float)NextUInt32();
-            float nmax = (float)UInt32.MaxValue;
+            float nint = NextUInt32();
+            float nmax = UInt32.MaxValue;
 
             return (nint / nmax);
         }
