@@ -102,15 +102,15 @@ public class DradaDorHoliday
         XDocument outDoc = new XDocument();
         XElement err = new XElement("err");
         outDoc = XDocument.Parse("<obj href='http://inetsupevisor/schedule'/>");
-        using (SqlConnection connSQLHide = new SqlConnection())
+        using (SqlConnection connSQL = new SqlConnection())
         {
-            connSQLHide.ConnectionString = ConfigurationManager.AppSettings["connInetSchedules"];
-            SqlCommand commSQLHide = new SqlCommand(sqlline, connSQLHide);
+            connSQL.ConnectionString = ConfigurationManager.AppSettings["connInetSchedules"];
+            SqlCommand commSQL = new SqlCommand(sqlline, connSQL);
 
             try
             {
-                connSQLHide.Open();
-                SQLreader = commSQLHide.ExecuteReader();
+                connSQL.Open();
+                SQLreader = commSQL.ExecuteReader();
             }
             catch (Exception e)
             {
@@ -163,8 +163,8 @@ public class DradaDorHoliday
                     {
                         SQLreader.Dispose();
                     }
-                    commSQLHide.Dispose();
-                    connSQLHide.Dispose();
+                    commSQL.Dispose();
+                    connSQL.Dispose();
                 }
                 catch
                 {
@@ -179,7 +179,7 @@ public class DradaDorHoliday
     public XElement changeHoliday(XElement sch)
     {
         XElement err = new XElement("err");
-        using (SqlConnection connSQLHide = new SqlConnection())
+        using (SqlConnection connSQL = new SqlConnection())
         {
             try
             {
@@ -202,15 +202,15 @@ public class DradaDorHoliday
                         sqlline += "SeriesID = " + seriesID.ToString();
                     }
 
-                    connSQLHide.ConnectionString = ConfigurationManager.AppSettings["connInetSchedules"];
-                    SqlCommand commSQLHide = new SqlCommand(sqlline, connSQLHide);
-                    commSQLHide.Parameters.AddWithValue("@value", changeVal);
-                    commSQLHide.Parameters.AddWithValue("@id", id);
+                    connSQL.ConnectionString = ConfigurationManager.AppSettings["connInetSchedules"];
+                    SqlCommand commSQL = new SqlCommand(sqlline, connSQL);
+                    commSQL.Parameters.AddWithValue("@value", changeVal);
+                    commSQL.Parameters.AddWithValue("@id", id);
 
                     try
                     {
-                        connSQLHide.Open();
-                        commSQLHide.ExecuteNonQuery();
+                        connSQL.Open();
+                        commSQL.ExecuteNonQuery();
                         QGenerics.qGenerics s = new QGenerics.qGenerics();
                         s.LogThis(DateTime.UtcNow, "User: " + (new UserInfo()).userName + " changed Holiday: " + id + " Col: " + changeCol + " To:" + changeVal, "Schedule Editor", Convert.ToInt16((new UserInfo()).userId), "InetWeb", (new UserInfo()).ipAddress, ConfigurationManager.AppSettings["connInetLogs"]);
 
@@ -227,8 +227,8 @@ public class DradaDorHoliday
                     }
                     finally
                     {
-                        connSQLHide.Dispose();
-                        commSQLHide.Dispose();
+                        connSQL.Dispose();
+                        commSQL.Dispose();
 
                     }
 
@@ -248,7 +248,7 @@ public class DradaDorHoliday
     public XElement addHoliday(XElement sch)
     {
         XElement err = new XElement("err");
-        using (SqlConnection connSQLHide = new SqlConnection())
+        using (SqlConnection connSQL = new SqlConnection())
         {
             try
             {
@@ -269,17 +269,17 @@ public class DradaDorHoliday
 
                 sqlline = sqlline.Replace(",)", ")");
 
-                connSQLHide.ConnectionString = ConfigurationManager.AppSettings["connInetSchedules"];
-                SqlCommand commSQLHide = new SqlCommand(sqlline, connSQLHide);
+                connSQL.ConnectionString = ConfigurationManager.AppSettings["connInetSchedules"];
+                SqlCommand commSQL = new SqlCommand(sqlline, connSQL);
                 for (int p = 0; p < addValues.Count; p++)
                 {
-                    commSQLHide.Parameters.AddWithValue("@p" + p.ToString(), addValues[p]);
+                    commSQL.Parameters.AddWithValue("@p" + p.ToString(), addValues[p]);
                 }
                 SqlDataReader SQLreader = null;
                 try
                 {
-                    connSQLHide.Open();
-                    SQLreader = commSQLHide.ExecuteReader();
+                    connSQL.Open();
+                    SQLreader = commSQL.ExecuteReader();
                     SQLreader.Read();
                     id = SQLreader.GetValue(0).ToString();
 
@@ -301,8 +301,8 @@ public class DradaDorHoliday
                 }
                 finally
                 {
-                    connSQLHide.Dispose();
-                    commSQLHide.Dispose();
+                    connSQL.Dispose();
+                    commSQL.Dispose();
                 }
 
 
@@ -325,7 +325,7 @@ public class DradaDorHoliday
         String returnString = "";
 
 
-        using (SqlConnection connSQLHide = new SqlConnection())
+        using (SqlConnection connSQL = new SqlConnection())
         {
             try
             {
@@ -343,14 +343,14 @@ public class DradaDorHoliday
                     sqlline += "SeriesID = " + seriesID.ToString();
                 }
 
-                connSQLHide.ConnectionString = ConfigurationManager.AppSettings["connInetSchedules"];
-                SqlCommand commSQLHide = new SqlCommand(sqlline, connSQLHide);
-                commSQLHide.Parameters.AddWithValue("@id", id);
+                connSQL.ConnectionString = ConfigurationManager.AppSettings["connInetSchedules"];
+                SqlCommand commSQL = new SqlCommand(sqlline, connSQL);
+                commSQL.Parameters.AddWithValue("@id", id);
                 SqlDataReader SQLreader = null;
                 try
                 {
-                    connSQLHide.Open();
-                    SQLreader = commSQLHide.ExecuteReader();
+                    connSQL.Open();
+                    SQLreader = commSQL.ExecuteReader();
                     if (SQLreader.HasRows)
                     {
 
@@ -378,9 +378,9 @@ public class DradaDorHoliday
                         SQLreader.Close();
                         SQLreader.Dispose();
                     }
-                    connSQLHide.Close();
-                    connSQLHide.Dispose();
-                    commSQLHide.Dispose();
+                    connSQL.Close();
+                    connSQL.Dispose();
+                    commSQL.Dispose();
 
                 }
             }

@@ -219,10 +219,10 @@ public class DradaDorOverride
                 // add the users id into the Userid attribute here.
                 sch.XPathSelectElement("//*[@name='UserID']").Attribute("value").Value = new UserInfo().userId;
 
-                IEnumerable<XElement> atteributes = sch.Descendants().Where(obj => obj.Attribute("name").Value != "ID");
+                IEnumerable<XElement> attributes = sch.Descendants().Where(obj => obj.Attribute("name").Value != "ID");
 
                 List<string> values = new List<string>();
-                foreach (XElement a in atteributes)
+                foreach (XElement a in attributes)
                 {
                     SQLstr = SQLstr.Replace("Overrides(", "Overrides([" + a.Attribute("name").Value.Replace("]", "]]") + "],");
                     SQLstr = SQLstr.Replace("VALUES(", "VALUES(@p" + values.Count.ToString() + ",");

@@ -20,15 +20,15 @@ public class clsSHA256
         return computeHash(data, true, true, maxChar);
     }
 
-    private static string computeHash(string data, bool toLowwer, bool stripDash, int maxChars = 0)
+    private static string computeHash(string data, bool toLower, bool stripDash, int maxChars = 0)
     {
         if (string.IsNullOrEmpty(data)) { return string.Empty; }
         try
         {
             System.Security.Cryptography.SHA256 s = new System.Security.Cryptography.SHA256CryptoServiceProvider();
-            if (toLowwer) { data = data.ToLower(); }
+            if (toLower) { data = data.ToLower(); }
             var toret = System.BitConverter.ToString(s.ComputeHash(System.Text.Encoding.ASCII.GetBytes(data)));
-            if (toLowwer) { toret = toret.ToLower(); }
+            if (toLower) { toret = toret.ToLower(); }
             if (stripDash) { toret = toret.Replace("-", ""); }
             if (maxChars > 0 && toret.Length > maxChars)
             {

@@ -82,8 +82,8 @@ public class wsInetDriverService : System.Web.Services.WebService
 
                         string outPoints = myReader.GetValue(6).ToString() + "~~";  //PointValue
                         int feed = 10;  //10 is the maximum allowable minutes the data update time can be from now before feed indicator is triggered;
-                        DateTime T = myReader.GetDateTime(1);   //DateTime stamp for the point
-                        System.TimeSpan tsp = System.DateTime.Now.ToUniversalTime().Subtract(T);
+                        DateTime pointTime = myReader.GetDateTime(1);   //DateTime stamp for the point
+                        System.TimeSpan tsp = System.DateTime.Now.ToUniversalTime().Subtract(pointTime);
 
                         if (tsp.TotalMinutes > feed)
                             outPoints += "1";   //Point is in alarm
@@ -195,11 +195,11 @@ public class wsInetDriverService : System.Web.Services.WebService
         util = new qGenerics();
         XElement XMLRes = new XElement("root"); // put all the elements here
         int errorCount = 0;
-        string ssqls = "SELECT top 350 ID, PointValue, TimeStamp, LogicName, PointID FROM Trends WHERE ID > " + lastSampleId;
+        string sqlQuery = "SELECT top 350 ID, PointValue, TimeStamp, LogicName, PointID FROM Trends WHERE ID > " + lastSampleId;
 
         using (SqlConnection myConnection = new System.Data.SqlClient.SqlConnection(ConfigurationManager.AppSettings["connInetTrends0"]))
         {
-            SqlCommand myCommand = new SqlCommand(ssqls, myConnection);
+            SqlCommand myCommand = new SqlCommand(sqlQuery, myConnection);
             SqlDataReader myReader = null;
             try
             {
@@ -260,14 +260,14 @@ public class wsInetDriverService : System.Web.Services.WebService
         util = new qGenerics();
         XElement XMLRes = new XElement("root"); // put all the elements here
         int errorCount = 0;
-        string ssqls = "SELECT top 350" +
+        string sqlQuery = "SELECT top 350" +
         "  ID, PointValue, PointTimeStamp, PointLogicName, PointID, AlarmDescription, " +
         " Status, Severity, PointName, EngUnits, AlarmClass" +
         "  FROM Alarms WHERE ID > " + lastSampleId;
 
         using (SqlConnection myConnection = new System.Data.SqlClient.SqlConnection(ConfigurationManager.AppSettings["connInetAlarms"]))
         {
-            SqlCommand myCommand = new SqlCommand(ssqls, myConnection);
+            SqlCommand myCommand = new SqlCommand(sqlQuery, myConnection);
             SqlDataReader myReader = null;
             try
             {

@@ -17,7 +17,7 @@ public class wsObix : System.Web.Services.WebService
     [WebMethod]
     public string MakePoint(string obxContract, string obxData1, string obxData2, string obxData3)
     {
-        XDocument oX1 = new XDocument(
+        XDocument contractDoc = new XDocument(
             new XComment("makePoint contract creates a new Point in the Points_table"),
             new XElement("obj",
                 new XAttribute("href", "ellalix:Point"),
@@ -31,7 +31,7 @@ public class wsObix : System.Web.Services.WebService
         );
 
         // sample obxData1 structure
-        XDocument oX2 = new XDocument(
+        XDocument dataDoc = new XDocument(
          new XComment("ellalix:Point, this is a structure to be created in the Points_Table"),
             new XElement("obj",
                 new XAttribute("href", "ellalix:Point"),
@@ -77,7 +77,7 @@ public class wsObix : System.Web.Services.WebService
             )
         );
 
-        XDocument oX3 = new XDocument(
+        XDocument pointTemplate = new XDocument(
          new XComment("ellalix:Point, this is a structure to be created in the Points_Table"),
             new XElement("obj",
                 new XAttribute("href", "ellalix:Point"),
@@ -182,16 +182,16 @@ public class wsObix : System.Web.Services.WebService
             )
         );
 
-        oX1 = XDocument.Parse(obxContract);
-        oX2 = XDocument.Parse(obxData1);
+        contractDoc = XDocument.Parse(obxContract);
+        dataDoc = XDocument.Parse(obxData1);
 
-        string sAfail = "";
+        string sResult = "";
 
-        if (oX1.Element("obj").Attribute("is").Value.ToString().ToLower() == "ellalix:Point".ToLower() && 
-            oX1.Element("obj").Element("op").Attribute("name").Value.ToString().ToLower() == "makepoint")
+        if (contractDoc.Element("obj").Attribute("is").Value.ToLower() == "ellalix:Point".ToLower() && 
+            contractDoc.Element("obj").Element("op").Attribute("name").Value.ToLower() == "makepoint")
         {
-            XElement objPoint = oX3.Element("obj").Element("pointStructure");
-            XElement objRcPoint = oX2.Element("obj").Element("pointStructure");
+            XElement objPoint = pointTemplate.Element("obj").Element("pointStructure");
+            XElement objRcPoint = dataDoc.Element("obj").Element("pointStructure");
 
             foreach (XElement oElem in objRcPoint.Descendants())
             {
@@ -204,17 +204,17 @@ public class wsObix : System.Web.Services.WebService
                 }
                 catch (Exception e)
                 {
-                    sAfail += "Error in " + name + ": " + e.ToString();
+                    sResult += "Error in " + name + ": " + e.ToString();
                 }
 
             }
 
-            sAfail += insertPointIntoSql(objPoint);
+            sResult += insertPointIntoSql(objPoint);
         }
 
-        sAfail += " ***End makePoint***";
+        sResult += " ***End makePoint***";
 
-        return sAfail;
+        return sResult;
     }
 
     // Private methods
@@ -227,7 +227,7 @@ public class wsObix : System.Web.Services.WebService
 
     private string insertPointIntoSql(XElement pointStructure)
     {
-        string sAfail = "";
+        string sResult = "";
         string sFieldNames = "";
         string sFieldValues = "";
 
@@ -241,9 +241,9 @@ public class wsObix : System.Web.Services.WebService
             }
             catch (Exception connE)
             {
-                sAfail += connE.ToString();
+                sResult += connE.ToString();
                 util.ws("Error insertPointIntoSQL1: " + connE.ToString(), true, System.Reflection.MethodBase.GetCurrentMethod().ReflectedType.Name);
-                return sAfail;
+                return sResult;
             }
             SqlCommand dbCmd = new SqlCommand();
             dbCmd.Connection = dbConn;
@@ -280,11 +280,11 @@ public class wsObix : System.Web.Services.WebService
                             dbRdr = dbCmd.ExecuteReader();
                             while (dbRdr.Read()) // if a result 
                             {
-                                sAfail += "Point already exists with ID: " + Convert.ToString(dbRdr.GetValue(0));
+                                sResult += "Point already exists with ID: " + Convert.ToString(dbRdr.GetValue(0));
                                 dbRdr.Dispose();
                                 dbCmd.Dispose();
                                 dbConn.Dispose();
-                                return sAfail;
+                                return sResult;
 
                             }
 
@@ -328,11 +328,11 @@ public class wsObix : System.Web.Services.WebService
                             dbRdr = dbCmd.ExecuteReader();
                             while (dbRdr.Read()) // if a result 
                             {
-                                sAfail += "Point already exists with ID: " + Convert.ToString(dbRdr.GetValue(0));
+                                sResult += "Point already exists with ID: " + Convert.ToString(dbRdr.GetValue(0));
                                 dbRdr.Dispose();
                                 dbCmd.Dispose();
                                 dbConn.Dispose();
-                                return sAfail;
+                                return sResult;
 
                             }
 
@@ -365,11 +365,11 @@ public class wsObix : System.Web.Services.WebService
                             dbRdr = dbCmd.ExecuteReader();
                             while (dbRdr.Read()) // if a result 
                             {
-                                sAfail += "Point already exists with ID: " + Convert.ToString(dbRdr.GetValue(0));
+                                sResult += "Point already exists with ID: " + Convert.ToString(dbRdr.GetValue(0));
                                 dbRdr.Dispose();
                                 dbCmd.Dispose();
                                 dbConn.Dispose();
-                                return sAfail;
+                                return sResult;
 
                             }
 
@@ -415,11 +415,11 @@ public class wsObix : System.Web.Services.WebService
             try
             {
                 dbCmd.ExecuteNonQuery();
-                sAfail += "Point Added to SQL database";
+                sResult += "Point Added to SQL database";
             }
             catch (Exception e)
             {
-                sAfail += e.ToString();
+                sResult += e.ToString();
                 util.ws("Error insertPointIntoSQL2: " + e.ToString(), true, System.Reflection.MethodBase.GetCurrentMethod().ReflectedType.Name);
             }
             finally
@@ -428,6 +428,6 @@ public class wsObix : System.Web.Services.WebService
                 dbConn.Dispose();
             }
         }
-        return sAfail;
+        return sResult;
     }
 }

@@ -220,8 +220,8 @@ public class wsTrends : System.Web.Services.WebService
                     {
                         //Start
                         int startYear = Convert.ToInt32(startDate.Split('/')[2]);
-                        int startMont = Convert.ToInt32(startDate.Split('/')[0]);
-                        DateTime start = new DateTime(startYear, startMont, Convert.ToInt32(startDate.Split('/')[1]), 00, 00, 00);
+                        int startMonth = Convert.ToInt32(startDate.Split('/')[0]);
+                        DateTime start = new DateTime(startYear, startMonth, Convert.ToInt32(startDate.Split('/')[1]), 00, 00, 00);
                         start = start.AddHours(-1);
                         DateTime firstTime = Convert.ToDateTime(doc.FirstChild.LastChild.FirstChild.Attributes["timestamp"].Value.ToString());
 
@@ -244,8 +244,8 @@ public class wsTrends : System.Web.Services.WebService
                         DateTime lastTime = Convert.ToDateTime(doc.FirstChild.LastChild.LastChild.Attributes["timestamp"].Value.ToString());
 
                         int lastYear = Convert.ToInt32(endDate.Split('/')[2]);
-                        int lastMont = Convert.ToInt32(endDate.Split('/')[0]);
-                        DateTime end = new DateTime(lastYear, lastMont, Convert.ToInt32(endDate.Split('/')[1]), 23, 00, 00);
+                        int lastMonth = Convert.ToInt32(endDate.Split('/')[0]);
+                        DateTime end = new DateTime(lastYear, lastMonth, Convert.ToInt32(endDate.Split('/')[1]), 23, 00, 00);
 
                         timespanForHours = end.Subtract(lastTime);
                         timeSpanHours = Convert.ToInt32(timespanForHours.TotalHours);
@@ -409,8 +409,8 @@ public class wsTrends : System.Web.Services.WebService
                     {
                         //Start
                         int startYear = Convert.ToInt32(startDate.Split('/')[2]);
-                        int startMont = Convert.ToInt32(startDate.Split('/')[0]);
-                        DateTime start = new DateTime(startYear, startMont, Convert.ToInt32(startDate.Split('/')[1]), 00, 00, 00);
+                        int startMonth = Convert.ToInt32(startDate.Split('/')[0]);
+                        DateTime start = new DateTime(startYear, startMonth, Convert.ToInt32(startDate.Split('/')[1]), 00, 00, 00);
                         start = start.AddDays(-1);
                         DateTime firstTime = Convert.ToDateTime(doc.FirstChild.LastChild.FirstChild.Attributes["timestamp"].Value.ToString());
 
@@ -433,8 +433,8 @@ public class wsTrends : System.Web.Services.WebService
                         DateTime lastTime = Convert.ToDateTime(doc.FirstChild.LastChild.LastChild.Attributes["timestamp"].Value.ToString());
 
                         int lastYear = Convert.ToInt32(endDate.Split('/')[2]);
-                        int lastMont = Convert.ToInt32(endDate.Split('/')[0]);
-                        DateTime end = new DateTime(lastYear, lastMont, Convert.ToInt32(endDate.Split('/')[1]), 23, 00, 00);
+                        int lastMonth = Convert.ToInt32(endDate.Split('/')[0]);
+                        DateTime end = new DateTime(lastYear, lastMonth, Convert.ToInt32(endDate.Split('/')[1]), 23, 00, 00);
 
                         timespanForHours = end.Subtract(lastTime);
                         timeSpanDays = Convert.ToInt32(timespanForHours.TotalDays);
@@ -2076,7 +2076,7 @@ public class wsTrends : System.Web.Services.WebService
 
     private bool valueIsDigital(string pid, string sid)
     {
-        bool theplace = false;
+        bool isDigital = false;
         try
         {
             using (SqlConnection conn = new SqlConnection())
@@ -2094,7 +2094,7 @@ public class wsTrends : System.Web.Services.WebService
                 {
                     while (reader.Read())
                     {
-                        theplace = Convert.ToInt32(reader.GetValue(0)) < 1;
+                        isDigital = Convert.ToInt32(reader.GetValue(0)) < 1;
                     }
                 }
 
@@ -2104,7 +2104,7 @@ public class wsTrends : System.Web.Services.WebService
         }
         catch { }
 
-        return theplace;
+        return isDigital;
     }
     #endregion
 
@@ -2430,8 +2430,8 @@ public class wsTrends : System.Web.Services.WebService
                     command.Parameters.Add("@user", System.Data.SqlDbType.Int).Value = uid;
                     command.Parameters.Add("@def", System.Data.SqlDbType.Xml).Value = resultDoc.ToString();
 
-                    string temp_qqury = "INSERT into TrendViews (Name,WebUser,ViewDefinition) values (@name,@user,@def) SELECT @@IDENTITY AS ID";
-                    command.CommandText = temp_qqury;
+                    string temp_qry = "INSERT into TrendViews (Name,WebUser,ViewDefinition) values (@name,@user,@def) SELECT @@IDENTITY AS ID";
+                    command.CommandText = temp_qry;
 
                     SqlDataReader reader = null;
 
@@ -2501,9 +2501,9 @@ public class wsTrends : System.Web.Services.WebService
                     command.Parameters.Add("@id", System.Data.SqlDbType.Int).Value = id;
                     command.Parameters.Add("@user", System.Data.SqlDbType.Int).Value = uid;
 
-                    string temp_qqury = "DELETE from TrendViews Where ID = @id AND WebUser = @user";
+                    string temp_qry = "DELETE from TrendViews Where ID = @id AND WebUser = @user";
 
-                    command.CommandText = temp_qqury;
+                    command.CommandText = temp_qry;
 
                     try
                     {
@@ -2541,9 +2541,9 @@ public class wsTrends : System.Web.Services.WebService
                 System.Data.SqlClient.SqlCommand command = new System.Data.SqlClient.SqlCommand();
                 command.Connection = SqlDBconn;
 
-                string temp_qqury = "IF NOT(EXISTS(SELECT * FROM INFORMATION_SCHEMA.TABLES WHERE TABLE_NAME = 'TrendViews')) BEGIN  CREATE TABLE[dbo].[TrendViews]( [ID] [int] IDENTITY(1,1) NOT NULL, [Name] [nvarchar](100) NULL, [WebUser] [int] NOT NULL, [ViewDefinition] [xml] NULL ) ON[PRIMARY] TEXTIMAGE_ON[PRIMARY] END";
+                string temp_qry = "IF NOT(EXISTS(SELECT * FROM INFORMATION_SCHEMA.TABLES WHERE TABLE_NAME = 'TrendViews')) BEGIN  CREATE TABLE[dbo].[TrendViews]( [ID] [int] IDENTITY(1,1) NOT NULL, [Name] [nvarchar](100) NULL, [WebUser] [int] NOT NULL, [ViewDefinition] [xml] NULL ) ON[PRIMARY] TEXTIMAGE_ON[PRIMARY] END";
 
-                command.CommandText = temp_qqury;
+                command.CommandText = temp_qry;
 
                 try
                 {

@@ -27,8 +27,8 @@ public class wsWebUsers : System.Web.Services.WebService
             SqlDataReader rValues = null;
             conn.ConnectionString = System.Configuration.ConfigurationManager.AppSettings["connDradaDor"];
 
-            string Q = "SELECT * FROM WebUsers WHERE UserName = @name AND Password = @pass";
-            SqlCommand cmd = new SqlCommand(Q, conn);
+            string query = "SELECT * FROM WebUsers WHERE UserName = @name AND Password = @pass";
+            SqlCommand cmd = new SqlCommand(query, conn);
             string hashedpass = clsSHA256.computeHashBase64(userName.ToLower() + password, 1000);
             cmd.Parameters.AddWithValue("@name", userName);
             cmd.Parameters.AddWithValue("@pass", hashedpass);
