@@ -166,7 +166,7 @@ namespace DriverComm
                     if (state.packageLength < 0)
                     {
                         state.morePackagesToCome = ((state.buffer[0] & 1) != 0);
-                        state.packageType = (DriverTypes)(state.buffer[0] & 0x0f);
+                        state.packageType = (DriverTypes)(state.buffer[0] & (byte)DriverTypes.DRIVER_MASK);
                         if (state.buffer[1] == 0x7f)
                         {
                             int len = 0;
