@@ -199,8 +199,8 @@ namespace ScheduleSupport
                 {
                     string id = sch.XPathSelectElement("//*[@name='ID']").Attribute("value").Value;
                     int seriesId = Convert.ToInt32(sch.XPathSelectElement("//*[@name='SeriesID']").Attribute("value").Value);
-                    var boolchildren = sch.XPathSelectElements("//*[@update='true']");
-                    foreach (XElement child in boolchildren)
+                    var updatedChildren = sch.XPathSelectElements("//*[@update='true']");
+                    foreach (XElement child in updatedChildren)
                     {
 
                         string tempvalue = child.Attribute("value").Value;
@@ -256,8 +256,8 @@ namespace ScheduleSupport
                     string tempSqlCmd = "USE DradaDor INSERT INTO Schedules() VALUES() SELECT @@IDENTITY AS ID";
                     List<string> values = new List<string>();
 
-                    var boolchildren = sch.Descendants().Where(obj => obj.Attribute("name").Value != "ID");
-                    foreach (XElement child in boolchildren)
+                    var newChildren = sch.Descendants().Where(obj => obj.Attribute("name").Value != "ID");
+                    foreach (XElement child in newChildren)
                     {
                         tempSqlCmd = tempSqlCmd.Replace("Schedules(", "Schedules([" + child.Attribute("name").Value.Replace("]", "]]") + "],");
                         tempSqlCmd = tempSqlCmd.Replace("VALUES(", "VALUES(@p" + values.Count.ToString() + ",");

@@ -48,7 +48,7 @@ namespace ScheduleSupport
                                                             new XAttribute("displayName", "Schedules"));
                         foreach (XElement obj in boolChildren)
                         {
-                            XElement tempelement = new XElement("ref",
+                            XElement childScheduleDoc = new XElement("ref",
                                        new XAttribute("of", "/schedule"),
                                        new XAttribute("displayName", ""),
                                        new XAttribute("op", "get"),
@@ -56,8 +56,6 @@ namespace ScheduleSupport
                                                     new XAttribute("value", obj.Attribute("value").Value),
                                                     new XAttribute("name", "ID")
                                                     ));
-                            XElement childScheduleDoc = tempelement;
-
                             XElement newSchedules = new DradaDorSchedule(strDradaDorDbConn).processDradaDorSchedule(childScheduleDoc, strDradaDorDbConn);
                             if (newSchedules != null)
                             {
@@ -185,8 +183,8 @@ namespace ScheduleSupport
                 try
                 {
                     id = sch.XPathSelectElement("//*[@name='ID']").Attribute("value").Value;
-                    var boolchildren = sch.XPathSelectElements("//*[@update='true']");
-                    foreach (XElement child in boolchildren)
+                    var updatedChildren = sch.XPathSelectElements("//*[@update='true']");
+                    foreach (XElement child in updatedChildren)
                     {
 
                         string tempvalue = child.Attribute("value").Value;
