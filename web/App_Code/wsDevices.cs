@@ -1487,12 +1487,12 @@ public class wsDevices : System.Web.Services.WebService
 								if (myRdr.GetValue(0).ToString() == address.Channel && myRdr.GetValue(1).ToString() == address.Device) {
 								}
 								else {
-									var new_adrs = new LNS.clsLnsGenerics.LnsUrlAddress(nvToSubmit.Attribute("CallType").Value + "~" + nvToSubmit.Attribute("CallAddress").Value);
-									new_adrs.Channel = myRdr.GetValue(0).ToString();
-									new_adrs.Device = myRdr.GetValue(1).ToString();
+									var newAddress = new LNS.clsLnsGenerics.LnsUrlAddress(nvToSubmit.Attribute("CallType").Value + "~" + nvToSubmit.Attribute("CallAddress").Value);
+									newAddress.Channel = myRdr.GetValue(0).ToString();
+									newAddress.Device = myRdr.GetValue(1).ToString();
 
 									nvToSubmit.Attribute("ImportStatus").Value = "pending";
-									nvToSubmit.Attribute("CallAddress").Value = new_adrs.CallAddress;
+									nvToSubmit.Attribute("CallAddress").Value = newAddress.CallAddress;
 									try {
 										inputPoint = clsGeneric.ToXDocument(ImportPoints(clsGeneric.ToXmlDocument(XDocument.Parse("<Points>" + nvToSubmit.ToString() + "</Points>"))));
 										string newId = inputPoint.Root.Descendants().ToList()[0].Attribute("ID").Value;
@@ -1544,8 +1544,8 @@ public class wsDevices : System.Web.Services.WebService
 						}
 						textCmd.CommandText = textCmd.CommandText.TrimEnd(',');
 						textCmd.CommandText += " where ID IN (";
-						foreach (var lnowpoint in listOfNewPoints) {
-							textCmd.CommandText += lnowpoint + ",";
+						foreach (var newPointId in listOfNewPoints) {
+							textCmd.CommandText += newPointId + ",";
 						}
 						textCmd.CommandText = textCmd.CommandText.TrimEnd(',');
 						textCmd.CommandText += ")";
